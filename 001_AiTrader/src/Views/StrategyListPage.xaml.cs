@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace AiTrader.Views;
+
+public partial class StrategyListPage : UserControl
+{
+    public StrategyListPage()
+    {
+        InitializeComponent();
+    }
+}
