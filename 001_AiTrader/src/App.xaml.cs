@@ -395,7 +395,7 @@ public partial class App : Application
             using var cancellation = CancellationTokenSource
                 .CreateLinkedTokenSource(ct, _lifetime.Token);
             await _marketDataSync.WaitForFreshBatchAsync(symbol, cancellation.Token);
-            if (!currentMarketSymbol.IsCurrent(symbol, captureSelection.Generation))
+            if (!currentMarketSymbol.IsCurrent(symbol, captureSelection.Version))
                 throw new InvalidOperationException(
                     "截图期间品种或连接已切换，请重新截图");
         };

@@ -79,7 +79,9 @@ public enum MarketDirection
 {
     BUY,
     SELL,
-    HOLD
+    HOLD,
+    // Earlier names of BUY and SELL; serialization keeps writing BUY and SELL.
+    Long = BUY, Short = SELL, Bullish = BUY, Bearish = SELL
 }
 
 /// <summary>订单来源。</summary>
@@ -90,5 +92,6 @@ public enum OrderSource
     AiLayout,
     Strategy,
     Copy,
-    Other
+    Other,
+    Calendar
 }

@@ -23,7 +23,8 @@ public sealed record MarketAnalysisLatestDto(
     [property: JsonPropertyName("summary")] string? Summary,
     [property: JsonPropertyName("timeframes")] IReadOnlyDictionary<string, MarketAnalysisTimeframeResultDto>? Timeframes,
 [property: JsonPropertyName("currentPoint")] double? CurrentPoint = null,
- [property: JsonPropertyName("requestedSymbol")] string? RequestedSymbol = null);
+ [property: JsonPropertyName("requestedSymbol")] string? RequestedSymbol = null,
+    [property: JsonPropertyName("analysisRunId")] long? AnalysisRunId = null);
 
 /// <summary>
 /// Symbol here is non-nullable, unlike the other records.

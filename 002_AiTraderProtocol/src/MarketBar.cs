@@ -96,7 +96,13 @@ public sealed record MarketDataUpdateDto(
     long Revision,
     MarketDataSnapshotDto Snapshot,
     IReadOnlyDictionary<string, int> FrameCounts,
-    IReadOnlyList<MarketDataFrameUpdateDto>? Changes = null);
+    IReadOnlyList<MarketDataFrameUpdateDto>? Changes = null,
+    string? RequestedSymbol = null)
+{
+    /// <summary>Anything but a delta asks the client to fetch a full snapshot again.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool Resync => !string.Equals(Kind, "delta", StringComparison.OrdinalIgnoreCase);
+}
 
 public static class MarketDataUpdateMerge
 {

@@ -38,6 +38,10 @@ public sealed record MarketDataSnapshotDto(
     /// </summary>
     [JsonPropertyName("P")]
     public bool HoursPublished { get; init; } = true;
+
+    /// <summary>Generation and revision of the server's update stream this snapshot belongs to.</summary>
+    [JsonPropertyName("G")] public string? Generation { get; init; }
+    [JsonPropertyName("V")] public long? Revision { get; init; }
 }
 
 public static class MarketHours

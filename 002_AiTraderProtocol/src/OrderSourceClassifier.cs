@@ -28,6 +28,7 @@ public static class OrderSourceClassifier
         if (text == "AI Layout" || text.StartsWith("AI Layout ", StringComparison.Ordinal)) return OrderSource.AiLayout;
         if (text == "Copy Order") return OrderSource.Copy;
         if (string.Equals(text, "Eagle eye", StringComparison.OrdinalIgnoreCase)) return OrderSource.Strategy;
+        if (IsCalendarFollowTag(text)) return OrderSource.Calendar;
         return OrderSource.Other;
     }
 
@@ -38,6 +39,12 @@ public static class OrderSourceClassifier
         OrderSource.AiLayout => "AI布局",
         OrderSource.Strategy => "策略",
         OrderSource.Copy => "跟单",
+        OrderSource.Calendar => "日历跟单",
         _ => "其他",
     };
+
+    /// <summary>The order tag calendar follow writes as comment: "CF-" and 23 lowercase hex digits.</summary>
+    public static bool IsCalendarFollowTag(string? tag) =>
+        tag is { Length: 26 } && tag.StartsWith("CF-", StringComparison.Ordinal) &&
+        tag.AsSpan(3).IndexOfAnyExcept("0123456789abcdef") < 0;
 }

@@ -1,5 +1,4 @@
 using AiTrader.Protocol;
-using AiTrader.Services.Mt5;
 
 namespace AiTrader.Services;
 

@@ -299,11 +299,11 @@ public sealed class AnalysisScheduler
 						Action = "CLOSE", Symbol = position.Symbol, Ticket = position.Ticket,
 						Volume = partial.Volume, Source = "TRAILING", Comment = "追踪触发平仓50%"
 					};
-					var closeOutcome = await _trader.WriteWithOutcomeAsync(close);
+					var closeOutcome = await _trader.WriteWithOutcomeAsync(close, CancellationToken.None);
 					// After a written partial close, the quote is re-read and the SL/TP candidate
 					// recomputed on the fresh bid/ask. If the re-read fails, the position is
 					// skipped this tick.
-					if (closeOutcome == TradeWriteOutcome.Written) {
+					if (closeOutcome == TradeWriteOutcome.Accepted) {
 						await _trailingPositions.MarkPartialClosedAsync(snapshot.Account.Login, position);
 						var refreshed = (await mcp.ReadAsync(
 							(client, ct) => client.GetSymbolsAsync(position.Symbol, ct)).ConfigureAwait(true))
@@ -324,7 +324,7 @@ public sealed class AnalysisScheduler
 				};
 				// The candidate is recorded as applied only when it was actually written.
 				// Otherwise the same candidate is offered again next tick.
-				if (await _trader.WriteWithOutcomeAsync(cmd) == TradeWriteOutcome.Written)
+				if (await _trader.WriteWithOutcomeAsync(cmd, CancellationToken.None) == TradeWriteOutcome.Accepted)
 					_trailing.MarkApplied(candidate.Ticket, candidate.Sl, candidate.Tp);
 			}
 		} catch (Exception ex) {
@@ -426,12 +426,12 @@ public sealed class AnalysisScheduler
 				var prompts = _prompts.FreezeForAnalysis(_settings);
 				PhaseChanged?.Invoke(AnalysisPhase.RequestingBars);
 				var snapshot = await _marketData.CaptureReadOnlyAsync(
-					prompts.Timeframes, symbol, () => _marketSymbol.IsCurrent(symbol, capturedSelection.Generation), run.Token).ConfigureAwait(true);
+					prompts.Timeframes, symbol, () => _marketSymbol.IsCurrent(symbol, capturedSelection.Version), run.Token).ConfigureAwait(true);
 				var fromMt5 = snapshot.SourceId == "mcp-local";
 				PhaseChanged?.Invoke(AnalysisPhase.ValidatingBars);
 				// Re-checks after the capture await, since selection or connection may have
 				// changed while bars loaded.
-				if (!_marketSymbol.IsCurrent(symbol, capturedSelection.Generation) || mt5ConnectionId != _bridge.Mcp?.ConnectionId)
+				if (!_marketSymbol.IsCurrent(symbol, capturedSelection.Version) || mt5ConnectionId != _bridge.Mcp?.ConnectionId)
 					throw new InvalidOperationException("行情来源或品种已切换，本轮已取消");
 				if (fromMt5) EnsureCurrentIdentity(identity ?? throw new InvalidOperationException(_poller.UnavailableReason));
 				// The account is attached to the snapshot only when the MT5 symbol and the
@@ -937,7 +937,7 @@ public sealed class AnalysisScheduler
 				try
 				{
 					if (!_isRunning) { Error?.Invoke("已暂停，丢弃风控强平"); return; }
-					if (await _trader.WriteAsync(cmd).ConfigureAwait(true)) TradeSent?.Invoke(cmd);
+					if (await _trader.WriteAsync(cmd, CancellationToken.None).ConfigureAwait(true)) TradeSent?.Invoke(cmd);
 				}
 				catch (Exception ex) { Error?.Invoke($"风控平仓写盘失败: {ex.Message}"); }
 			}

@@ -601,8 +601,8 @@ internal sealed partial class CalendarFollowLiveRunner
             RealizedNet = realized,
             RealizedPoints = realizedPoints,
             Liquidating = liquidating,
-            Positions = states.ToArray(),
-            LiveOrders = orders.ToArray(),
+            OpenPositions = states.ToArray(),
+            Orders = orders.ToArray(),
             Running = run.Running && !liquidating && !protectionPending,
             LiveMessage = liquidating ? "已触发品种总止损。" :
                 protectionPending ? "等待 MT5 持仓或成交对账。" :
@@ -676,7 +676,7 @@ internal sealed partial class CalendarFollowLiveRunner
                     TrailingCloseVolumeBefore = savedState.Volume,
                     LastPosition = savedState with { Extreme = transientState.Extreme }
                 };
-                await PublishAsync(account, updated with { LiveOrders = orders.ToArray() });
+                await PublishAsync(account, updated with { Orders = orders.ToArray() });
                 var result = await CloseTrailingHalfAsync(
                         account, run.Mt5Symbol, order, position, partialClose.Volume);
                 // When the close was sent (NotSubmitted false), the marker stays set until the
@@ -698,7 +698,7 @@ internal sealed partial class CalendarFollowLiveRunner
                 {
                     updated = updated with { LiveMessage = result.Message };
                 }
-                await PublishAsync(account, updated with { LiveOrders = orders.ToArray() });
+                await PublishAsync(account, updated with { Orders = orders.ToArray() });
             }
 
             var protectedState = await UpdateTrailingAsync(
@@ -710,7 +710,7 @@ internal sealed partial class CalendarFollowLiveRunner
         }
         return updated with
         {
-            LiveOrders = orders.ToArray(),
+            Orders = orders.ToArray(),
             LiveMessage = updated.LiveMessage ??
                 (orders.Any(order => order.TrailingCloseVolumeBefore is not null)
                     ? "正在核对追踪部分平仓结果。" : null)

@@ -24,7 +24,7 @@ internal sealed record CalendarFollowPaperRules(
     internal static CalendarFollowPaperRules FromStrategy(
         Protocol.CalendarFollowStrategyOption strategy,
         Data.CalendarFollowSavedSettings settings)
-        => new(strategy.Id, strategy.Version, strategy.Timeframes, strategy.MinConfidence, 0, false, 0,
+        => new CalendarFollowPaperRules(strategy.Id, strategy.Version, strategy.Timeframes, strategy.MinConfidence, 0, false, 0,
             settings.Volume, 0m, 0m, settings.MaxPositions, settings.SingleLossPoints, settings.TotalLossPoints).WithProtection(settings);
 
     /// <summary>
@@ -59,3 +59,37 @@ internal sealed record CalendarFollowPaperPosition(
     bool TrailingApplied = false,
     decimal NetProfit = 0m,
     decimal ProfitPoints = 0m);
+
+/// <summary>
+/// The state of calendar follow for one published symbol, saved as a JSON snapshot. The last
+/// analysis (id and time) is the baseline: only a newer analysis can open a position.
+/// </summary>
+internal sealed record CalendarFollowPaperRun(
+    string Symbol,
+    string Mt5Symbol,
+    CalendarFollowPaperRules Rules,
+    bool Running,
+    long LastAnalysisId,
+    DateTime LastAnalysisAt,
+    int LastTicket)
+{
+    /// <summary>Set once the total loss is reached; it stays set until a new round.</summary>
+    public bool Liquidating { get; init; }
+    public string? LiveMessage { get; init; }
+    public decimal RealizedNet { get; init; }
+    public decimal RealizedPoints { get; init; }
+    public CalendarFollowLiveOrder[] Orders { get; init; } = [];
+    public CalendarFollowPaperPosition[] OpenPositions { get; init; } = [];
+    /// <summary>Open positions, or orders not yet reconciled.</summary>
+    public bool HasExposure => OpenPositions.Length > 0 || Orders.Length > 0;
+}
+
+/// <summary>A quote of the MT5 symbol with the sizes the trailing stop is rounded to.</summary>
+internal sealed record CalendarFollowPaperQuote(
+    decimal Bid,
+    decimal Ask,
+    decimal TickSize,
+    decimal Point,
+    decimal TickValue,
+    decimal MinimumStopDistance,
+    int TradeMode);

@@ -1,5 +1,4 @@
 using AiTrader.Models;
-using AiTrader.Services.Mt5;
 
 namespace AiTrader.Services;
 

@@ -98,7 +98,7 @@ public sealed class MarketDataApiClient : IDisposable
             MarketSymbolCompatibility.EnsureRequestAssociation(requestSymbol, update.RequestedSymbol);
             MarketSymbolCompatibility.EnsureRequestAssociation(requestSymbol, update.Snapshot.RequestedSymbol);
             state.Generation = update.Generation;
-            state.Revision = update.ToRevision;
+            state.Revision = update.Revision;
             state.Snapshot = update.Snapshot;
             return update.Snapshot;
         }

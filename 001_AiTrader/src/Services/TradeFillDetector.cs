@@ -108,11 +108,11 @@ public sealed class TradeFillDetector
             Symbol: !string.IsNullOrWhiteSpace(pos.Symbol) ? pos.Symbol : (snapSymbol ?? ""),
             Action: fillAction,
             Volume: pos.Volume,
-            PriceOpen: pos.PriceOpen,
-            Sl: pos.Sl,
-            Tp: pos.Tp,
+            OpenPrice: pos.PriceOpen,
+            SlPrice: pos.Sl,
+            TpPrice: pos.Tp,
             Confidence: fillConfidence,
-            At: DateTime.Now,
+            FilledAt: DateTime.Now,
             Comment: pos.Comment ?? "",
             Magic: pos.Magic);
         Filled?.Invoke(fill);

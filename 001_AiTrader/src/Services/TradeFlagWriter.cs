@@ -189,7 +189,7 @@ public sealed class TradeFlagWriter
                         : cmd.Comment,
                     token,
                     magic: ResolveMagic(cmd),
-                    magicExplicit: cmd.MagicNumber.HasValue
+                    requireMagic: cmd.MagicNumber.HasValue
                                    || cmd.Source.Equals("STRATEGY", StringComparison.OrdinalIgnoreCase),
                     slPoints: cmd.Sl is > 0 ? null : cmd.SlPoints,
                     tpPoints: cmd.Tp is > 0 ? null : cmd.TpPoints),

@@ -72,7 +72,7 @@ public class HistoryOrdersViewModel : INotifyPropertyChanged
     public bool ShowMt5AccountSelector { get; }
     public IReadOnlyList<HistoryMt5AccountOption> Mt5AccountOptions { get; }
 
-    private OrderSource _selectedSource = OrderSource.User;
+    private OrderSource _selectedSource = OrderSource.All;
     public OrderSource SelectedSource
     {
         get => _selectedSource;

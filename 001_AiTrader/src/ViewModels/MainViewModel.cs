@@ -471,7 +471,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         // Manual orders map to an empty label, so the source column stays blank for them.
         var s = OrderSourceClassifier.FromComment(comment);
-        return s == OrderSource.Manual ? "" : OrderSourceClassifier.Describe(s);
+        return s == OrderSource.Other ? "" : OrderSourceClassifier.Describe(s);
     }
 
     /// <summary>
@@ -479,7 +479,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// then the comment. A magic match wins over whatever the comment says.
     /// </summary>
     public static string SourceForPosition(string? comment, long magic)
-        => OrderSourceClassifier.Describe(magic == 7700100000L ? OrderSource.Calendar : CopyMagic.IsMirrored(magic) ? OrderSource.Following : OrderSourceClassifier.FromComment(comment));
+        => OrderSourceClassifier.Describe(magic == 7700100000L ? OrderSource.Calendar : CopyMagic.IsMirrored(magic) ? OrderSource.Copy : OrderSourceClassifier.FromComment(comment));
 
     // ------------- 分析面板 -------------
 

@@ -911,7 +911,7 @@ public sealed class AnalysisLogRepository
         System.DateTime? toUtc,
         int page,
         int pageSize,
-        OrderSource source = OrderSource.Unknown)
+        OrderSource source = OrderSource.All)
     {
         return QueryClosedOrdersCore(mt5Account, fromUtc, toUtc, page, pageSize, null, source);
     }
@@ -930,7 +930,7 @@ public sealed class AnalysisLogRepository
         {
             return (System.Array.Empty<ClosedOrderRow>(), 0);
         }
-        return QueryClosedOrdersCore(mt5Account, fromUtc, toUtc, page, pageSize, copyLeaderCode, OrderSource.Unknown);
+        return QueryClosedOrdersCore(mt5Account, fromUtc, toUtc, page, pageSize, copyLeaderCode, OrderSource.All);
     }
 
     /// <summary>订单查询面板：按时间倒序分页。</summary>
@@ -952,7 +952,7 @@ public sealed class AnalysisLogRepository
         int page,
         int pageSize,
         string copyLeaderCode,
-        OrderSource source = OrderSource.Unknown)
+        OrderSource source = OrderSource.All)
     {
         // Page and size are clamped to at least 1, so Skip is never negative. With page 3 and size
         // 20, rows 40 to 59 are returned.
@@ -1011,7 +1011,7 @@ public sealed class AnalysisLogRepository
                     x.c.ClientGuid.StartsWith("mhc-"),
                     x.c.Status,
                     x.c.CloseReason));
-            if (source != OrderSource.Unknown)
+            if (source != OrderSource.All)
             {
                 // Source classification runs in memory, so every matching row for the account and
                 // range is loaded before paging. Paging by Skip/Take then happens on the filtered

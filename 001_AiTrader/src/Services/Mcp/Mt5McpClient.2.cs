@@ -458,6 +458,8 @@ public sealed partial class Mt5McpClient : IDisposable
                 Comment = Str(o, "comment")
             });
         }
+        // Both arrays were read, so an empty list now does mean no positions.
+        snap.PositionsAvailable = true;
     }
 
     public async Task<AiTrader.Models.QueryResultPayload?> QueryClosedAsync(IEnumerable<long> tickets, int lookbackDays, CancellationToken ct)
@@ -474,8 +476,8 @@ public sealed partial class Mt5McpClient : IDisposable
         // The window ends one day past broker "now" so deals near the current time are included. A
         // lookback below 1 is raised to 1 day, for example lookbackDays 0 covers now-1d through
         // now+1d.
-        var batch = await ReadHistoryCoreAsync(account, to.AddDays(-Math.Max(1, lookbackDays)),
-            null, to.AddDays(1), want, ct).ConfigureAwait(false);
+        var batch = await CallHistoryRawAsync(account, to.AddDays(-Math.Max(1, lookbackDays)),
+            to.AddDays(1), null, null, want, ct).ConfigureAwait(false);
         var result = new AiTrader.Models.QueryResultPayload { Account = account };
         foreach (var ticket in want)
         {

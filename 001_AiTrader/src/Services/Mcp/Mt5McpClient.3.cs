@@ -25,8 +25,8 @@ public sealed partial class Mt5McpClient : IDisposable
         // through the script path so the position still gets its strategy tag.
         if (magic != 0 && requireMagic && !hasMagic)
         {
-            return await ExecuteIocMarketScriptAsync(symbol, isBuy, volume, slPrice, tpPrice, comment,
-                magic, false, ct, slPoints, tpPoints).ConfigureAwait(false);
+            return await PlaceOrderAsync(symbol, isBuy, volume, magic, false, comment,
+                slPrice, tpPrice, slPoints, tpPoints, ct).ConfigureAwait(false);
         }
 
         // Point-based SL/TP is used only when no explicit price was given for that side.
@@ -54,8 +54,8 @@ public sealed partial class Mt5McpClient : IDisposable
         // Any result other than 10030 is returned as is, including failures.
         if (first.Retcode != 10030) return first;
         // 10030: the filling mode is not supported; the order is repeated through the script path.
-        return await ExecuteIocMarketScriptAsync(symbol, isBuy, volume, slPrice, tpPrice, comment,
-            magic, false, ct, slPoints, tpPoints, true).ConfigureAwait(false);
+        return await PlaceOrderAsync(symbol, isBuy, volume, magic, true, comment,
+            slPrice, tpPrice, slPoints, tpPoints, ct).ConfigureAwait(false);
     }
 
     public async Task<TradeResult> SendPendingOrderAsync(string symbol, string type, double volume,
@@ -121,8 +121,8 @@ public sealed partial class Mt5McpClient : IDisposable
         // through the script path.
         if (volume > 0)
         {
-            return await ExecuteIocMarketScriptAsync(
-                symbol, false, volume, null, null, null, 0, false, ct, null, null, false, ticket).ConfigureAwait(false);
+            return await PlaceOrderAsync(
+                symbol, false, volume, 0, false, null, null, null, null, null, ct, closeTicket: ticket).ConfigureAwait(false);
         }
         return await CallTradeAsync("trade_close_single_position", args, ct).ConfigureAwait(false);
     }
@@ -406,7 +406,7 @@ public sealed partial class Mt5McpClient : IDisposable
 
     public Task<Mt5HistoryBatch> ReadHistoryAsync(long account, DateTime? from, DateTime to,
         CancellationToken ct, string? checkpointPath = null) =>
-        ReadHistoryCoreAsync(account, null, from, to, null, ct, checkpointPath);
+        CallHistoryRawAsync(account, null, to, checkpointPath, from, null, ct);
 
     private async Task<(string Currency, string AccountingUnit, double? Balance)> ReadAccountEvidenceAsync(
         long account, CancellationToken ct)

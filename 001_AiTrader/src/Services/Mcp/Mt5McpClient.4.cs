@@ -196,7 +196,7 @@ public sealed partial class Mt5McpClient : IDisposable
     internal Task<TradeResult> ValidateIocMarketOrderAsync(
         string symbol, bool isBuy, double volume, double? sl, double? tp,
         string comment, long magic, CancellationToken ct)
-        => ExecuteIocMarketScriptAsync(symbol, isBuy, volume, sl, tp, comment, magic, true, ct);
+        => PlaceOrderAsync(symbol, isBuy, volume, magic, false, comment, sl, tp, null, null, ct, validateOnly: true);
 
     private static int? SelectScriptFilling(JsonElement metadata, bool requireIoc)
     {
@@ -237,8 +237,8 @@ public sealed partial class Mt5McpClient : IDisposable
             await _marketProbe.WaitAsync(deadline.Token).ConfigureAwait(false);
             try
             {
-                return await ProbeAnalysisMarketAsync(
-                    account, symbol, clock, deadline.Token).ConfigureAwait(false);
+                return await TryReadMarketStatusAsync(
+                    symbol, account, clock, deadline.Token).ConfigureAwait(false) ?? default;
             }
             finally
             {

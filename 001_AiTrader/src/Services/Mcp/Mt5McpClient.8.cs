@@ -168,7 +168,7 @@ public sealed partial class Mt5McpClient : IDisposable
             }
             // The local balance history is kept even when the server-matched one was rejected.
             localBalance = queryFrom is null ? Mt5BalanceHistory.FromDeals(closeByDeals, to, true) : null;
-            statistics = statistics.Value with
+            statistics = statistics with
             {
                 Currency = currency,
                 AccountingUnit = accountingUnit,

@@ -76,14 +76,14 @@ public sealed partial class Mt5McpClient : IDisposable
         // The ambient OperationGuard value is captured here, before the await, so the lambda uses
         // the guard of the calling context.
         var operationGuard = OperationGuard.Value;
-        var result = await InvokeCalendarScriptAsync(
+        var result = await TryDiscoverScriptAsync(
             symbol,
-            (id, serverHex) => FormattableString.Invariant(
+            parameters: (id, serverHex) => FormattableString.Invariant(
                 $"RequestId={id},ExpectedLogin={account},ExpectedServerHex={serverHex},TradeSymbol={symbol},Side={(buy ? 0 : 1)},Lots={volume},StopLossPoints={stopLossPoints},TakeProfitPoints={takeProfitPoints},OrderTag={orderTag},ExecutionMode={(submit ? 1 : 0)}"),
-            account, server,
-            () => (CanExecute?.Invoke() ?? true) && (operationGuard?.Invoke() ?? true),
+            account: account, server: server,
+            allowed: () => (CanExecute?.Invoke() ?? true) && (operationGuard?.Invoke() ?? true),
             verifyTrading: true,
-            ct).ConfigureAwait(false);
+            ct: ct).ConfigureAwait(false);
         if (result is not { } value)
             return new(false, submit, 0, 0, 0, 0, 0,
                 "未收到 " + symbol + " 日历跟单的 MT5 回执。", null, 0, 0);
@@ -101,12 +101,12 @@ public sealed partial class Mt5McpClient : IDisposable
         if (symbol.Length == 0 || symbol.Any(c =>
                 c is '"' or ',' or '=' || char.IsControl(c) || char.IsWhiteSpace(c)) ||
             !OrderSourceClassifier.IsCalendarFollowTag(tag)) return;
-        var result = await InvokeCalendarScriptAsync(
+        var result = await TryDiscoverScriptAsync(
             symbol,
-            (id, serverHex) => FormattableString.Invariant(
+            parameters: (id, serverHex) => FormattableString.Invariant(
                 $"RequestId={id},ExpectedLogin={account},ExpectedServerHex={serverHex},TradeSymbol={symbol},Side={(position.Type.Equals("buy", StringComparison.OrdinalIgnoreCase) ? 0 : 1)},OrderTag={tag},ExecutionMode=2,InspectIdentifier={position.Mt5PositionIdentifier},InspectTicket={position.Ticket}"),
-            account, server, allowed: null,
-            verifyTrading: false, ct).ConfigureAwait(false);
+            account: account, server: server, allowed: null,
+            verifyTrading: false, ct: ct).ConfigureAwait(false);
         // The receipt must name a position and match by identifier when one is known, or by ticket
         // otherwise. A missing magic or a negative or absent SL/TP leaves the position untouched,
         // and CalendarProtectionUnreported stays as it was.
@@ -144,14 +144,14 @@ public sealed partial class Mt5McpClient : IDisposable
             volume <= 0 || volume >= position.Volume)
             throw new McpOperationRejectedException("日历跟单部分平仓参数无效，未提交。");
         var operationGuard = OperationGuard.Value;
-        var result = await InvokeCalendarScriptAsync(
+        var result = await TryDiscoverScriptAsync(
             symbol,
-            (id, serverHex) => FormattableString.Invariant(
+            parameters: (id, serverHex) => FormattableString.Invariant(
                 $"RequestId={id},ExpectedLogin={account},ExpectedServerHex={serverHex},TradeSymbol={symbol},Side={(position.Type.Equals("buy", StringComparison.OrdinalIgnoreCase) ? 0 : 1)},OrderTag={position.Comment},ExecutionMode=3,InspectTicket={position.Ticket},InspectIdentifier={position.Mt5PositionIdentifier},Lots={volume:R},ExpectedVolume={position.Volume:R}"),
-            account, server,
-            () => (CanExecute?.Invoke() ?? true) && (operationGuard?.Invoke() ?? true),
+            account: account, server: server,
+            allowed: () => (CanExecute?.Invoke() ?? true) && (operationGuard?.Invoke() ?? true),
             verifyTrading: true,
-            ct).ConfigureAwait(false);
+            ct: ct).ConfigureAwait(false);
         // No receipt does not mean nothing happened. The half close may have executed, so this
         // returns an unconfirmed result instead of throwing.
         if (result is not { } value)

@@ -5,7 +5,7 @@ namespace AiTrader.Views.Controls;
 /// <summary>One classical reversal pattern instance: its key points and neckline.</summary>
 public readonly record struct ReversalPattern(
     ReversalKind Kind,
-    IReadOnlyList<(int I, double Price)> Points,
+    IReadOnlyList<(int Pivot, double Price)> Points,
     TrendLine Neckline)
 {
     /// <summary>
