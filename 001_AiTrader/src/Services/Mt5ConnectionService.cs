@@ -117,7 +117,7 @@ public sealed class Mt5ConnectionService
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(_readyTimeout ?? TimeSpan.FromSeconds(45));
             // Private validation reader, separate from the running app's bridge.
-            var probe = new Mt5Bridge(new AppSettings(), fileWritesEnabled: true);
+            var probe = new Mt5Bridge(new AppSettings(), explicitBindingOnly: true);
             var poller = new StatusPoller(probe);
             while (true)
             {
