@@ -464,7 +464,7 @@ public sealed class AnalysisScheduler
 			AiDecision decision;
 			try {
 				// 停止不会取消进行中的模型请求；旧结果由后续身份门禁丢弃。
-				decision = await _client.AnalyzeAsync(input).ConfigureAwait(true);
+				decision = await _client.AnalyzeAsync(input, CancellationToken.None).ConfigureAwait(true);
 			} catch (AnalysisMarketUnavailableException ex) {
 				AnalysisSkipped?.Invoke(ex.Message);
 				return;
@@ -618,7 +618,7 @@ public sealed class AnalysisScheduler
 			PhaseChanged?.Invoke(AnalysisPhase.CallingRisk);
 			RiskReview review;
 			try {
-				review = await _client.ReviewAsync(input, executed).ConfigureAwait(true);
+				review = await _client.ReviewAsync(input, executed, CancellationToken.None).ConfigureAwait(true);
 			} catch (AnalysisMarketUnavailableException ex) {
 				RiskSkipped?.Invoke(ex.Message);
 				return;
@@ -852,8 +852,8 @@ public sealed class AnalysisScheduler
 			MonitorRecorded?.Invoke(action, input);
 			MonitorCompleted?.Invoke(action);
 
-			// Only Close and TightenStop lead to an order. Every other verdict is just recorded.
-			if (action.Verdict is not (MonitorVerdict.Close or MonitorVerdict.TightenStop)) return;
+			// Only Close and Tighten lead to an order. Every other verdict is just recorded.
+			if (action.Verdict is not (MonitorVerdict.Close or MonitorVerdict.Tighten)) return;
 			var isClose = action.Verdict == MonitorVerdict.Close;
 			// 收紧止损没有新止损位就没有可执行动作
 			if (!isClose && action.NewSlPoints is not > 0) return;

@@ -104,11 +104,10 @@ namespace AiTrader.Services
                     // resending it endlessly within one round.
                     if (confirmedRuns.Length == 0 && confirmedTrades.Length == 0 && confirmedCloses.Length == 0) return;
 
-                    // Runs are marked by guid, but trades and closes are marked by passing their
-                    // records, filtered to the confirmed guids.
+                    // Every kind is marked by the guids the server confirmed.
                     _repo.MarkRunsUploaded(confirmedRuns);
-                    _repo.MarkTradesUploaded(trades.Where(t => confirmedTrades.Contains(t.ClientGuid)).ToList());
-                    _repo.MarkClosesUploaded(closes.Where(c => confirmedCloses.Contains(c.ClientGuid)).ToList());
+                    _repo.MarkTradesUploaded(confirmedTrades);
+                    _repo.MarkClosesUploaded(confirmedCloses);
 
                     acknowledged.UnionWith(confirmedRuns);
                     acknowledged.UnionWith(confirmedTrades);

@@ -133,7 +133,7 @@ public sealed class TradeAnalysisAiClient
         // ReadAnalysisDecision, not the plain deserializer, is passed here so the minimum stop
         // distance is enforced on this result.
         var decision = Deserialize<AiDecision>(raw, ReadAnalysisDecision);
-        if (decision.Decision == AiDecision.BuySell.HOLD)
+        if (decision.Decision == TradeDecision.Hold)
         {
             // A HOLD decision does not keep the model's confidence; it is replaced with a value
             // from 46 to 59, since the upper bound of Next is exclusive.

@@ -420,7 +420,7 @@ public sealed class AnalysisLogAdapter
                 ClosePrice = progress.ClosePrice,
                 RealizedProfit = progress.Profit,
                 ClosedVolume = progress.ClosedVolume,
-                Status = progress.Closed ? CloseRecordStatus.Closed : CloseRecordStatus.Partial,
+                Status = progress.Closed ? CloseRecordStatus.Closed : CloseRecordStatus.PartiallyClosed,
                 ClosedAtUtc = DateTimeOffset.FromUnixTimeSeconds(progress.CloseTime).UtcDateTime
             });
             if (record.Id <= 0) return;

@@ -147,7 +147,7 @@ public sealed class PromptSetRepository
             throw new InvalidOperationException("当前提示词集的周期无效，不能开始分析。");
         // Only custom rows are force-normalized and saved; server-default rows are converted in
         // memory by ToBarData and left as cached.
-        if (row.Kind == "Custom" && BarDataPromptMigration.Normalize(ctx, row, force: true))
+        if (row.Kind == "Custom" && BarDataPromptMigration.Normalize(ctx, row, requireContract: true))
             ctx.SaveChanges();
         var snapshot = new AnalysisPromptSnapshot(
             row.Id,
@@ -240,7 +240,7 @@ public sealed class PromptSetRepository
             out var normalized))
             throw new InvalidOperationException("活动提示词集的周期无效，不能开始自动分析。");
         // 仅 Custom 是账户缓存；Base/内置不得物化为账户行（可用集合会因此混入）
-        var changed = row.Kind == "Custom" && BarDataPromptMigration.Normalize(ctx, row, force: true);
+        var changed = row.Kind == "Custom" && BarDataPromptMigration.Normalize(ctx, row, requireContract: true);
         string ConvertOrDefault(string? body, PromptRole role)
         {
             // Blank role text falls back to caller defaults for the normalized timeframes; if
