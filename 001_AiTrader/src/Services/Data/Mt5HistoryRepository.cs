@@ -121,8 +121,8 @@ public sealed class Mt5HistoryRepository
         };
         // A raw time given by the caller replaces the stored one. A blank argument keeps the first
         // stored value, or an empty string if none exists.
-        merged.RawOpenTime = string.IsNullOrWhiteSpace(rawOpenTime) ? (metadata.Select(m => m.RawOpenTime).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? "") : rawOpenTime;
-        merged.RawCloseTime = string.IsNullOrWhiteSpace(rawCloseTime) ? (metadata.Select(m => m.RawCloseTime).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? "") : rawCloseTime;
+        merged = merged with { RawOpenTime = string.IsNullOrWhiteSpace(rawOpenTime) ? (metadata.Select(m => m.RawOpenTime).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? "") : rawOpenTime };
+        merged = merged with { RawCloseTime = string.IsNullOrWhiteSpace(rawCloseTime) ? (metadata.Select(m => m.RawCloseTime).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? "") : rawCloseTime };
         return merged.Encode();
     }
     private static void ApplyEconomics(TradeRecord trade, Mt5HistoryTrade history)

@@ -38,9 +38,9 @@ public sealed class PromptSetRepository
         // cached and custom rows stay as MigrateToBarData left them.
         foreach (var row in rows)
         {
-            row.Analysis = row.Analysis is null ? null : BarDataPromptConverter.Convert(row.Analysis, isBase: false);
-            row.Risk = row.Risk is null ? null : BarDataPromptConverter.Convert(row.Risk, isBase: false);
-            row.Monitor = row.Monitor is null ? null : BarDataPromptConverter.Convert(row.Monitor, isBase: false);
+            row.Analysis = row.Analysis is null ? null : BarDataPromptConverter.Convert(row.Analysis);
+            row.Risk = row.Risk is null ? null : BarDataPromptConverter.Convert(row.Risk);
+            row.Monitor = row.Monitor is null ? null : BarDataPromptConverter.Convert(row.Monitor);
         }
         return rows;
     }
@@ -108,9 +108,9 @@ public sealed class PromptSetRepository
             row.Kind = "ServerDefault";
             row.Timeframes = item.Timeframes;
             row.SortOrder = item.SortOrder;
-            row.Analysis = BarDataPromptConverter.Convert(item.Analysis, isBase: false);
-            row.Risk = BarDataPromptConverter.Convert(item.Risk, isBase: false);
-            row.Monitor = BarDataPromptConverter.Convert(item.Monitor, isBase: false);
+            row.Analysis = BarDataPromptConverter.Convert(item.Analysis);
+            row.Risk = BarDataPromptConverter.Convert(item.Risk);
+            row.Monitor = BarDataPromptConverter.Convert(item.Monitor);
             row.Ai1MinConfidence = confidence?.Ai1;
             row.Ai2MinApproveConfidence = confidence?.Ai2;
             row.Ai3MinCloseConfidence = confidence?.Ai3;
@@ -166,7 +166,7 @@ public sealed class PromptSetRepository
     /// </summary>
     internal static string ToBarData(string? body, string role)
     {
-        var converted = body is null ? null : BarDataPromptConverter.Convert(body, isBase: false);
+        var converted = body is null ? null : BarDataPromptConverter.Convert(body);
         if (!string.IsNullOrWhiteSpace(converted)) return converted;
         throw new InvalidOperationException($"当前提示词集的{role}提示词为空，请补全后再开始分析。");
     }
