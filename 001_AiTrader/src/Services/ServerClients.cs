@@ -5,7 +5,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AiTrader.Models;
-using AiTrader.Notifications;
 using AiTrader.Protocol;
 using Microsoft.EntityFrameworkCore;
 
