@@ -427,6 +427,7 @@ public sealed class CopyFollower : IDisposable
                     a.LeaderTicket, a.PartialLeaderVolume, a.PartialTargetVolume,
                     a.PartialTheoreticalTargetVolume, a.PartialCloseAtMinimum);
                 break;
+            case MirrorActionKind.SyncCloseState:
             case MirrorActionKind.MarkClosed:
                 _repo.MarkClosed(ctx.AccountKey, ctx.LeaderScopeId, a.LeaderTicket);
                 Log?.Invoke($"信号源离线期间仓位已平，本地仓位保留等待手动处理: localTicket={a.LocalTicket}");
