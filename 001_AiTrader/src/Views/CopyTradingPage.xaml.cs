@@ -47,19 +47,19 @@ public partial class CopyTradingPage : UserControl
             vm.OpenHistoryRequested += OnOpenHistory;
             vm.ConfirmUnsubscribe = msg => DarkDialog.Confirm(
                 msg, "确认停止订阅", Window.GetWindow(this),
-                confirmText: "停止订阅", cancelText: "取消", danger: true);
+                okText: "停止订阅", cancelText: "取消", danger: true);
             vm.ConfirmSubscribe = msg => DarkDialog.Confirm(
                 msg, "确认订阅", Window.GetWindow(this),
-                confirmText: "确定", cancelText: "取消");
+                okText: "确定", cancelText: "取消");
             vm.ConfirmDeleteSignal = msg => DarkDialog.Confirm(
                 msg, "删除信号源", Window.GetWindow(this),
-                confirmText: "删除", cancelText: "取消", danger: true);
+                okText: "删除", cancelText: "取消", danger: true);
             vm.ConfirmSwitchFollow = msg => DarkDialog.Confirm(
                 msg, "切换跟单对象", Window.GetWindow(this),
-                confirmText: "确定", cancelText: "取消");
+                okText: "确定", cancelText: "取消");
             vm.ConfirmClosePosition = msg => DarkDialog.Confirm(
                 msg, "平仓跟单仓位", Window.GetWindow(this),
-                confirmText: "平仓", cancelText: "取消", danger: true);
+                okText: "平仓", cancelText: "取消", danger: true);
             vm.NotifyFollowBlocked = msg =>
                 DarkDialog.Warn(msg, "无法开启跟单", Window.GetWindow(this));
             vm.NotifyPublisherUnsubscribeBlocked = msg =>

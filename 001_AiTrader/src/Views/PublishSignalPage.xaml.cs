@@ -28,14 +28,14 @@ public partial class PublishSignalPage : UserControl
             DarkDialog.Warn(msg, "无法开启发布", Window.GetWindow(this));
         vm.NotifyStopPublish = msg => DarkDialog.Confirm(
             msg, "确认停止发布", Window.GetWindow(this),
-            confirmText: "停止发布", cancelText: "继续发布", danger: true);
+            okText: "停止发布", cancelText: "继续发布", danger: true);
         // Navigation happens only when the user confirms and the main window's view model is a
         // MainViewModel; the choice is still returned either way.
         vm.ConfirmNavigateToPublisherProfile = msg =>
         {
             var go = DarkDialog.Confirm(
                 msg, "完善个人主页", Window.GetWindow(this),
-                confirmText: "前往编辑", cancelText: "取消");
+                okText: "前往编辑", cancelText: "取消");
             if (go && Application.Current.MainWindow?.DataContext is MainViewModel main)
                 main.Navigate("个人主页");
             return go;

@@ -1,0 +1,12 @@
+namespace AiTrader.Models;
+
+/// <summary>Reversal shapes found by ReversalPatterns.</summary>
+public enum ReversalKind
+{
+    DoubleTop,
+    DoubleBottom,
+    TripleTop,
+    TripleBottom,
+    HeadAndShouldersTop,
+    HeadAndShouldersBottom,
+}
