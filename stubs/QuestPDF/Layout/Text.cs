@@ -61,7 +61,12 @@ internal sealed class TextBlock : Element
         var slices = new List<Slice>();
         for (int i = 0; i < lines.Count; i++)
         {
-            var runs = lines[i];
+            // Neighbouring runs of one span are drawn as one string, spaces included.
+            var runs = new List<Run>();
+            foreach (var r in lines[i])
+                if (runs.Count > 0 && runs[^1].Font == r.Font && runs[^1].Brush == r.Brush)
+                    runs[^1] = runs[^1] with { Text = runs[^1].Text + r.Text, Width = runs[^1].Width + r.Width };
+                else runs.Add(r);
             double height = heights[i], ascent = runs.Count == 0 ? 0 : runs.Max(r => r.Ascent);
             double fontHeight = runs.Count == 0 ? 0 : runs.Max(r => r.Font.GetHeight());
             slices.Add(new Slice
