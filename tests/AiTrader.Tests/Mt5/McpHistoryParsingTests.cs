@@ -32,11 +32,11 @@ public class McpHistoryParsingTests
     [Fact]
     public void ParseDealCloseProgress_WeighsDealsAndRejectsConflictingCopies()
     {
-        const string In1 = "{\"deal_id\":1,\"order_id\":9,\"entry\":\"in\",\"action\":\"SELL\",\"symbol\":\"XAUUSD\",\"volume\":0.1,\"price\":2000,\"open_time\":\"2026-03-02T08:00:00\"}";
-        const string In2 = "{\"deal_id\":2,\"order_id\":9,\"entry\":\"in\",\"action\":\"SELL\",\"symbol\":\"XAUUSD\",\"volume\":0.3,\"price\":2004,\"open_time\":\"2026-03-02T08:05:00\"}";
-        const string Out = "{\"deal_id\":3,\"order_id\":9,\"entry\":\"out\",\"action\":\"BUY\",\"symbol\":\"XAUUSD\",\"volume\":0.2,\"price\":1990,\"profit\":22,\"open_time\":\"2026-03-02T10:00:00\"}";
+        const string In1 = "{\"deal_id\":1,\"position_id\":9,\"entry\":\"in\",\"action\":\"SELL\",\"symbol\":\"XAUUSD\",\"volume\":0.1,\"price\":2000,\"open_time\":\"2026-03-02T08:00:00\"}";
+        const string In2 = "{\"deal_id\":2,\"position_id\":9,\"entry\":\"in\",\"action\":\"SELL\",\"symbol\":\"XAUUSD\",\"volume\":0.3,\"price\":2004,\"open_time\":\"2026-03-02T08:05:00\"}";
+        const string Out = "{\"deal_id\":3,\"position_id\":9,\"entry\":\"out\",\"action\":\"BUY\",\"symbol\":\"XAUUSD\",\"volume\":0.2,\"price\":1990,\"profit\":22,\"open_time\":\"2026-03-02T10:00:00\"}";
         // The same deal read twice in another key order counts once.
-        const string OutCopy = "{\"open_time\":\"2026-03-02T10:00:00\",\"profit\":22,\"price\":1990,\"volume\":0.2,\"symbol\":\"XAUUSD\",\"action\":\"BUY\",\"entry\":\"out\",\"order_id\":9,\"deal_id\":3}";
+        const string OutCopy = "{\"open_time\":\"2026-03-02T10:00:00\",\"profit\":22,\"price\":1990,\"volume\":0.2,\"symbol\":\"XAUUSD\",\"action\":\"BUY\",\"entry\":\"out\",\"position_id\":9,\"deal_id\":3}";
         var result = Mt5McpClient.ParseDealCloseProgress(Rows(In1, In2, Out, OutCopy), 9);
         Assert.NotNull(result);
         Assert.Equal("SELL", result!.Side);

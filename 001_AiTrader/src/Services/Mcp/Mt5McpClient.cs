@@ -303,7 +303,7 @@ public sealed partial class Mt5McpClient : IDisposable
     internal static QueryTicketResult? ParseDealCloseProgress(
         IEnumerable<JsonElement> rows, long ticket)
     {
-        var groups = rows.Where(r => Integer(r, "order_id") == ticket)
+        var groups = rows.Where(r => Integer(r, "position_id") == ticket)
             .GroupBy(r => Integer(r, "deal_id")).ToArray();
         // Rows are grouped by deal_id because paged history windows can return the same deal more
         // than once. A duplicate that differs from its first copy, or a non-positive id, makes the
