@@ -29,7 +29,7 @@ namespace AiTrader.Services
             : this(api, repo)
         {
             // upload when a trade fills or no positions are open
-            fillDetector.Filled += _ => _ = UploadPendingAsync();
+            fillDetector.Filled += fill => _ = UploadPendingAsync();
             // This can fire on every snapshot while flat. The gate turns overlapping calls into
             // no-ops.
             poller.Updated += snap => { if (snap.Positions.Count == 0) _ = UploadPendingAsync(); };
