@@ -302,7 +302,11 @@ public sealed class AuthApiClient : IDisposable
             using var msg = CreateRequest(method, path, body, token);
             using var resp = await (client ?? _http).SendAsync(msg, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
-                return new(false, "", await FailureAsync(resp, bearer && sessionCheck, ct).ConfigureAwait(false));
+            {
+                var error = await FailureAsync(resp, bearer && sessionCheck, ct).ConfigureAwait(false);
+                // The refusal's body is kept: a refused code request carries its cooldown in it.
+                return new(false, await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false), error);
+            }
             return new(true, await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false), null);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

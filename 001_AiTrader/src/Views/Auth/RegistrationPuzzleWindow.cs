@@ -1,4 +1,4 @@
-using AiTrader.ViewModels.Auth;
+using AiTrader.Services;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,7 +11,7 @@ namespace AiTrader.Views.Auth
 {
     public partial class RegistrationPuzzleWindow : Window
     {
-        private readonly RegistrationPuzzleViewModel _puzzle = new();
+        private readonly RegistrationPuzzle _puzzle = new();
         private readonly DispatcherTimer _successTimer = new() { Interval = TimeSpan.FromMilliseconds(350) };
         /// <summary>
         /// Setting DialogResult closes the dialog; the success timer delays it 350 ms so the
