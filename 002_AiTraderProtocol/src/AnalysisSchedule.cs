@@ -1,7 +1,7 @@
 namespace AiTrader.Protocol;
 
 /// <summary>行情不可用时中止本轮自动分析。</summary>
-public sealed class AnalysisMarketUnavailableException(string message) : InvalidOperationException(message);
+public sealed class AnalysisMarketUnavailableException(string message, Exception? inner = null) : InvalidOperationException(message, inner);
 
 /// <summary>自动分析前的行情可用性检查。</summary>
 public static class AnalysisMarketAvailability

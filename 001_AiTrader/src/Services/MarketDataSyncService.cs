@@ -449,7 +449,7 @@ internal static class MarketSymbolCompatibility
         symbol.ToUpperInvariant() == "BTCUSD" ? "BTCUSD.c" : null;
 
     public static void EnsureRequestAssociation(
-        string expected, string? requested, string source)
+        string expected, string? requested, string? source = null)
     {
         // For XAUUSD, a response counts as matching if its source is XAUUSD or its requested name
         // starts with XAUUSD.
