@@ -14,7 +14,8 @@ public sealed class ServerState
     // Prices billed in yuan; 20 牛气值 make one yuan.
     public const decimal AutoAnalyzePrice = 0.02m, ManualAnalyzePrice = 0.10m,
         PromptGeneratePrice = 0.10m, PromptRevisionPrice = 0.20m;
-    public const int FreeManualPerDay = 3;
+    // The stand-in grants no free manual analyses: an unpaid account is refused every AI call.
+    public const int FreeManualPerDay = 0;
     /// <summary>Monthly price of every publisher's signals, in 牛气值.</summary>
     public const decimal PublisherPriceBull = 100m;
 
