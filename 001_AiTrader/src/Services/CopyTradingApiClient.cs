@@ -121,6 +121,28 @@ public sealed class CopyTradingApiClient : IDisposable
         => (await SendAsync<CopyMyLeaderDto>(HttpMethod.Post, "/my-leaders/enabled",
             new { enabled, mt5Account }, CancellationToken.None)).Value;
 
+    /// <summary>保存本机信号源的名称与自填品种，并把它绑定到该 MT5 账号；服务端拒绝时带回原因。</summary>
+    public async Task<(CopyMyLeaderDto? Leader, string? Error)> SaveMyLeaderAsync(long mt5Account, string nickname,
+        string symbols)
+    {
+        var r = await SendAsync<CopyMyLeaderDto>(HttpMethod.Put, "/my-leaders",
+            new { mt5Account, nickname, symbols }, CancellationToken.None);
+        return (r.Value, r.Error);
+    }
+
+    /// <summary>我的发布者主页（昵称、风格介绍、月订阅价）；失败返回 null。</summary>
+    public async Task<CopyPublisherCardDto?> GetMyPublisherProfileAsync(CancellationToken ct = default)
+        => (await SendAsync<CopyPublisherCardDto>(HttpMethod.Get, "/my-publisher", null, ct)).Value;
+
+    /// <summary>保存我的发布者主页；价格为空表示暂不定价。服务端拒绝时带回原因。</summary>
+    public async Task<(CopyPublisherCardDto? Card, string? Error)> SaveMyPublisherProfileAsync(string nickname,
+        string styleDescription, decimal? priceBullPerMonth)
+    {
+        var r = await SendAsync<CopyPublisherCardDto>(HttpMethod.Put, "/my-publisher",
+            new { nickname, styleDescription, priceBullPerMonth }, CancellationToken.None);
+        return (r.Value, r.Error);
+    }
+
     public async Task<(bool Ok, string? Reason)> DeleteLeaderAsync(string shareCode)
     {
         var r = await SendAsync<object>(HttpMethod.Delete, "/leaders/" + Code(shareCode), null,

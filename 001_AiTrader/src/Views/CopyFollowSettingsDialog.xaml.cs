@@ -24,15 +24,14 @@ public partial class CopyFollowSettingsDialog : Window
     }
 
     /// <summary>
-    /// Order matters: follow inputs and the symbol catalog must both be loaded before the follow
-    /// pairs are mapped onto the catalog.
+    /// Follow inputs are reloaded from the saved settings; refreshing the symbol catalog then maps
+    /// the saved follow pairs (loaded with mapVm) onto it.
     /// </summary>
     async void OnLoaded(object sender, RoutedEventArgs e)
     {
         txtError.Visibility = Visibility.Collapsed;
-        await _vm.LoadFollowInputsAsync();
-        await _mapVm.LoadCatalogAsync();
-        _mapVm.LoadFollowPairs(_vm.FollowSymbolPairs);
+        _vm.LoadFromSettings();
+        await _mapVm.RefreshSymbolsAsync();
     }
 
     /// <summary>
