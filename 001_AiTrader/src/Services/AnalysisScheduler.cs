@@ -456,10 +456,10 @@ public sealed class AnalysisScheduler
 			if (input.IsMt5Round) marketStatus = await RefreshCapturedMarketStatusAsync(input, marketStatus, run.Token).ConfigureAwait(true);
 			ApplyProbedQuote(input, marketStatus);
 			var marketNotice = !automatic && !input.IsMt5Round
-				? await _marketData.GetManualMarketNoticeAsync(input.Market.Symbol, ct: run.Token).ConfigureAwait(true)
+				? await _marketData.GetManualMarketNoticeAsync(input.Market.Symbol, null, run.Token).ConfigureAwait(true)
 				: marketStatus?.UseLastQuoteNotice;
 			// Trade permission is fixed before the model call. A null status counts as permitted.
-			var permittedToTrade = marketStatus?.CanAnalyze(_clock.GetUtcNow()) != false;
+			var permittedToTrade = marketStatus?.CanAnalyze(_clock.GetUtcNow(), false) != false;
 			PhaseChanged?.Invoke(AnalysisPhase.CallingAnalysis);
 			AiDecision decision;
 			try {
@@ -675,7 +675,7 @@ public sealed class AnalysisScheduler
 		// end.
 		var scheduleEnd = default(DateTimeOffset?);
 		if (input.RequireAnalysisSchedule) {
-			try { scheduleEnd = await _marketData.EnsureAnalysisScheduleOpenAsync(input.Market.Symbol, input.IsMt5Round).ConfigureAwait(true); }
+			try { scheduleEnd = await _marketData.EnsureAnalysisScheduleOpenAsync(input.Market.Symbol, input.IsMt5Round, CancellationToken.None).ConfigureAwait(true); }
 			catch (AnalysisMarketUnavailableException ex) { RiskSkipped?.Invoke(ex.Message); return; }
 		}
 		if (!CheckTradeIdentity(identity) || !input.CanTrade(CurrentIdentity())) return;

@@ -180,10 +180,11 @@ public sealed class Mt5HistorySyncService : IDisposable
                     for (var index = 0; index < state.Pending.Count; index++)
                     {
                         Checked();
-                        // barrier: true marks a local save ahead of server confirmation; a trade
+                        // preserveExisting: true saves locally ahead of server confirmation without
+                        // overwriting what is already stored or its upload flag; a trade
                         // the repository rejects becomes a gap and is dropped from pending, with
                         // index stepped back so the shifted element is not skipped.
-                        try { state.Pending[index] = _repository.Save(_user, state.Pending[index], barrier: true); saved++; }
+                        try { state.Pending[index] = _repository.Save(_user, state.Pending[index], preserveExisting: true); saved++; }
                         catch (InvalidDataException ex) { state.Gaps.Add(ex.Message); state.Pending.RemoveAt(index--); }
                         // Progress is published every 100 saves, e.g. at saved = 100, 200, 300.
                         if (saved % 100 == 0) Throughput("保存中");
