@@ -905,7 +905,7 @@ public partial class App : Application
                         + "修复期间暂停分析和下单。";
                     if (DarkDialog.Confirm(body,
                             "MT5 下单环境需要修复", MainWindow,
-                            primaryText: "一键修复", cancelText: "稍后处理"))
+                            okText: "一键修复", cancelText: "稍后处理"))
                     {
                         await RepairTradingSetupAsync(
                             confirmed: true);
@@ -950,7 +950,7 @@ public partial class App : Application
             if (!confirmed && !DarkDialog.Confirm(
                     "将备份交易权限配置，正常重启当前 MT5 并重新检查。修复期间暂停分析和下单。",
                     "修复 MT5 下单环境", MainWindow,
-                    primaryText: "修复并重启", cancelText: "取消"))
+                    okText: "修复并重启", cancelText: "取消"))
             {
                 return;
             }
@@ -1344,7 +1344,7 @@ public partial class App : Application
                 return;
             if (!DarkDialog.Confirm("服务器存在更新的配置，是否从服务器同步？",
                     "配置同步", null,
-                    primaryText: "从服务器同步", cancelText: "保留本地"))
+                    okText: "从服务器同步", cancelText: "保留本地"))
             {
                 _configStore.UpdateSync(meta.Version, meta.UpdatedAtUtc);
                 return;

@@ -37,6 +37,14 @@ public sealed class MarketAnalysisApiClient : IDisposable
     public Task<MarketAnalysisLatestDto?> GetFollowAnalysisAsync(string symbol, CancellationToken ct) =>
         GetAsync<MarketAnalysisLatestDto>("/api/market-analysis/follow?symbol=" + Uri.EscapeDataString(symbol), ct);
 
+    /// <summary>The signed-in customer that calendar follow runs are kept under.</summary>
+    public Task<CalendarFollowSession?> GetFollowSessionAsync(CancellationToken ct) =>
+        GetAsync<CalendarFollowSession>("/api/market-analysis/follow/session", ct);
+
+    /// <summary>The calendar strategies offered for a symbol, or null when it has none.</summary>
+    public Task<CalendarFollowStrategyCatalog?> GetFollowStrategiesAsync(string symbol, CancellationToken ct) =>
+        GetAsync<CalendarFollowStrategyCatalog>("/api/market-analysis/follow/strategies?symbol=" + Uri.EscapeDataString(symbol), ct);
+
     /// <summary>Newest first, at most <paramref name="limit"/> items, older than <paramref name="before"/> when given.</summary>
     public async Task<IReadOnlyList<MarketAnalysisHistoryItemDto>> GetHistoryAsync(
         string symbol, string timeframe, int limit, CancellationToken ct, DateTime? before = null)

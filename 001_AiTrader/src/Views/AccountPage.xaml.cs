@@ -431,7 +431,7 @@ namespace AiTrader.Views
             if (!DarkDialog.Confirm(
                     "停止发布后，您新开的仓位不再推送给跟随者，且这段时间的信号无法补发。\n" +
                     "已有的订阅关系会保留，随时可在「发布信号」页重新开始发布。",
-                    "停止发布", Window.GetWindow(this), "停止发布", "取消", dangerOk: true))
+                    "停止发布", Window.GetWindow(this), "停止发布", "取消", danger: true))
                 return;
 
             // Here the sender is required to be a Button so it can be disabled during the call,
@@ -738,7 +738,7 @@ namespace AiTrader.Views
         /// <summary>VIP 续期：复用激活码弹窗（续期模式），到期时间在剩余天数上累加</summary>
         private async void RenewBtn_Click(object sender, RoutedEventArgs e)
         {
-            var win = new ActivateWindow(_client, renew: true) { Owner = Window.GetWindow(this) };
+            var win = new ActivateWindow(_client, renewal: true) { Owner = Window.GetWindow(this) };
             if (win.ShowDialog() == true)
             {
                 DarkToast.Success("续费成功，VIP 有效期已累加。");
@@ -752,7 +752,7 @@ namespace AiTrader.Views
             if (!DarkDialog.Confirm(
                     "确认退出登录？\n应用将关闭，下次启动需要重新登录。",
                     "退出登录", Window.GetWindow(this), "退出登录", "取消",
-                    dangerOk: true))
+                    danger: true))
                 return;
 
             LogoutBtn.IsEnabled = false;

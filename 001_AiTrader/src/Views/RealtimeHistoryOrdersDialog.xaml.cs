@@ -17,7 +17,7 @@ public partial class RealtimeHistoryOrdersDialog : Window
     {
         InitializeComponent();
         // The view model gets this account plus every account that has closed orders.
-        var vm = new HistoryOrdersViewModel(repo, mt5Account, syncFromServer, repo.ListClosedOrderMt5Accounts(), includeTpSlInManualCount: true);
+        var vm = new HistoryOrdersViewModel(repo, mt5Account, syncFromServer, repo.ListClosedOrderMt5Accounts());
         DataContext = vm;
         vm.ExportRequested += OnExportRequested;
     }
