@@ -367,6 +367,7 @@ public partial class App : Application
         _accountProfileSync = new Mt5AccountProfileSyncService(_mcpConnection, syncApi);
         var profitLossVm = _profitLoss = new AiTrader.ViewModels.ProfitLossViewModel(copyApi, () => poller.LastSnapshot?.Account.Login ?? 0);
         var promptGenVm = new PromptGenViewModel(_aiClient, prompts, errorLogger.Write, billing);
+        promptGenVm.SetCreated += _ => { promptsVm.ReloadFromDisk(); tradeSettingsVm.RefreshSets(); };
         promptsVm.EditWithAi = (set, selectedTab) =>
         {
             var win = new PromptGenResultWindow(set, selectedTab, prompts, _aiClient!, billing) { Owner = Current.MainWindow };

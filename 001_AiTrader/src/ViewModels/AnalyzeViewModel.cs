@@ -713,7 +713,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                                 imgIdx);
                             if (!string.IsNullOrEmpty(relPath))
                             {
-                                _logRepo.SaveImagePath(run.ClientGuid, imgIdx, relPath, isChart: true);
+                                _logRepo.SaveImagePath(run.ClientGuid, imgIdx, relPath);
                                 // The first image also becomes the run's single screenshot path.
                                 if (imgIdx == 0)
                                 {
@@ -931,7 +931,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                     var s = await _syncApi.UploadScreenshotAsync(run.ClientGuid, png, 0);
                     if (!string.IsNullOrEmpty(s))
                     {
-                        _logRepo.SaveImagePath(run.ClientGuid, 0, s, isChart: true);
+                        _logRepo.SaveImagePath(run.ClientGuid, 0, s);
                         _logRepo.UpdateScreenshotPath(run.ClientGuid, s);
                     }
                     else

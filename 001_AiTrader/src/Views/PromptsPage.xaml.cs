@@ -3,10 +3,11 @@ using System.Windows.Controls;
 using AiTrader.Models.Logs;
 using AiTrader.Services;
 using AiTrader.ViewModels.Prompt;
+using AiTrader.Views.Prompt;
 
 namespace AiTrader.Views;
 
-/// <summary>提示词页：删除确认与提示弹窗由页面提供；离开页面时保存未保存的编辑。</summary>
+/// <summary>提示词页：删除确认、提示与置信度编辑弹窗由页面提供；离开页面时保存未保存的编辑。</summary>
 public partial class PromptsPage : UserControl
 {
     public PromptsPage()
@@ -25,6 +26,8 @@ public partial class PromptsPage : UserControl
         vm.ConfirmDelete = message => DarkDialog.Confirm(message, "删除提示词", Window.GetWindow(this),
             okText: "删除", danger: true);
         vm.NotifyDeleteBlocked = message => DarkDialog.Warn(message, "无法删除", Window.GetWindow(this));
+        vm.ShowConfidenceEditor = defaults => new PromptConfidenceDialog(
+            new PromptConfidenceViewModel(defaults, vm.SaveConfidenceThresholds)) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
     private async void OnUnloaded(object sender, RoutedEventArgs e)

@@ -323,7 +323,7 @@ public sealed class PromptsViewModel : INotifyPropertyChanged
         {
             // The current prompt texts are saved together with the new thresholds, so pending text
             // edits are persisted too.
-            _prompts.SaveSet(_selectedSetId, _analysisText, _riskText, _monitorText, confidence, markCustom: true);
+            _prompts.SaveSet(_selectedSetId, _analysisText, _riskText, _monitorText, confidence, updateConfidence: true);
             // These setters mark the set dirty again, which is why _isDirty is reset right after
             // them.
             Ai1Confidence = confidence.Ai1.ToString();

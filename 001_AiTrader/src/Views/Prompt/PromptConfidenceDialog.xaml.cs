@@ -5,7 +5,8 @@ using AiTrader.ViewModels.Prompt;
 namespace AiTrader.Views.Prompt;
 
 /// <summary>
-/// Compact dialog: user pastes market analysis; closes with a positive result once saved.
+/// Compact dialog for the three default confidence thresholds; closes with a positive result once
+/// saved.
 /// </summary>
 public partial class PromptConfidenceDialog : Window
 {
