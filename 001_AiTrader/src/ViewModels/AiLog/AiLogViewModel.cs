@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
-using System.Windows;
+using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using System.Windows.Threading;
 using AiTrader.Models;
 using AiTrader.Models.Logs;
 using AiTrader.Services;
@@ -17,6 +18,8 @@ public sealed class AiLogViewModel
     public const int PageSize = 50;
 
     private readonly AnalysisLogRepository _repo;
+    // The UI thread's context when built there (null elsewhere, e.g. in tests).
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current as DispatcherSynchronizationContext;
     private readonly PagedList _runs;
     private readonly PagedList _layoutRuns;
     private bool _refreshing;
@@ -105,17 +108,20 @@ public sealed class AiLogViewModel
         string.Equals(run.Stage, "LAYOUT", StringComparison.OrdinalIgnoreCase) ? _layoutRuns : _runs;
 
     /// <summary>仓库事件可能来自后台线程，集合只在界面线程改动。</summary>
-    private static void OnUi(Action action)
+    private void OnUi(Action action)
     {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess()) action();
-        else dispatcher.BeginInvoke(action);
+        if (_ui is null || SynchronizationContext.Current == _ui) action();
+        else _ui.Post(_ => action(), null);
     }
 
-    private static void RequeryCommands()
+    private void RequeryCommands()
     {
-        if (Application.Current is not null) CommandManager.InvalidateRequerySuggested();
+        if (_ui is not null) Requery();
     }
+
+    // Kept apart so CommandManager is only loaded where WPF runs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Requery() => CommandManager.InvalidateRequerySuggested();
 
     /// <summary>一个按 StartedAt、Id 倒序分页的列表。</summary>
     private sealed class PagedList(ObservableCollection<AnalysisRun> items,

@@ -2,8 +2,8 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Input;
+using System.Windows.Threading;
 using AiTrader.Models;
 using AiTrader.Protocol;
 using AiTrader.Services;
@@ -21,6 +21,8 @@ public sealed class PromptGenViewModel : INotifyPropertyChanged
     private readonly PromptStore _prompts;
     private readonly Action<string> _onError;
     private readonly BillingService _billing;
+    // The UI thread's context when built there (null elsewhere, e.g. in tests).
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current as DispatcherSynchronizationContext;
 
     private int _ai1StyleIndex;
     private int _ai2StyleIndex;
@@ -89,7 +91,7 @@ public sealed class PromptGenViewModel : INotifyPropertyChanged
         private set
         {
             if (!Set(ref _isGenerating, value)) return;
-            if (Application.Current is not null) CommandManager.InvalidateRequerySuggested();
+            if (_ui is not null) Requery();
         }
     }
 
@@ -169,11 +171,15 @@ public sealed class PromptGenViewModel : INotifyPropertyChanged
         try { await _billing.RefreshAsync(force: true); } catch (HttpRequestException) { }
     }
 
-    private static void OnUi(Action action)
+    // Kept apart so CommandManager is only loaded where WPF runs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Requery() => CommandManager.InvalidateRequerySuggested();
+
+    /// <summary>流式增量来自后台线程，界面属性只在界面线程改动。</summary>
+    private void OnUi(Action action)
     {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess()) action();
-        else dispatcher.BeginInvoke(action);
+        if (_ui is null || SynchronizationContext.Current == _ui) action();
+        else _ui.Post(_ => action(), null);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
