@@ -230,7 +230,7 @@ public partial class App : Application
             _marketDataApi, mt5);
         var scheduler = new AnalysisScheduler(
             mt5, _aiClient, poller, flagWriter, settings, guard, news, prompts,
-            analysisMarketData, symbolTable: _symbolTable, selectedSymbol: currentMarketSymbol);
+            analysisMarketData, symbols: _symbolTable, marketSymbol: currentMarketSymbol);
         _marketDataSync.Updated += symbol => Dispatcher.BeginInvoke(() =>
         {
             if (_marketDataSync.IsReady(symbol))
@@ -1504,7 +1504,7 @@ public partial class App : Application
                 {
                     if (loginWindow.MustChangePassword)
                     {
-                        bool? changed = new ChangePasswordWindow(auth, forcedPrompt: true).ShowDialog();
+                        bool? changed = new ChangePasswordWindow(auth, forced: true).ShowDialog();
                         if (changed == true)
                         {
                             settings.Auth.RememberPassword = false;

@@ -73,11 +73,12 @@ public sealed class AccountConfigStore
     }
 
     /// <summary>用服务端下载的切片（连同其同步元数据）替换当前账户的配置；调用方随后 LoadInto。</summary>
-    public void ApplyDownloaded(AccountConfigSubset downloaded)
+    public void ApplyDownloaded(AccountConfigDownload downloaded)
     {
-        if (Mt5Login <= 0) return;
-        Sync = downloaded.Sync ?? new SyncMeta();
-        Write(downloaded);
+        if (Mt5Login <= 0 || downloaded.Config is not { } config) return;
+        Sync = new SyncMeta { Version = downloaded.Version, UpdatedAtUtc = downloaded.UpdatedAtUtc };
+        config.Sync = Sync;
+        Write(config);
     }
 
     /// <summary>上传内容：当前账户已保存的切片，带本地同步版本。</summary>

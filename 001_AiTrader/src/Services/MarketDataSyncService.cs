@@ -60,6 +60,40 @@ public sealed class MarketDataSyncService
             DefaultInterval, () => DateTime.UtcNow)
     { }
 
+    /// <summary>
+    /// Reads the connected MT5 terminal through the collector ("mcp-local" batches of the current
+    /// connection), else the server; history pages come from the source of the ready batch. With
+    /// deferHistory, backfill waits for <see cref="EnableHistory"/>.
+    /// </summary>
+    public MarketDataSyncService(
+        MarketDataApiClient api,
+        EaMarketDataCollector collector,
+        ServerMarketCache cache,
+        CurrentMarketSymbol symbol,
+        bool deferHistory)
+        : this(
+            async (requested, ct) => collector.IsConnected
+                ? (await collector.CaptureAsync(requested, ct).ConfigureAwait(false))!
+                : await FetchServerAsync(api, requested, ct).ConfigureAwait(false),
+            cache,
+            symbol,
+            DefaultInterval,
+            () => DateTime.UtcNow,
+            _ => collector.IsConnected ? EaMarketDataCollector.Interval : DefaultInterval)
+    {
+        _history = new MarketHistoryBackfill(cache, (batch, timeframe, before, limit, ct) =>
+            batch.SourceId == EaMarketDataCollector.SourceId
+                ? collector.ReadHistoryAsync(batch, timeframe, before, limit, ct)
+                : api.GetHistoryAsync(batch, timeframe, before, limit, ct));
+        _history.StatusChanged += (name, status) => HistoryStatusChanged?.Invoke(name, status);
+        _history.Error += message => Error?.Invoke(message);
+        _isCurrentSource = batch => collector.IsConnected
+            ? batch.SourceId == EaMarketDataCollector.SourceId
+              && batch.BatchId.StartsWith(collector.ConnectionId + ":", StringComparison.Ordinal)
+            : batch.SourceId != EaMarketDataCollector.SourceId;
+        _historyEnabled = !deferHistory;
+    }
+
     internal MarketDataSyncService(
         Func<string, CancellationToken, Task<MarketDataSnapshotDto>> fetch,
         ServerMarketCache cache,

@@ -22,6 +22,22 @@ public sealed class Mt5AccountProfileSyncService : IDisposable
     }
 
     /// <summary>
+    /// Reports the connected account's profile on each connection change; repeats are skipped by
+    /// <see cref="SyncAsync"/>.
+    /// </summary>
+    public Mt5AccountProfileSyncService(Mt5McpConnection connection, SyncApiClient api)
+        : this(api.UploadMt5AccountProfileAsync)
+    {
+        void OnChanged()
+        {
+            if (connection.IsConnected && connection.ConnectionId is { } id && connection.Snapshot is { } snapshot)
+                _ = SyncAsync(id, snapshot.Account);
+        }
+        connection.Changed += OnChanged;
+        _detach = () => connection.Changed -= OnChanged;
+    }
+
+    /// <summary>
     /// Logins of zero or below are never reported.
     /// </summary>
     public async Task SyncAsync(string connectionId, Models.Account account)

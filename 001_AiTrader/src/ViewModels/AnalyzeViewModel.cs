@@ -663,7 +663,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                             aiBubble.Result += delta;
                             StreamingTick++;
                         }), DispatcherPriority.Background);
-                })
+                }, CancellationToken.None)
                 ?? "";
 
             var trimmed = raw.Trim();
@@ -876,9 +876,9 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
         { StatusText = "分析结果或 MT5 连接已变化，仅保留分析结果"; return; }
         string? failure = null;
 
-        var ok = await _pendingWriter.WriteAsync(win.ConfirmedItems, _settings.Trading.MagicNumber,
-            isCommitCurrent: () => roundResult == AiResult && roundIdentity == _charts.TradingIdentity,
-            onCommitBlocked: reason => failure = reason);
+        var ok = await _pendingWriter.WriteAsync(win.ConfirmedItems, _settings.Trading.MagicNumber, CancellationToken.None,
+            beforeWrite: () => roundResult == AiResult && roundIdentity == _charts.TradingIdentity,
+            onFailure: reason => failure = reason);
         StatusText = ok ? $"已提交 {win.ConfirmedItems.Count} 个挂单方案 {DateTime.Now:HH:mm:ss}"
                         : failure ?? "挂单提交失败，请确认 MT5 已连接";
         if (!ok)
@@ -983,8 +983,8 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
             PdfReportExporter.ExportConversation(
                 dialog.FileName,
                 pdfTurns,
-                aiModel: "GPT-5.5",
-                createdAt: DateTime.Now);
+                modelName: "GPT-5.5",
+                generatedAt: DateTime.Now);
 
             StatusText = $"PDF 已保存 {DateTime.Now:HH:mm:ss}";
             AiTrader.Views.DarkToast.Success("已导出：" + Path.GetFileName(dialog.FileName));

@@ -81,9 +81,9 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal(9, upload.RiskControl.MaxOpenPositions);
 
         // A downloaded slice replaces the account's file and is what LoadInto applies next.
-        var downloaded = new AccountConfigSubset { Sync = new SyncMeta { Version = 6 } };
+        var downloaded = new AccountConfigSubset();
         downloaded.RiskControl.MaxOpenPositions = 1;
-        reopened.ApplyDownloaded(downloaded);
+        reopened.ApplyDownloaded(new AccountConfigDownload { Exists = true, Version = 6, Config = downloaded });
         reopened.LoadInto(settings);
         Assert.Equal(1, settings.RiskControl.MaxOpenPositions);
         Assert.Equal(0.01, settings.Trading.Volume);
