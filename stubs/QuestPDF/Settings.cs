@@ -6,7 +6,7 @@ namespace QuestPDF
 {
     public static class Settings
     {
-        /// <summary>The licence the program declares; no document is generated until one is set.</summary>
+        /// <summary>The licence the program declares at start.</summary>
         public static LicenseType? License { get; set; }
     }
 }

@@ -31,9 +31,6 @@ public class Document
     /// <summary>Lays out every page set and writes the PDF to filePath.</summary>
     public void GeneratePdf(string filePath)
     {
-        if (Settings.License is null)
-            throw new InvalidOperationException("Set QuestPDF.Settings.License before generating a document.");
-
         var sheets = _pages.SelectMany(p => p.Paginate()).ToList();
         using var pdf = new PdfDocument();
         if (_metadata.Title is not null) pdf.Info.Title = _metadata.Title;
