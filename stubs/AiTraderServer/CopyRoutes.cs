@@ -71,7 +71,7 @@ internal static class CopyRoutes
         {
             if (publisher == me) return "不能订阅自己";
             if (Paid(me, publisher)) { me.PublisherSubscriptions[publisher.Id].IsSubscribed = true; return null; }
-            if (!s.TryCharge(me, ServerState.PublisherPriceBull / 20m, "copy", "订阅发布者 " + publisher.Nickname))
+            if (!s.TryCharge(me, ServerState.PublisherPriceBull / 20m, "CopySubscribeDeduct", "订阅发布者 " + publisher.Nickname))
                 return "余额不足，请先充值";
             me.PublisherSubscriptions[publisher.Id] = new() { PaidUntilUtc = s.Now.AddDays(30), IsSubscribed = true };
             return null;

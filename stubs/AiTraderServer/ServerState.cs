@@ -104,14 +104,15 @@ public sealed class ServerState
             user.FreeUsed++;
             return true;
         }
-        var price = kind switch
+        // The ledger types are the ones the account page lists and filters by (AccountPage, LedgerDisplayText).
+        var (price, type) = kind switch
         {
-            "auto" => AutoAnalyzePrice,
-            "prompt" => PromptGeneratePrice,
-            "prompt-revision" => PromptRevisionPrice,
-            _ => ManualAnalyzePrice,
+            "auto" => (AutoAnalyzePrice, "AutoAnalyzeDeduct"),
+            "prompt" => (PromptGeneratePrice, "PromptGenerateDeduct"),
+            "prompt-revision" => (PromptRevisionPrice, "PromptRevisionDeduct"),
+            _ => (ManualAnalyzePrice, "AnalyzeDeduct"),
         };
-        return TryCharge(user, price, "ai", note ?? kind);
+        return TryCharge(user, price, type, note ?? kind);
     }
 
     internal Mt5Account Account(User user, long login) =>

@@ -37,12 +37,16 @@ internal sealed class StandIn : IAsyncDisposable
         settings.Auth.BaseUrl = Url;
         using var auth = new AuthApiClient(settings, new CredentialCrypto());
         var (sent, _, _) = await auth.SendRegistrationCodeAsync(phone, "");
-        var code = Regex.Match(_sms.ToString(), $@"register code for {phone}: (\d{{6}})").Groups[1].Value;
+        var code = SmsCode("register", phone);
         var (registered, _) = await auth.RegisterAsync(username, password, username, "", phone, null, code);
         var (signedIn, _, _) = await auth.LoginAsync(username, password);
         Assert.True(sent && registered && signedIn);
         return settings;
     }
+
+    /// <summary>The last code the stand-in wrote for this purpose ("register", "reset", "bind") and phone.</summary>
+    public string SmsCode(string purpose, string phone) =>
+        Regex.Matches(_sms.ToString(), $@"{purpose} code for {phone}: (\d{{6}})").Last().Groups[1].Value;
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
