@@ -1,7 +1,7 @@
 // Stands in for the vendor server's copy trading (/api/copy/*, CopyTradingApiClient): a publisher's
 // signal sources (leaders), what they publish, and followers' subscriptions, favourites and mirrors.
-// Every publisher costs PublisherPriceBull a month, charged from the follower's balance, so an
-// unpaid account's subscriptions are refused.
+// Every publisher costs the monthly price of their profile, charged from the follower's balance,
+// so an unpaid account's subscriptions are refused.
 using System.Text.Json.Nodes;
 using static AiTraderServer.AiTraderServerHost;
 
@@ -13,6 +13,10 @@ internal sealed class Leader(string code, User owner, long mt5Account, DateTime 
     public User Owner { get; } = owner;
     public long Mt5Account { get; } = mt5Account;
     public DateTime CreatedAtUtc { get; } = createdAtUtc;
+    // The signal's own name and declared symbols, saved from the publish page.
+    public string? Nickname { get; set; }
+    public string Symbols { get; set; } = "";
+    public string Name => Nickname ?? Owner.Nickname;
     public bool Enabled { get; set; }
     public DateTime? LastSeenUtc { get; set; }
     public double Equity { get; set; }
@@ -30,6 +34,8 @@ internal static class CopyRoutes
         bool AutoCloseMissingPositions, List<CopyPosition>? Positions);
     private sealed record EnableBody(bool Enabled, long Mt5Account);
     private sealed record SubscribeBody(string? ShareCode);
+    private sealed record LeaderBody(long Mt5Account, string? Nickname, string? Symbols);
+    private sealed record ProfileBody(string? Nickname, string? StyleDescription, decimal? PriceBullPerMonth);
 
     public static void Map(RouteGroupBuilder auth, ServerState s)
     {
@@ -46,15 +52,15 @@ internal static class CopyRoutes
         }
         object Card(Leader l, User me) => new
         {
-            shareCode = l.Code, nickname = l.Owner.Nickname, styleDescription = "",
-            symbols = string.Join(",", l.Positions.Values.Select(p => p.Symbol).Distinct()),
+            shareCode = l.Code, nickname = l.Name, styleDescription = l.Owner.StyleDescription,
+            symbols = l.Symbols.Length > 0 ? l.Symbols : string.Join(",", l.Positions.Values.Select(p => p.Symbol).Distinct()),
             mt5Account = l.Mt5Account, online = Online(l), followerCount = Followers(l), closedTrades = l.Closed.Count(),
             winRate = WinRate(l), totalProfit = l.Closed.Sum(p => p.Profit), hasEnoughSample = l.Closed.Count() >= 10,
-            hasStatistics = l.Closed.Any(), statisticsCutoffUtc = s.Now, priceBullPerMonth = ServerState.PublisherPriceBull,
+            hasStatistics = l.Closed.Any(), statisticsCutoffUtc = s.Now, priceBullPerMonth = l.Owner.PriceBullPerMonth ?? 0,
             isMine = l.Owner == me, isFavorite = me.Favorites.Contains(l.Code),
         };
         object? Subscription(Leader l, User me) => me.Subscriptions.TryGetValue(l.Code, out var from)
-            ? new { leaderShareCode = l.Code, leaderNickname = l.Owner.Nickname, leaderEnabled = l.Enabled, leaderOnline = Online(l),
+            ? new { leaderShareCode = l.Code, leaderNickname = l.Name, leaderEnabled = l.Enabled, leaderOnline = Online(l),
                 effectiveFromUtc = from, volumeMode = 0, volume = 0.01 }
             : null;
         bool Paid(User me, User publisher) =>
@@ -62,7 +68,7 @@ internal static class CopyRoutes
         object PublisherSubscription(User me, User publisher, bool renewal)
         {
             var sub = me.PublisherSubscriptions[publisher.Id];
-            return new { publisherCustomerId = publisher.Id, priceModel = "monthly", priceAmount = ServerState.PublisherPriceBull,
+            return new { publisherCustomerId = publisher.Id, priceModel = "monthly", priceAmount = publisher.PriceBullPerMonth,
                 periodDays = 30, paidUntilUtc = sub.PaidUntilUtc, isActive = sub.PaidUntilUtc > s.Now, isSubscribed = sub.IsSubscribed,
                 isRenewal = renewal };
         }
@@ -71,7 +77,8 @@ internal static class CopyRoutes
         {
             if (publisher == me) return "不能订阅自己";
             if (Paid(me, publisher)) { me.PublisherSubscriptions[publisher.Id].IsSubscribed = true; return null; }
-            if (!s.TryCharge(me, ServerState.PublisherPriceBull / 20m, "copy", "订阅发布者 " + publisher.Nickname))
+            if (publisher.PriceBullPerMonth is not { } price) return "该发布者尚未定价，暂不能订阅";
+            if (!s.TryCharge(me, price / 20m, "copy", "订阅发布者 " + publisher.Nickname))
                 return "余额不足，请先充值";
             me.PublisherSubscriptions[publisher.Id] = new() { PaidUntilUtc = s.Now.AddDays(30), IsSubscribed = true };
             return null;
@@ -85,10 +92,10 @@ internal static class CopyRoutes
             var leaders = s.Leaders.Where(l => l.Owner == p).ToList();
             return new
             {
-                publisherCustomerId = p.Id, nickname = p.Nickname, styleDescription = "", online = leaders.Any(Online),
+                publisherCustomerId = p.Id, nickname = p.Nickname, styleDescription = p.StyleDescription, online = leaders.Any(Online),
                 followerCount = leaders.Sum(Followers), totalProfit = leaders.Sum(l => l.Closed.Sum(c => c.Profit)),
                 maxDrawdown = Drawdown(leaders.SelectMany(l => l.Closed).OrderBy(c => c.ClosedAtUtc)),
-                priceBullPerMonth = ServerState.PublisherPriceBull, isMine = p == me,
+                priceBullPerMonth = p.PriceBullPerMonth, isMine = p == me,
                 isFavorite = leaders.Any(l => me.Favorites.Contains(l.Code)),
                 isSubscribed = Paid(me, p) && me.PublisherSubscriptions[p.Id].IsSubscribed,
             };
@@ -134,7 +141,6 @@ internal static class CopyRoutes
         copy.MapDelete("/leaders/{code}", (string code, HttpContext c) => Locked(c, me =>
         {
             if (Find(code) is not { } l || l.Owner != me) return Error("信号源不存在", 404);
-            if (Followers(l) > 0) return Error("仍有跟随者订阅该信号源，无法删除");
             s.Leaders.Remove(l);
             me.Favorites.Remove(l.Code);
             return Results.Json(new { ok = true });
@@ -162,7 +168,7 @@ internal static class CopyRoutes
             if (Publishers().FirstOrDefault(p => p.Id == id) is not { } publisher) return Error("发布者不存在", 404);
             var signals = s.Leaders.Where(l => l.Owner == publisher).Select(l => new
             {
-                shareCode = l.Code, nickname = publisher.Nickname, mt5Account = l.Mt5Account, enabled = l.Enabled, online = Online(l),
+                shareCode = l.Code, nickname = l.Name, mt5Account = l.Mt5Account, enabled = l.Enabled, online = Online(l),
                 isFollowTarget = me.Subscriptions.ContainsKey(l.Code), canFollow = l.Enabled && publisher != me,
                 followBlockReason = publisher == me ? "不能跟随自己的信号源" : l.Enabled ? null : "该信号源已停止发布",
                 closedTrades = l.Closed.Count(), winRate = WinRate(l), totalProfit = l.Closed.Sum(p => p.Profit),
@@ -188,11 +194,11 @@ internal static class CopyRoutes
         copy.MapGet("/publisher-subscriptions/expiring", (HttpContext c) => Locked(c, me =>
             Results.Json(me.PublisherSubscriptions.Where(p => p.Value.IsSubscribed && p.Value.PaidUntilUtc - s.Now < TimeSpan.FromDays(3))
                 .Select(p => new { publisherCustomerId = p.Key, nickname = s.Users.First(u => u.Id == p.Key).Nickname,
-                    paidUntilUtc = p.Value.PaidUntilUtc, renewalPriceBull = ServerState.PublisherPriceBull }).ToList())));
+                    paidUntilUtc = p.Value.PaidUntilUtc, renewalPriceBull = s.Users.First(u => u.Id == p.Key).PriceBullPerMonth ?? 0 }).ToList())));
         copy.MapGet("/favorites", (HttpContext c) => Locked(c, me =>
             Results.Json(me.Favorites.Select(Find).OfType<Leader>().Select(l => new
             {
-                shareCode = l.Code, nickname = l.Owner.Nickname, enabled = l.Enabled, online = Online(l),
+                shareCode = l.Code, nickname = l.Name, enabled = l.Enabled, online = Online(l),
                 closedTrades = l.Closed.Count(), winRate = WinRate(l), hasEnoughSample = l.Closed.Count() >= 10,
             }).ToList())));
         copy.MapPut("/favorites/{code}", (string code, HttpContext c) => Locked(c, me =>
@@ -204,8 +210,32 @@ internal static class CopyRoutes
         copy.MapDelete("/favorites/{code}", (string code, HttpContext c) => Locked(c, me =>
             me.Favorites.Remove(code) ? Results.Json(new { ok = true }) : Error("未收藏该信号源", 404)));
 
-        copy.MapGet("/my-leaders", (HttpContext c) => Locked(c, me => Results.Json(s.Leaders.Where(l => l.Owner == me)
-            .Select(l => new { card = Card(l, me), enabled = l.Enabled, mt5Account = l.Mt5Account, createdAtUtc = l.CreatedAtUtc }).ToList())));
+        object MyLeader(Leader l, User me) => new { card = Card(l, me), enabled = l.Enabled, mt5Account = l.Mt5Account, createdAtUtc = l.CreatedAtUtc };
+        Leader NewLeader(User me, long mt5Account)
+        {
+            var l = new Leader($"S{1000 + ++s.LeaderCount}", me, mt5Account, s.Now);
+            s.Leaders.Add(l);
+            return l;
+        }
+        copy.MapGet("/my-leaders", (HttpContext c) => Locked(c, me =>
+            Results.Json(s.Leaders.Where(l => l.Owner == me).Select(l => MyLeader(l, me)).ToList())));
+        // Saves the signal's name and declared symbols, creating this MT5 account's signal source if needed.
+        copy.MapPut("/my-leaders", (LeaderBody b, HttpContext c) => Locked(c, me =>
+        {
+            if (b.Mt5Account <= 0) return Error("MT5 账号无效");
+            if (string.IsNullOrWhiteSpace(b.Nickname)) return Error("请填写信号名称");
+            var l = s.Leaders.FirstOrDefault(x => x.Owner == me && x.Mt5Account == b.Mt5Account) ?? NewLeader(me, b.Mt5Account);
+            (l.Nickname, l.Symbols) = (b.Nickname.Trim(), b.Symbols?.Trim() ?? "");
+            return Results.Json(MyLeader(l, me));
+        }));
+        copy.MapGet("/my-publisher", (HttpContext c) => Locked(c, me => Results.Json(PublisherCard(me, me))));
+        copy.MapPut("/my-publisher", (ProfileBody b, HttpContext c) => Locked(c, me =>
+        {
+            if (string.IsNullOrWhiteSpace(b.Nickname)) return Error("请填写昵称");
+            if (b.PriceBullPerMonth < 0) return Error("订阅价格不能为负");
+            (me.Nickname, me.StyleDescription, me.PriceBullPerMonth) = (b.Nickname.Trim(), b.StyleDescription?.Trim() ?? "", b.PriceBullPerMonth);
+            return Results.Json(PublisherCard(me, me));
+        }));
         copy.MapPost("/my-leaders/enabled", (EnableBody b, HttpContext c) => Locked(c, me =>
         {
             if (b.Mt5Account <= 0) return Error("MT5 账号无效");
@@ -213,10 +243,10 @@ internal static class CopyRoutes
             if (l is null)
             {
                 if (!b.Enabled) return Error("该账号没有信号源", 404);
-                s.Leaders.Add(l = new Leader($"S{1000 + s.Leaders.Count + 1}", me, b.Mt5Account, s.Now));
+                l = NewLeader(me, b.Mt5Account);
             }
             l.Enabled = b.Enabled;
-            return Results.Json(new { card = Card(l, me), enabled = l.Enabled, mt5Account = l.Mt5Account, createdAtUtc = l.CreatedAtUtc });
+            return Results.Json(MyLeader(l, me));
         }));
         // What the leader publishes replaces its open positions; those missing are closed unless
         // this is the first publish after enabling.

@@ -16,7 +16,7 @@ public sealed class ServerState
         PromptGeneratePrice = 0.10m, PromptRevisionPrice = 0.20m;
     // The stand-in grants no free manual analyses: an unpaid account is refused every AI call.
     public const int FreeManualPerDay = 0;
-    /// <summary>Monthly price of every publisher's signals, in 牛气值.</summary>
+    /// <summary>Monthly price of a publisher's signals until the publisher sets one, in 牛气值.</summary>
     public const decimal PublisherPriceBull = 100m;
 
     internal readonly Lock Sync = new();
@@ -29,6 +29,7 @@ public sealed class ServerState
     internal readonly List<(string Username, string? Contact, string? Reason)> ResetRequests = [];
     internal readonly Dictionary<string, (User User, DateTime ExpiresAtUtc)> Orders = new();
     internal readonly List<Leader> Leaders = [];
+    internal int LeaderCount;   // numbers share codes; never reused after a delete
 
     internal ServerState(TimeProvider clock, TextWriter smsOut)
     {
@@ -133,6 +134,9 @@ internal sealed class User(int id, string name, string password)
     public string Name { get; } = name;
     public string Password { get; set; } = password;
     public string Nickname { get; set; } = name;
+    // Publisher profile: style and monthly price in 牛气值 (null: not priced, can't be subscribed).
+    public string StyleDescription { get; set; } = "";
+    public decimal? PriceBullPerMonth { get; set; } = ServerState.PublisherPriceBull;
     public string Phone { get; set; } = "";
     public bool PhoneBound { get; set; }
     public decimal Balance { get; set; }

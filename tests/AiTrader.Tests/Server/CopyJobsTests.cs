@@ -54,6 +54,8 @@ public class CopyJobsTests
         Assert.True((await follower.GetMirrorAsync(code))!.Subscription!.EffectiveFromUtc > before);
         Assert.True(await follower.SetFavoriteAsync(code, true));
         Assert.Equal(code, Assert.Single((await follower.GetFavoritesAsync())!).ShareCode);
-        Assert.False((await leader.DeleteLeaderAsync(code)).Ok);
+        // Deleting a source that still has followers removes it; the followers keep their positions.
+        Assert.True((await leader.DeleteLeaderAsync(code)).Ok);
+        Assert.Null(await follower.GetMirrorAsync(code));
     }
 }
