@@ -1,0 +1,272 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using AiTrader.Models;
+using AiTrader.Models.Logs;
+using AiTrader.Services;
+using AiTrader.Services.Data;
+using AiTrader.Services.Mcp;
+using AiTrader.Tests.Server;
+using AiTrader.ViewModels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+using Mt5McpServer;
+using UglyToad.PdfPig;
+
+namespace AiTrader.Tests.Jobs;
+
+/// <summary>
+/// Journal and MT5 history sync, closed-order history, market data and account config, run through the
+/// program's classes joined as App.OnStartup joins them, against the server and MT5 terminal stand-ins.
+/// </summary>
+// The journal databases sit under $XDG_DATA_HOME, pointed at a temp folder for each test.
+[Collection(nameof(AiLogs.LogRepositoriesTests))]
+public sealed class RecordsAndSettingsJobsTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "aitrader-jobs-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public RecordsAndSettingsJobsTests() => Home("first");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>Points the program's data folder at a machine of its own.</summary>
+    private void Home(string machine)
+    {
+        var home = Path.Combine(_dir, machine);
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    }
+
+    // StatusPoller and AnalysisScheduler make DispatcherTimers, which can't be made here: they are made
+    // without their constructors, and a poller "tick" is its own OnTick.
+    private static T Bare<T>() => (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
+
+    private static StatusPoller Poller(Mt5Bridge mt5)
+    {
+        var poller = Bare<StatusPoller>();
+        typeof(StatusPoller).GetField("_bridge", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(poller, mt5);
+        return poller;
+    }
+
+    private static void Tick(StatusPoller poller) =>
+        typeof(StatusPoller).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(poller, [null, EventArgs.Empty]);
+
+    private static async Task Until(Func<Task<bool>> done, Action? step = null)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!await done() && DateTime.UtcNow < deadline)
+        {
+            step?.Invoke();
+            await Task.Delay(100);
+        }
+        Assert.True(await done());
+    }
+
+    private static Task Until(Func<bool> done, Action? step = null) => Until(() => Task.FromResult(done()), step);
+
+    /// <summary>The MT5 terminal stand-in on a free port, and the program's connection to it.</summary>
+    private sealed class Terminal(WebApplication app) : IAsyncDisposable
+    {
+        public Mt5McpConnection Mcp { get; } = new(() => new Mt5McpClient());
+
+        public static async Task<Terminal> StartAsync(string folder)
+        {
+            var app = Mt5McpServerHost.Build("http://127.0.0.1:0", "key", folder);
+            await app.StartAsync();
+            return new Terminal(app);
+        }
+
+        public async Task ConnectAsync(string symbol) =>
+            Assert.True(await Mcp.ConnectAsync(new McpConfig { Endpoint = app.Urls.First() + "/mcp", Key = "key", Symbol = symbol }));
+
+        public long Login => Mcp.Snapshot!.Account.Login;
+
+        /// <summary>A buy market order, as a trader places it by hand in MT5.</summary>
+        public async Task<long> OpenAsync(double volume)
+        {
+            var opened = await Mcp.ExecuteAsync((c, t) => c.SendMarketOrderAsync("EURUSD", true, volume, null, null, "", t));
+            Assert.True(opened.Ok, opened.Message);
+            Assert.True(await Mcp.RefreshAsync());
+            return opened.PositionTicket;
+        }
+
+        public async Task CloseAsync(long ticket)
+        {
+            var closed = await Mcp.ExecuteAsync((c, t) => c.ClosePositionAsync("EURUSD", ticket, 0, t));
+            Assert.True(closed.Ok, closed.Message);
+            Assert.True(await Mcp.RefreshAsync());
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Mcp.Dispose();
+            await app.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Journal_RecordsLiveAndOfflineCloses_UploadsThem_AndAnotherMachineSyncsThemAndExportsThePdf()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("jo", "13800000061");
+        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        await terminal.ConnectAsync("EURUSD");
+        var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
+        var poller = Poller(mt5);
+        var scheduler = Bare<AnalysisScheduler>();
+        var repo = new AnalysisLogRepository();
+        repo.EnsureCreated();
+        var fills = new TradeFillDetector(poller, scheduler);
+        var journal = new AnalysisLogAdapter(scheduler, repo, poller, settings, fills, mt5);
+        using var sync = new SyncService(new SyncApiClient(settings), repo, poller, fills);
+        journal.OnClosePersisted = () => sync.UploadPendingAsync(default);
+        var offline = new OfflineCloseReconciler(mt5, repo, poller, () => sync.UploadPendingAsync(default));
+
+        // An earlier session recorded a position that closed while the program was off; another is open now.
+        var earlier = await terminal.OpenAsync(0.1);
+        await terminal.CloseAsync(earlier);
+        repo.InsertTrade(new TradeRecord
+        {
+            Mt5Account = terminal.Login, Ticket = earlier, Symbol = "EURUSD", Side = "BUY", Volume = 0.1,
+            OpenPrice = 1.1, OpenedAtUtc = DateTime.UtcNow.AddMinutes(-1),
+        });
+        var live = await terminal.OpenAsync(0.2);
+        offline.ArmOnce();
+        Tick(poller);
+        await Until(() => repo.OpenTradesWithoutClose(terminal.Login).All(t => t.Ticket != earlier));
+        await terminal.CloseAsync(live);
+
+        using var reader = new SyncApiClient(settings);
+        SyncHistoryResponse? stored = null;
+        await Until(async () => (stored = await reader.HistoryAsync(null, 1, 50))!.Closes.Count == 2, () => Tick(poller));
+        Assert.Equal([earlier, live], stored!.Trades.Select(t => t.Ticket).Order());
+        Assert.Equal([(earlier, "OFFLINE"), (live, "MANUAL")], stored.Closes.Select(c => (c.Ticket, c.CloseReason)).Order());
+        Assert.All(stored.Closes, c => Assert.True(c.ClosePrice > 0 && c.RealizedProfit is not null && c.TradeGuid is not null));
+
+        // A second machine: the history dialog's sync button downloads both, and its export writes them.
+        Home("second");
+        var second = new AnalysisLogRepository();
+        second.EnsureCreated();
+        using var download = new SyncService(new SyncApiClient(settings), second);
+        var history = new HistoryOrdersViewModel(second, terminal.Login, download.DownloadOnceAsync, second.ListClosedOrderMt5Accounts());
+        Assert.True(history.IsEmpty);
+        history.SyncCommand.Execute(null);
+        await Until(() => !history.IsSyncing && history.TotalCount == 2);
+        var pdf = Path.Combine(_dir, "history.pdf");
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        history.ExportRequested += (rows, from, to, account) => HistoryOrdersPdfExporter.Export(pdf, rows, account, from, to, DateTime.Now);
+        history.ExportCommand.Execute(null);
+        using var document = PdfDocument.Open(pdf);
+        var text = string.Join("\n", document.GetPages().Select(p => p.Text));
+        Assert.Contains(earlier.ToString(), text);
+        Assert.Contains(live.ToString(), text);
+        Assert.Contains("共 2 条", text);
+    }
+
+    [Fact]
+    public async Task Mt5History_TheBalanceAndTheProfile_ReachTheServer_AndTheHistoryTheLocalJournal()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("kim", "13800000062");
+        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        var repo = new AnalysisLogRepository();
+        repo.EnsureCreated();
+        var syncApi = new SyncApiClient(settings);
+        var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
+        var poller = Poller(mt5);
+        var log = new List<string>();
+        // Made before the first connect, as App.OnStartup makes them.
+        using var history = new Mt5HistorySyncService("kim", terminal.Mcp, syncApi);
+        history.Changed += status => log.Add(status.ToString());
+        using var balance = new Mt5AccountBalanceSyncService(poller, syncApi, log.Add);
+        using var profile = new Mt5AccountProfileSyncService(terminal.Mcp, syncApi);
+        await terminal.ConnectAsync("EURUSD");
+        var ticket = await terminal.OpenAsync(0.1);
+        await terminal.CloseAsync(ticket);
+
+        Tick(poller);
+        await history.FirstConnectedAsync();
+
+        var account = server.State.Users.Single().Accounts[terminal.Login];
+        await Until(() => account.Profile is not null && account.Balance is not null);
+        Assert.Equal(("AiTrader-StandIn", (double?)100, "USD"), (account.Profile!.Server, account.Profile.Leverage, account.Balance!.Currency));
+        Assert.True(Assert.Single(account.History.Values).PositionId > 0, string.Join("\n", log));
+        var row = Assert.Single(repo.QueryRealtimeClosedOrders(terminal.Login, null, null, 1, 20).Rows);
+        Assert.Equal((ticket, "EURUSD", 0.1), (row.Ticket, row.Symbol, row.Volume));
+        Assert.NotNull(row.RealizedProfit);
+    }
+
+    [Fact]
+    public async Task MarketData_ComesFromTheConnectedTerminal_ElseTheServer_WithHistoryBackfilledFromEach()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("lu", "13800000063");
+        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        await terminal.ConnectAsync("XAUUSD");
+        var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
+        using var api = new MarketDataApiClient(settings);
+        var cache = new ServerMarketCache(Path.Combine(_dir, "bars.db"));
+        var symbol = new CurrentMarketSymbol();
+        symbol.Set("XAUUSD");
+        var sync = new MarketDataSyncService(api, new EaMarketDataCollector(mt5, Poller(mt5)), cache, symbol, true);
+        var errors = new List<string>();
+        sync.Error += errors.Add;
+        try
+        {
+            sync.Start();
+            await sync.WaitForFreshBatchAsync("XAUUSD", CancellationToken.None);
+            var local = cache.ReadBatch("XAUUSD")!;
+            Assert.Equal(EaMarketDataCollector.SourceId, local.SourceId);
+            Assert.Null(cache.ReadHistoryCoverage(local, "M1"));   // history waits for the first render
+            sync.EnableHistory();
+            await Until(() => cache.ReadHistoryCoverage(local, "M1") is not null);
+
+            terminal.Mcp.Disconnect();
+            await Until(() => cache.ReadBatch("XAUUSD")!.SourceId != EaMarketDataCollector.SourceId && sync.IsReady("XAUUSD"));
+            var remote = cache.ReadBatch("XAUUSD")!;
+            await Until(() => cache.ReadHistoryCoverage(remote, "M5") is not null);
+            Assert.True(cache.ReadHistoryCoverage(remote, "M5")!.Value.From < remote.Timeframes[0].Bars[0].OpenTime, string.Join("\n", errors));
+        }
+        finally
+        {
+            sync.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task AccountConfig_UploadedAtExit_IsOfferedToAnotherMachine_AndAppliedThere()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("mo", "13800000064");
+        using var client = new AccountConfigApiClient(settings);
+        Assert.False((await client.MetaAsync(1001))!.Exists);
+
+        // The first machine saves the account's settings and uploads them at exit (App.Cleanup).
+        var first = new AccountConfigStore(Path.Combine(_dir, "first-accounts"));
+        first.Activate("mo", 1001);
+        settings.RiskControl.DailyMaxTrades = 7;
+        settings.Trading.Volume = 0.3;
+        first.Save(settings);
+        var uploaded = await client.UploadAsync(first.BuildUpload());
+        first.UpdateSync(uploaded!.Version, uploaded.UpdatedAtUtc);
+
+        // The second machine binds the login (App.onboardConfigSyncAsync) and takes the server's copy.
+        var local = new AppSettings();
+        var second = new AccountConfigStore(Path.Combine(_dir, "second-accounts"));
+        second.Activate("mo", 1001);
+        second.LoadInto(local);
+        var meta = await client.MetaAsync(1001);
+        Assert.Equal(ConflictDecision.Prompt, AccountConfigConflict.Decide(meta!.Exists, meta.Version, second.Sync.Version));
+        var payload = await client.GetAsync(1001);
+        Assert.True(payload!.Exists);
+        second.ApplyDownloaded(payload);
+        second.LoadInto(local);
+        Assert.Equal((7, 0.3), (local.RiskControl.DailyMaxTrades, local.Trading.Volume));
+        Assert.Equal(ConflictDecision.KeepLocal, AccountConfigConflict.Decide(meta.Exists, meta.Version, second.Sync.Version));
+    }
+}
