@@ -145,6 +145,7 @@ public partial class App : Application
             Interval = TimeSpan.FromSeconds(60)
         };
         _claimRefreshTimer.Tick += (_, _) => _claims?.Refresh();
+        _claimRefreshTimer.Start();
         bool mcpReadyForTrading = false;
         var logRepo = new AnalysisLogRepository();
         logRepo.Error += errorLogger.Write;
