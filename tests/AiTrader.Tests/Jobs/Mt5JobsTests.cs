@@ -195,7 +195,8 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         quotes.SelectedSymbol = "XAUUSD";
         Assert.True(await switched.Task.WaitAsync(TimeSpan.FromSeconds(30)), string.Join("\n", _log));
         Assert.Equal(("XAUUSD", "XAUUSD", "XAUUSD"), (_mcp.Snapshot!.Symbol, current.Value, quotes.SelectedSymbol));
-        Assert.True(_mcp.Generation > generation);
+        // One reconnect: CalendarFollowLiveRunner adopts the switch only then.
+        Assert.Equal(generation + 1, _mcp.Generation);
         Assert.Equal("XAUUSD", store.Load().Symbol);
     }
 
