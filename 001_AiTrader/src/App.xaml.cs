@@ -791,6 +791,7 @@ public partial class App : Application
         window.ContentRendered += OnContentRendered;
         new BroadcastMessagePopup(window, broadcastInbox);
         window.Loaded += (_, _) => broadcastInbox.Start();
+        window.Loaded += async (_, _) => await newsVm.RefreshAsync();
         window.Closed += (_, _) => broadcastInbox.Dispose();
         window.Show();
         ShutdownMode = ShutdownMode.OnLastWindowClose;

@@ -1,7 +1,8 @@
 // Stands in for the vendor server's market data (/api/market-data/*, MarketDataApiClient, in the
 // compact batch form of 002_AiTraderProtocol) and its published analysis (/api/market-analysis/*,
-// MarketAnalysisApiClient). The bars of the seed file's symbols are computed from the clock (a
-// fixed sum of waves around each base price), so every closed M5 bar is one new revision.
+// MarketAnalysisApiClient, with calendar follow's session and strategies). The bars of the seed
+// file's symbols are computed from the clock (a fixed sum of waves around each base price), so every
+// closed M5 bar is one new revision.
 using AiTrader.Protocol;
 using static AiTraderServer.AiTraderServerHost;
 
@@ -144,6 +145,13 @@ internal static class MarketRoutes
         open.MapGet("/api/market-analysis/symbols", () => Results.Json(state.Seed.Symbols.Select(s => new MarketAnalysisSymbolDto(s.Symbol))));
         open.MapGet("/api/market-analysis/current", (string symbol) => Latest(symbol));
         open.MapGet("/api/market-analysis/follow", (string symbol) => Latest(symbol));
+        // Calendar follow: the customer its runs are kept under, and the strategy each symbol offers
+        // (the stand-in's own: open when H1 and H4 of the analysis above agree at 65 or more).
+        auth.MapGet("/api/market-analysis/follow/session", (HttpContext c) => Results.Json(new CalendarFollowSession(Me(c).Id)));
+        auth.MapGet("/api/market-analysis/follow/strategies", (string symbol, HttpContext c) => Find(state, symbol) is { } s
+            ? Results.Json(new CalendarFollowStrategyCatalog(Me(c).Id, s.Symbol, [new CalendarFollowStrategyOption(1, 1,
+                "H1 + H4 同向", ["H1", "H4"], 65, 0, false, CalendarFollowStrategyOption.MinimumTrailingTriggerPoints)]))
+            : Error("该品种暂无日历策略", 404));
         open.MapGet("/api/market-analysis/history", (string symbol, string timeframe, int limit, DateTime? before) =>
         {
             if (Find(state, symbol) is not { } s || !MarketTimeframes.All.Contains(timeframe)) return Error("该品种暂无分析", 404);

@@ -1,0 +1,154 @@
+using AiTrader.Models;
+using AiTrader.Services;
+using AiTrader.Services.Data;
+using AiTrader.Services.Mcp;
+using AiTrader.Tests.Mcp;
+using AiTrader.Tests.Server;
+using AiTrader.ViewModels;
+using Microsoft.Data.Sqlite;
+
+namespace AiTrader.Tests.Jobs;
+
+/// <summary>
+/// Eagle-Eye strategy (J26), calendar follow (J27), market calendar (J39) and news (J40), run with the
+/// program's classes against the stand-ins. TradingStrategyViewModel, EagleEyeStrategyRunner and
+/// CalendarFollowLiveRunner make DispatcherTimers in their constructors, which can't be made here, so
+/// their steps are taken through the services they call.
+/// </summary>
+[Collection("session")]
+public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<StandInServer>
+{
+    // Wednesday 12:02 at UTC+8: the stand-in's market is open.
+    private static readonly DateTimeOffset Wednesday = new(2025, 1, 8, 4, 2, 10, TimeSpan.Zero);
+
+    [Fact]
+    public async Task EagleEye_OpensTheFirstGridOrderOnce_AndTheStrategyCloseEndsIt()
+    {
+        var mcp = new Mt5McpConnection(() => new Mt5McpClient());
+        using var _ = mcp;
+        Assert.True(await mcp.ConnectAsync(new McpConfig { Endpoint = mt5Server.Endpoint, Key = StandInServer.Key, Symbol = "XAUUSD" }));
+        var mt5 = new Mt5Bridge(new AppSettings(), true, mcp);
+        var path = Path.Combine(Path.GetTempPath(), $"eagle-eye-{Guid.NewGuid():N}.json");
+        var store = new EagleEyeConfigStore(mt5, path);
+        const long magic = 20250777;
+        store.EnsureMainConfigExists();
+        // Buys only, a first order while fewer than 22 sells, an add or take-profit $1000 away.
+        store.SaveEagleEye(new EagleEyeOptions { Direction = 0, NoBuySellCnt = 22, MagicNumber = magic, InitLots = 0.02, Interval1 = 100_000 });
+        store.SaveUseStrategy(true);
+        Assert.True(store.LoadUseStrategy());
+        var options = store.LoadEagleEye();
+
+        async Task<EagleEyeDecision?> DecideAsync()
+        {
+            Assert.True(await mcp.RefreshAsync());
+            var symbols = await mcp.ReadAsync((c, t) => c.GetSymbolsAsync("XAUUSD", t));
+            return EagleEyeStrategyEngine.Decide(mcp.Snapshot!, options, symbols.Single(s => s.Symbol == "XAUUSD"));
+        }
+
+        var first = await DecideAsync();
+        Assert.Equal(("BUY", 0.02), (first!.Action, first.Volume));
+        // The runner's order form.
+        var sent = await mcp.ExecuteAsync((c, t) => c.SendMarketOrderAsync("XAUUSD", true, first.Volume, null, null, "Eagle eye", t, magic));
+        Assert.True(sent.Ok, sent.Message);
+        Assert.Null(await DecideAsync());   // one buy stands: no second entry
+        Assert.Single(mcp.Snapshot!.Positions, p => p.Magic == magic);
+
+        // CloseStrategyAsync's command.
+        var closed = await new TradeFlagWriter(mt5).WriteAsync(new TradeCommand
+        {
+            Action = "CLOSE", Symbol = mcp.Snapshot.Symbol, Source = "STRATEGY", MagicNumber = magic, Comment = "鹰眼稳定版1.3",
+        }, default, "StrategyClose.flag");
+        Assert.True(closed);
+        Assert.True(await mcp.RefreshAsync());
+        Assert.DoesNotContain(mcp.Snapshot!.Positions, p => p.Magic == magic);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task CalendarFollow_ReadsSessionAndStrategies_KeepsSettingsAndRunPerAccount_AndTheUnpaidAccountIsRefused()
+    {
+        await using var server = await StandIn.StartAsync(Wednesday);
+        var settings = await server.SignUpAsync("erin", "13800000041");
+        using var api = new MarketAnalysisApiClient(settings);
+        var session = await api.GetFollowSessionAsync(default);
+        var catalog = await api.GetFollowStrategiesAsync("xauusd", default);
+        Assert.Equal((session!.CustomerId, "XAUUSD"), (catalog!.CustomerId, catalog.Symbol));
+        Assert.Null(await api.GetFollowStrategiesAsync("USDJPY", default));
+
+        var database = Path.Combine(Path.GetTempPath(), $"calendar-follow-{Guid.NewGuid():N}.db");
+        var store = new CalendarFollowSettingsStore(database);
+        var account = CalendarFollowAccountKey.Create(settings.Auth.BaseUrl, session.CustomerId, "AiTrader-StandIn", 51_234_567);
+        var saved = new CalendarFollowSavedSettings("XAUUSD", "XAUUSD", catalog.Strategies[0].Id, 0.01m, 300, 1000, 3);
+        Assert.True(await store.SaveAsync(account, saved));
+        Assert.False(await store.SaveAsync(account, saved with { Symbol = "EURUSD" }));   // the MT5 symbol is taken
+        Assert.Equal(saved, await store.LoadAsync(account, "XAUUSD"));
+
+        var rules = CalendarFollowPaperRules.FromStrategy(catalog.Strategies[0], saved);
+        var run = CalendarFollowSimulation.Baseline(new CalendarFollowPaperRun("XAUUSD", "XAUUSD", rules, false, 0, default, 0),
+            (await api.GetFollowAnalysisAsync("XAUUSD", default))!);
+        Assert.True(run.Running);
+        await store.SaveLiveRunAsync(account, run);
+        var restored = Assert.Single(await store.LoadLiveRunsAsync(account));
+        Assert.Equal((true, run.LastAnalysisId, 1000), (restored.Running, restored.LastAnalysisId, restored.Rules.TotalLossPoints));
+        Assert.Empty(await store.LoadLiveRunsAsync(account with { Mt5Login = 1 }));
+        SqliteConnection.ClearAllPools();
+        File.Delete(database);
+
+        // The gate of calendar follow's CanRun and of the Eagle-Eye start: the account is read, and is not active.
+        var billing = new BillingService(new AuthApiClient(settings, new CredentialCrypto()));
+        Assert.True(await billing.RefreshAsync(true));
+        Assert.False(billing.IsActivated);
+    }
+
+    [Fact]
+    public async Task MarketCalendar_ListsTheServersSymbols_PagesHistoryBack_AndFollowsTheSelection()
+    {
+        await using var server = await StandIn.StartAsync(Wednesday);
+        var settings = new AppSettings();
+        settings.Auth.BaseUrl = server.Url;
+        using var api = new MarketAnalysisApiClient(settings);
+        var selection = new MarketCalendarSelection(settings);
+        using var page = new MarketCalendarPageViewModel(api, selection);
+
+        Assert.True(await page.RefreshSymbolsAsync(default));
+        Assert.Equal(["XAUUSD", "EURUSD"], page.Symbols);
+        await page.RefreshAsync();
+        Assert.Equal(MarketCalendarPageViewModel.PageSize, page.Rows.Count);
+        Assert.Equal(new DateTime(2025, 1, 8, 4, 0, 0, DateTimeKind.Utc), page.Rows[0].Time);
+        await page.LoadMoreAsync();
+        Assert.Equal(2 * MarketCalendarPageViewModel.PageSize, page.Rows.Count);
+        Assert.Equal(page.Rows[49].Time.AddHours(-1), page.Rows[50].Time);
+
+        page.SelectedSymbol = "eurusd";
+        for (var i = 0; i < 200 && page.IsLoading; i++) await Task.Delay(25);
+        Assert.Equal("EURUSD", selection.SelectedSymbol);
+        Assert.Equal(MarketCalendarPageViewModel.PageSize, page.Rows.Count);
+        Assert.Equal("EURUSD", page.Rows[0].H1!.Source.Symbol);
+
+        // The realtime panel's calendar shows the same selection.
+        using var panel = new MarketAnalysisViewModel(api, selection);
+        await panel.RefreshAsync();
+        Assert.False(panel.IsStale);
+        Assert.All(panel.Items, item => Assert.Equal(("EURUSD", "H1"), (item.Source.Symbol, item.Source.Timeframe)));
+        Assert.NotEmpty(panel.Summary);
+    }
+
+    [Fact]
+    public async Task NewsFeed_ShowsTheServersNewsNewestFirst_AndNoneWithoutASession()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("frank", "13800000042");
+        using var news = new NewsApiClient(settings);
+        var errors = new List<string>();
+        var vm = new NewsListViewModel(news, errors.Add);
+
+        await vm.RefreshAsync();
+        Assert.Equal(2, vm.Items.Count);
+        Assert.True(vm.Items[0].PublishedAtUtc > vm.Items[1].PublishedAtUtc);
+
+        settings.Auth.Token = "";
+        await vm.RefreshAsync();
+        Assert.Empty(vm.Items);
+        Assert.Empty(errors);
+    }
+}
