@@ -83,7 +83,8 @@ internal static class SyncRoutes
             lock (s.Sync)
             {
                 var me = Me(c);
-                if (!me.Analyses.Remove(guid)) return Error("分析记录不存在", 404);
+                // Deleting is idempotent: once it answers, this user has no record under the guid.
+                me.Analyses.Remove(guid);
                 foreach (var key in me.Screenshots.Keys.Where(k => k.Guid == guid).ToList()) me.Screenshots.Remove(key);
                 return Results.Json(new { ok = true });
             }

@@ -35,7 +35,8 @@ public class SyncJobsTests
 
         Assert.Empty((await bob.HistoryAsync(null, 1, 50))!.Analyses);
         Assert.Null(await bob.DownloadScreenshotAsync("a1"));
-        Assert.False(await bob.DeleteAnalysisAsync("a1"));
+        Assert.True(await bob.DeleteAnalysisAsync("a1"));
+        Assert.Single((await alice.HistoryAsync(null, 1, 50))!.Analyses);
 
         Assert.True(await alice.DeleteAnalysisAsync("a1"));
         Assert.Empty((await alice.HistoryAsync(null, 1, 50))!.Analyses);
