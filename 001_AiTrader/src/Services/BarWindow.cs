@@ -1,15 +1,11 @@
+using AiTrader.Models;
+
 namespace AiTrader.Services;
 
 /// <summary>Broker-time windows for reading a number of bars of a timeframe through MCP.</summary>
 public static class BarWindow
 {
-    private static readonly Dictionary<string, int> Seconds = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["M1"] = 60, ["M5"] = 300, ["M15"] = 900, ["M30"] = 1800,
-        ["H1"] = 3600, ["H4"] = 14400, ["D1"] = 86400,
-    };
-
-    public static bool IsKnown(string timeframe) => Seconds.ContainsKey(timeframe);
+    public static bool IsKnown(string timeframe) => TimeframePresets.Minutes(timeframe) > 0;
 
     /// <summary>
     /// A window ending one bar after <paramref name="brokerNow"/> and reaching back twice the span of
@@ -18,14 +14,14 @@ public static class BarWindow
     /// </summary>
     public static (DateTime From, DateTime To) ForCount(DateTime brokerNow, string timeframe, int count)
     {
-        var bar = TimeSpan.FromSeconds(Seconds[timeframe]);
+        var bar = TimeSpan.FromMinutes(TimeframePresets.Minutes(timeframe));
         return (brokerNow - bar * Math.Max(1, count) * 2 - TimeSpan.FromDays(3), brokerNow + bar);
     }
 
     /// <summary>How many bars of the timeframe can open inside the range (both ends included).</summary>
     public static int LimitForRange(DateTime from, DateTime to, string timeframe)
     {
-        var slots = Math.Ceiling((to - from).TotalSeconds / Seconds[timeframe]) + 1;
+        var slots = Math.Ceiling((to - from).TotalMinutes / TimeframePresets.Minutes(timeframe)) + 1;
         return (int)Math.Clamp(slots, 1, int.MaxValue);
     }
 }

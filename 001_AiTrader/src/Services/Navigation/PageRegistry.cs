@@ -11,12 +11,12 @@ namespace AiTrader.Services.Navigation;
 public sealed class PageRegistry
 {
     private readonly Func<string, UserControl> _fallback;
-    private readonly Dictionary<string, Func<object>> _factories = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Func<UserControl>> _factories = new(StringComparer.Ordinal);
     private readonly Dictionary<string, UserControl> _pages = new(StringComparer.Ordinal);
 
     public PageRegistry(Func<string, UserControl> fallback) => _fallback = fallback;
 
-    public void Register(string key, Func<object> factory)
+    public void Register(string key, Func<UserControl> factory)
     {
         _factories[key] = factory;
         _pages.Remove(key);
@@ -26,9 +26,6 @@ public sealed class PageRegistry
     {
         if (_pages.TryGetValue(key, out var page)) return page;
         if (!_factories.TryGetValue(key, out var factory)) return _fallback(key);
-        // A factory that yields something other than a page shows the fallback instead.
-        if (factory() is not UserControl built) return _fallback(key);
-        _pages[key] = built;
-        return built;
+        return _pages[key] = factory();
     }
 }
