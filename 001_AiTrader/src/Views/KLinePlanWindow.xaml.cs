@@ -33,7 +33,7 @@ public partial class KLinePlanWindow : Window
 
     private void ShowPlan()
     {
-        DirectionText.Text = $"{_plan.Direction}";
+        DirectionText.Text = _plan.Direction;
         EntryText.Text = Price(_plan.Entry);
         SlText.Text = Price(_plan.Sl);
         TpText.Text = Price(_plan.Tp);
