@@ -228,11 +228,8 @@ public static class AiTraderServerHost
                     : Error("订单不存在", 404);
         });
         open.MapGet("/api/support/contact", () => Results.Json(new { weChat = s.Seed.SupportWeChat }));
-        auth.MapPost("/api/customer/heartbeat", (HttpContext c) =>
-        {
-            lock (s.Sync) Me(c).LastSeenUtc = s.Now;
-            return Results.Json(new { ok = true });
-        });
+        // The signed-in check of the route is what a heartbeat needs; nothing reads its time.
+        auth.MapPost("/api/customer/heartbeat", () => Results.Json(new { ok = true }));
 
         auth.MapGet("/api/inbox", (HttpContext c) =>
         {

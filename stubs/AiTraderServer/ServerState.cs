@@ -145,7 +145,6 @@ internal sealed class User(int id, string name, string password)
     public List<LedgerEntry> Ledger { get; } = [];
     public DateOnly FreeDay { get; set; }
     public int FreeUsed { get; set; }
-    public DateTime? LastSeenUtc { get; set; }
     public HashSet<long> ReadMessages { get; } = [];
     // Sync uploads by client guid, with the time each arrived.
     public Dictionary<string, (JsonObject Item, DateTime ReceivedAtUtc)> Analyses { get; } = new();

@@ -14,7 +14,7 @@ public static class Mt5Scripts
     /// <summary>Magic number the calendar-follow script puts on its orders.</summary>
     public const long CalendarFollowMagic = 7_700_100_000L;
 
-    public static void Run(Mt5Terminal terminal, string source, string parameters)
+    public static void Run(Mt5Terminal terminal, string parameters)
     {
         var p = parameters.Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(pair => pair.Split('=', 2))
@@ -25,17 +25,17 @@ public static class Mt5Scripts
         var inputs = new Inputs(p);
         // The inputs tell the jobs apart: each script takes its own set.
         if (p.ContainsKey("ProbeSymbol"))
-            Write(terminal, source, "AiTraderMarket:", id, MarketSession(terminal, inputs));
+            Write(terminal, "AiTraderMarket:", id, MarketSession(terminal, inputs));
         else if (p.ContainsKey("OrderTag"))
-            Write(terminal, source, "AiTraderCalendar:", id, Calendar(terminal, inputs));
+            Write(terminal, "AiTraderCalendar:", id, Calendar(terminal, inputs));
         else if (p.ContainsKey("TradeSymbol"))
-            Write(terminal, source, "AiTraderIOC:", id, Ioc(terminal, inputs));
+            Write(terminal, "AiTraderIOC:", id, Ioc(terminal, inputs));
         else
-            terminal.Log(source, "script has no inputs it understands: " + parameters);
+            terminal.Log("script has no inputs it understands: " + parameters);
     }
 
-    private static void Write(Mt5Terminal terminal, string source, string marker, string id, object receipt) =>
-        terminal.Log(source, marker + id + " " + JsonSerializer.Serialize(receipt));
+    private static void Write(Mt5Terminal terminal, string marker, string id, object receipt) =>
+        terminal.Log(marker + id + " " + JsonSerializer.Serialize(receipt));
 
     private sealed class Inputs(Dictionary<string, string> p)
     {
@@ -87,7 +87,7 @@ public static class Mt5Scripts
             ? new { validation_only = true, valid = reply.Retcode == 0, attempted = false, retcode = reply.Retcode,
                 comment = reply.Comment }
             : new { validation_only = false, valid = reply.Done, attempted = true, retcode = reply.Retcode,
-                comment = reply.Comment, order = reply.Order, deal = reply.Deal, position = reply.Position,
+                comment = reply.Comment, order = reply.Order, position = reply.Position,
                 price = reply.Price, volume = reply.Volume };
     }
 

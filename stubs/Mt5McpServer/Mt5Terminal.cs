@@ -51,10 +51,10 @@ public sealed record HistoryOrder(
     long OrderId, long PositionId, string Symbol, string Type, string State, double Volume,
     double Price, double Sl, double Tp, long Magic, string Comment, DateTime TimeSetup, DateTime TimeDone);
 
-public sealed record JournalRecord(DateTime LocalTime, string Source, string Message);
+public sealed record JournalRecord(DateTime LocalTime, string Message);
 
 /// <summary>Outcome of a trade request, with MT5 return codes.</summary>
-public sealed record TradeReply(int Retcode, string Comment, long Order = 0, long Deal = 0, long Position = 0,
+public sealed record TradeReply(int Retcode, string Comment, long Order = 0, long Position = 0,
     double Price = 0, double Volume = 0)
 {
     public bool Done => Retcode == Mt5Terminal.Done;
@@ -97,7 +97,7 @@ public sealed class Mt5Terminal
     {
         DataFolder = Path.GetFullPath(dataFolder);
         Mql5Folder = Path.Combine(DataFolder, "MQL5");
-        foreach (var sub in new[] { "Scripts", "Experts", "Indicators", "Files" })
+        foreach (var sub in new[] { "Scripts", "Files" })
             Directory.CreateDirectory(Path.Combine(Mql5Folder, sub));
         // The terminal settings the program checks before trading: MCP trading and algo trading on.
         Directory.CreateDirectory(Path.Combine(DataFolder, "config"));
@@ -202,9 +202,9 @@ public sealed class Mt5Terminal
     public List<Deal> Deals() { lock (_sync) return [.. _deals]; }
     public List<HistoryOrder> HistoryOrders() { lock (_sync) return [.. _historyOrders]; }
 
-    public void Log(string source, string message)
+    public void Log(string message)
     {
-        lock (_sync) _journal.Add(new(DateTime.Now, source, message));
+        lock (_sync) _journal.Add(new(DateTime.Now, message));
     }
 
     public List<JournalRecord> Journal() { lock (_sync) return [.. _journal]; }
@@ -272,7 +272,7 @@ public sealed class Mt5Terminal
                 magic, comment, now, now));
             _deals.Add(new(deal, ticket, ticket, s.Name, buy ? "buy" : "sell", "in", volume, price, 0, magic, comment,
                 "expert", now));
-            return new(Done, Describe(Done), ticket, deal, ticket, price, volume);
+            return new(Done, Describe(Done), ticket, ticket, price, volume);
         }
     }
 
@@ -300,7 +300,7 @@ public sealed class Mt5Terminal
             Balance = Math.Round(Balance + profit, 2);
             p.Volume = Math.Round(p.Volume - volume, 2);
             if (p.Volume <= 1e-9) _positions.Remove(p);
-            return new(Done, Describe(Done), order, deal, p.Ticket, price, volume);
+            return new(Done, Describe(Done), order, p.Ticket, price, volume);
         }
     }
 
@@ -359,37 +359,22 @@ public sealed class Mt5Terminal
         }
     }
 
-    /// <summary>Changes SL/TP of a position or a pending order; a null level stays as it is, 0 removes it.</summary>
-    public TradeReply Modify(long ticket, bool isPosition, string? symbol, double? sl, double? tp)
+    /// <summary>Changes SL/TP of a position; a null level stays as it is, 0 removes it.</summary>
+    public TradeReply Modify(long ticket, string? symbol, double? sl, double? tp)
     {
         lock (_sync)
         {
-            if (isPosition)
-            {
-                var p = _positions.FirstOrDefault(x => x.Ticket == ticket);
-                if (p is null) return Fail(PositionClosed);
-                var s = Find(p.Symbol)!;
-                if (!string.IsNullOrWhiteSpace(symbol) && !s.Name.Equals(symbol, StringComparison.OrdinalIgnoreCase))
-                    return Fail(Invalid, "symbol does not match the position");
-                double newSl = sl ?? p.Sl, newTp = tp ?? p.Tp;
-                var now = Now;
-                if (!StopsOk(s, p.Buy, p.Buy ? Bid(s, now) : Ask(s, now), newSl, newTp)) return Fail(InvalidStops);
-                p.Sl = Math.Round(newSl, s.Digits);
-                p.Tp = Math.Round(newTp, s.Digits);
-                return new(Done, Describe(Done), p.Ticket, Position: p.Ticket);
-            }
-            var o = _orders.FirstOrDefault(x => x.Ticket == ticket);
-            if (o is null) return Fail(Invalid, "order " + ticket + " not found");
-            var os = Find(o.Symbol)!;
-            if (!string.IsNullOrWhiteSpace(symbol) && !os.Name.Equals(symbol, StringComparison.OrdinalIgnoreCase))
-                return Fail(Invalid, "symbol does not match the order");
-            double osl = sl ?? o.Sl, otp = tp ?? o.Tp;
-            double entry = o.StopLimit > 0 ? o.StopLimit : o.Price;
-            if (!StopsOk(os, o.Type.StartsWith("buy", StringComparison.Ordinal), entry, osl, otp))
-                return Fail(InvalidStops);
-            o.Sl = Math.Round(osl, os.Digits);
-            o.Tp = Math.Round(otp, os.Digits);
-            return new(Done, Describe(Done), o.Ticket);
+            var p = _positions.FirstOrDefault(x => x.Ticket == ticket);
+            if (p is null) return Fail(PositionClosed);
+            var s = Find(p.Symbol)!;
+            if (!string.IsNullOrWhiteSpace(symbol) && !s.Name.Equals(symbol, StringComparison.OrdinalIgnoreCase))
+                return Fail(Invalid, "symbol does not match the position");
+            double newSl = sl ?? p.Sl, newTp = tp ?? p.Tp;
+            var now = Now;
+            if (!StopsOk(s, p.Buy, p.Buy ? Bid(s, now) : Ask(s, now), newSl, newTp)) return Fail(InvalidStops);
+            p.Sl = Math.Round(newSl, s.Digits);
+            p.Tp = Math.Round(newTp, s.Digits);
+            return new(Done, Describe(Done), p.Ticket, Position: p.Ticket);
         }
     }
 

@@ -76,7 +76,7 @@ public sealed class Mt5Tools
             new("get_time_information", "Trade server and terminal local time", [], _ => TimeInfo()),
             new("get_workspace_info", "Terminal data folders", [], _ => new
             {
-                workspace = new { mql5_folder = _terminal.Mql5Folder, data_folder = _terminal.DataFolder }
+                workspace = new { mql5_folder = _terminal.Mql5Folder }
             }),
             new("list_open_charts", "Open charts", [], _ => new { charts = Charts.Select(ChartRow) }),
             new("get_trading_history_positions", "Closed position aggregates",
@@ -98,11 +98,9 @@ public sealed class Mt5Tools
                 a => Trade(_terminal.Close(Ticket(a, "position_ticket"), 0, a.Str("symbol")))),
             new("trade_delete_order", "Delete a pending order", ["symbol:string", "order_ticket:string"],
                 a => Trade(_terminal.Delete(Ticket(a, "order_ticket"), a.Str("symbol")))),
-            new("trade_modify_sl_tp", "Change SL/TP of a position or a pending order",
-                ["symbol:string", "position_ticket:string", "order_ticket:string", "sl:number", "tp:number"],
-                a => Trade(a.Has("position_ticket")
-                    ? _terminal.Modify(Ticket(a, "position_ticket"), true, a.Str("symbol"), a.Num("sl"), a.Num("tp"))
-                    : _terminal.Modify(Ticket(a, "order_ticket"), false, a.Str("symbol"), a.Num("sl"), a.Num("tp")))),
+            new("trade_modify_sl_tp", "Change SL/TP of a position",
+                ["symbol:string", "position_ticket:string", "sl:number", "tp:number"],
+                a => Trade(_terminal.Modify(Ticket(a, "position_ticket"), a.Str("symbol"), a.Num("sl"), a.Num("tp")))),
             new("write_binary_file", "Write a file under the MQL5 folder from hex content",
                 ["path:string", "content:string", "only_if_changed:boolean"], WriteBinaryFile),
             new("list_available_mql5_programs", "Compiled MQL5 programs", ["type:string"], Programs),
@@ -170,8 +168,8 @@ public sealed class Mt5Tools
 
     private static object Trade(TradeReply r) => new
     {
-        retcode = r.Retcode, retcode_description = r.Comment, order = r.Order, deal = r.Deal,
-        position = r.Position, price = r.Price, volume = r.Volume
+        retcode = r.Retcode, retcode_description = r.Comment, order = r.Order, position = r.Position,
+        price = r.Price, volume = r.Volume
     };
 
     private object Account()
@@ -185,13 +183,11 @@ public sealed class Mt5Tools
                 company = Mt5Terminal.Company, currency = "USD", leverage = Mt5Terminal.Leverage, type = "demo",
                 margin_mode = 2, balance, equity, profit, credit = 0.0, margin,
                 margin_free = Math.Round(equity - margin, 2),
-                margin_level = margin > 0 ? Math.Round(equity / margin * 100, 2) : 0,
                 read_only = false, trade_allowed = true, trade_expert = true
             },
             terminal = new
             {
-                build = 5000, server_connected = true, experts_trade_allowed = true, mcp_trade_allowed = true,
-                data_path = _terminal.DataFolder
+                build = 5000, server_connected = true, experts_trade_allowed = true, mcp_trade_allowed = true
             }
         };
     }
@@ -203,12 +199,10 @@ public sealed class Mt5Tools
         return new
         {
             symbol = s.Name, name = s.Name, description = s.Description, digits = s.Digits, point = s.Point,
-            bid, ask = Mt5Terminal.Ask(s, now), spread = s.SpreadPoints, time = Mt5Terminal.BrokerText(now),
+            bid, ask = Mt5Terminal.Ask(s, now), time = Mt5Terminal.BrokerText(now),
             volume_min = 0.01, volume_max = 100.0, volume_step = 0.01, trade_stops_level = s.StopsLevel,
-            trade_freeze_level = 0, trade_mode = 4, trade_exemode = 2, trade_filling_mode = 3,
-            trade_contract_size = s.ContractSize, trade_tick_size = s.Point, trade_tick_value = tickValue,
-            trade_tick_value_profit = tickValue, trade_tick_value_loss = tickValue,
-            select = _terminal.InMarketWatch(s)
+            trade_mode = 4, trade_exemode = 2, trade_filling_mode = 3, trade_tick_size = s.Point,
+            trade_tick_value = tickValue, trade_tick_value_loss = tickValue
         };
     }
 
@@ -231,16 +225,10 @@ public sealed class Mt5Tools
     private object PositionRow(Position p) => new
     {
         ticket = p.Ticket, identifier = p.Ticket, symbol = p.Symbol, type = p.Buy ? "buy" : "sell", volume = p.Volume,
-        price_open = p.PriceOpen, price_current = CurrentClosePrice(p), sl = p.Sl, tp = p.Tp,
+        price_open = p.PriceOpen, sl = p.Sl, tp = p.Tp,
         profit = _terminal.PositionProfit(p), swap = 0.0, commission = 0.0, magic = p.Magic, comment = p.Comment,
         time = Mt5Terminal.BrokerText(p.Time)
     };
-
-    private double CurrentClosePrice(Position p)
-    {
-        var s = _terminal.Find(p.Symbol)!;
-        return p.Buy ? Mt5Terminal.Bid(s, Mt5Terminal.Now) : Mt5Terminal.Ask(s, Mt5Terminal.Now);
-    }
 
     private static object OrderRow(PendingOrder o) => new
     {
@@ -284,8 +272,7 @@ public sealed class Mt5Tools
         return new
         {
             trade_server_last_known_time = Mt5Terminal.BrokerText(Mt5Terminal.Now),
-            local_time = local.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-            gmt_time = Mt5Terminal.BrokerText(Mt5Terminal.Now)
+            local_time = local.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
         };
     }
 
@@ -331,8 +318,7 @@ public sealed class Mt5Tools
             {
                 order_id = o.OrderId, ticket = o.OrderId, position_id = o.PositionId, symbol = o.Symbol, type = o.Type,
                 state = o.State, volume_initial = o.Volume, price_open = o.Price, sl = o.Sl, tp = o.Tp,
-                magic = o.Magic, comment = o.Comment, time_setup = Mt5Terminal.IsoText(o.TimeSetup),
-                time_done = Mt5Terminal.IsoText(o.TimeDone)
+                magic = o.Magic, comment = o.Comment, time_setup = Mt5Terminal.IsoText(o.TimeSetup)
             });
         var deals = _terminal.Deals().Where(d => d.Time >= from && d.Time <= to).Take(limit)
             .Select(d => new
@@ -367,18 +353,20 @@ public sealed class Mt5Tools
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, bytes);
         }
-        return new { path, size = bytes.Length, written = !same };
+        return new { path };
     }
 
+    /// <summary>The compiled scripts (the only program type AiTrader asks for).</summary>
     private object Programs(ToolArgs a)
     {
-        var type = a.Str("type").Trim().ToLowerInvariant().TrimEnd('s');
-        var folders = new Dictionary<string, string> { ["script"] = "Scripts", ["expert"] = "Experts", ["indicator"] = "Indicators" };
-        if (type.Length > 0 && !folders.ContainsKey(type)) throw new ToolError("unknown program type " + type);
-        return folders.Where(f => type.Length == 0 || f.Key == type).ToDictionary(f => f.Value.ToLowerInvariant(), f =>
-            Directory.EnumerateFiles(Path.Combine(_terminal.Mql5Folder, f.Value), "*.ex5", SearchOption.AllDirectories)
+        if (a.Str("type").Trim().ToLowerInvariant().TrimEnd('s') is not ("" or "script"))
+            throw new ToolError("the stand-in lists scripts only");
+        return new
+        {
+            scripts = Directory.EnumerateFiles(Path.Combine(_terminal.Mql5Folder, "Scripts"), "*.ex5", SearchOption.AllDirectories)
                 .Order(StringComparer.Ordinal)
-                .Select(path => new { name = Path.GetFileNameWithoutExtension(path), path }).ToArray());
+                .Select(path => new { name = Path.GetFileNameWithoutExtension(path), path }).ToArray()
+        };
     }
 
     private object AddScript(ToolArgs a)
@@ -394,9 +382,8 @@ public sealed class Mt5Tools
         catch (ToolError) { full = ""; }
         if (full.Length == 0 || !File.Exists(full))
             throw new ToolError("Tool 'chart_add_script' specified script not found in base");
-        var name = Path.GetFileNameWithoutExtension(full);
-        Mt5Scripts.Run(_terminal, $"{name} ({Charts[index]},H1)", a.Str("parameters"));
-        return new { success = true, chart_id = chartId, script = name };
+        Mt5Scripts.Run(_terminal, a.Str("parameters"));
+        return new { chart_id = chartId, script = Path.GetFileNameWithoutExtension(full) };
     }
 
     private object Journal(ToolArgs a)
@@ -411,7 +398,7 @@ public sealed class Mt5Tools
             .Select(r => new
             {
                 time = r.LocalTime.ToString("yyyy.MM.dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
-                source = r.Source, message = r.Message
+                message = r.Message
             });
         return new { records };
     }

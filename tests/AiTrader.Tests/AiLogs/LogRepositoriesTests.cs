@@ -8,31 +8,21 @@ using Microsoft.Data.Sqlite;
 
 namespace AiTrader.Tests.AiLogs;
 
-// AnalysisLogRepository and BarRepository open AppPaths' files, which sit under LocalApplicationData;
-// on Linux that is $XDG_DATA_HOME, pointed here at a temp folder for each test, with no other test running.
-[CollectionDefinition(nameof(LogRepositoriesTests), DisableParallelization = true)]
-[Collection(nameof(LogRepositoriesTests))]
+// AnalysisLogRepository and BarRepository open AppPaths' files, pointed at a temp folder here.
+[Collection("ai-log-db")]
 public sealed class LogRepositoriesTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "aitrader-logs-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly DataHome _home = new();
     private readonly AnalysisLogRepository _repo = new();
     private readonly List<string> _errors = [];
 
     public LogRepositoriesTests()
     {
-        Directory.CreateDirectory(_dir);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
         _repo.Error += _errors.Add;
         _repo.EnsureCreated();
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
-    }
+    public void Dispose() => _home.Dispose();
 
     private static DateTime At(int minute) => new(2024, 3, 5, 8, minute, 0, DateTimeKind.Utc);
 
@@ -144,16 +134,19 @@ public sealed class LogRepositoriesTests : IDisposable
     [Fact]
     public void PromptStoreLoad_ImportsLegacyCustomSets_StripsTheOldContract_AndBacksUpTheOriginal()
     {
-        var db = Path.Combine(_dir, "prompts.db");
+        var db = Path.Combine(_home.Root, "prompts.db");
         _repo.EnsureCreated(db);
-        var legacy = Path.Combine(_dir, "Prompts");
+        var legacy = Path.Combine(_home.Root, "Prompts");
         Directory.CreateDirectory(Path.Combine(legacy, "sets", "m5-h1"));
+        // Kind is written by name in newer files and by number (0 = Base) in older ones.
         File.WriteAllText(Path.Combine(legacy, "sets.json"),
-            """[{"Id":"m5-h1","Name":"短线","Timeframes":"M5,H1","Template":"","Kind":"Custom"},{"Id":"base","Name":"默认","Timeframes":"","Template":"","Kind":"Base"}]""",
+            """[{"Id":"m5-h1","Name":"短线","Timeframes":"M5,H1","Template":"","Kind":"Custom"},{"Id":"base","Name":"默认","Timeframes":"","Template":"","Kind":0}]""",
             Encoding.UTF8);
         var original = "分析黄金\n【自动分析 K 线数据约定 v2】\n旧约定\n【数据约定结束】\n看 H1";
         File.WriteAllText(Path.Combine(legacy, "sets", "m5-h1", PromptStore.AnalysisFileName), original, Encoding.UTF8);
         File.WriteAllText(Path.Combine(legacy, "sets", "m5-h1", PromptStore.RiskFileName), "风控", Encoding.UTF8);
+        // A blank role file counts as missing.
+        File.WriteAllText(Path.Combine(legacy, "sets", "m5-h1", PromptStore.MonitorFileName), "  \n", Encoding.UTF8);
 
         var store = new PromptStore(legacy, "acc-1", db);
         var map = store.Load();
@@ -166,6 +159,7 @@ public sealed class LogRepositoriesTests : IDisposable
         Assert.Equal(PromptSetRepository.StableGuid("m5-h1"), row.SyncGuid);
         Assert.Equal(("分析黄金\n看 H1", "风控", (string?)null), (row.Analysis, row.Risk, row.Monitor));
         Assert.False(PromptSetFileMigration.HasLegacyTree(legacy));
+        Assert.True(File.Exists(Path.Combine(legacy, "sets.json.migrated")));
         Assert.Empty(new PromptStore(legacy, "acc-1", db).Load());
 
         using var conn = new SqliteConnection($"Data Source={db}");

@@ -1,49 +1,27 @@
 using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
 using AiTrader.Models;
 using AiTrader.Models.Logs;
 using AiTrader.Services;
 using AiTrader.Services.Data;
 using AiTrader.ViewModels.AiLog;
-using Microsoft.Data.Sqlite;
 
 namespace AiTrader.Tests.AiViewModels;
 
-/// <summary>
-/// The analysis log opens its database under AppPaths (the user's local data folder, from
-/// XDG_DATA_HOME here); these tests point it at a temp folder and so run alone.
-/// </summary>
-[CollectionDefinition("ai-log-db", DisableParallelization = true)]
-public sealed class AiLogDbCollection;
-
+/// <summary>The analysis log opens its database under AppPaths, pointed at a temp folder here.</summary>
 [Collection("ai-log-db")]
 public sealed class AiLogViewModelTests : IDisposable
 {
-    private readonly string _home = Path.Combine(Path.GetTempPath(), "aitrader-ailog-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly DataHome _home = new();
     private readonly AnalysisLogRepository _repo = new();
     private readonly List<string> _errors = [];
 
     public AiLogViewModelTests()
     {
-        // GetFolderPath answers only for a folder that exists.
-        Directory.CreateDirectory(_home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _home);
-        Assert.StartsWith(_home, AppPaths.AiLogsDbPath);
         _repo.Error += _errors.Add;
         _repo.EnsureCreated();
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldHome);
-        Directory.Delete(_home, true);
-    }
-
-    // The poller's timer cannot be made here; the view model only subscribes to its event.
-    private static TradeFailurePoller Poller() =>
-        (TradeFailurePoller)RuntimeHelpers.GetUninitializedObject(typeof(TradeFailurePoller));
+    public void Dispose() => _home.Dispose();
 
     [Fact]
     public async Task Log_PagesNewestFirst_FollowsNewRuns_AndRecordsTerminalFailures()
@@ -51,7 +29,7 @@ public sealed class AiLogViewModelTests : IDisposable
         for (var i = 0; i < 60; i++)
             _repo.InsertManualRun("XAUUSD", 1, $"q{i}", "a", "", $"c{i}", 0);
         _repo.InsertLayoutRun("XAUUSD", 1, "p", "r", "BUY", "入场 2000，0.01 手");
-        var vm = new AiLogViewModel(_repo, Poller());
+        var vm = new AiLogViewModel(_repo, Timerless.Bare<TradeFailurePoller>());
 
         await vm.RefreshAsync();
         Assert.Equal(AiLogViewModel.PageSize, vm.Runs.Count);

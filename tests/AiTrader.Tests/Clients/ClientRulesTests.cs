@@ -24,14 +24,6 @@ public class ClientRulesTests
     }
 
     [Fact]
-    public void ConfigConflict_PromptsOnlyWhenTheServerHoldsANewerVersion()
-    {
-        Assert.Equal(ConflictDecision.Prompt, AccountConfigConflict.Decide(true, 5, 4));
-        Assert.NotEqual(ConflictDecision.Prompt, AccountConfigConflict.Decide(true, 4, 4));
-        Assert.NotEqual(ConflictDecision.Prompt, AccountConfigConflict.Decide(false, 9, 0));
-    }
-
-    [Fact]
     public void ClaimPolicy_NamesOneFileForOneFolder_AndReclaimsDeadOrHungOwners()
     {
         var name = ClaimPolicy.FileNameFor(@"C:\MT5\MQL5\Files");

@@ -8,13 +8,14 @@ namespace AiTrader.Tests.CopyViewModels;
 
 /// <summary>
 /// Publishing a signal (J31) and stopping it from the publisher profile (J32), through the view
-/// models with the program's own clients, billing and mode gate; the server is a test handler.
+/// models with the program's own clients, billing and mode gate, for the branches the stand-in
+/// can't show (request order, a server that is down); the server is a test handler.
 /// </summary>
 public sealed class PublishingViewModelTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "aitrader-publish-" + Guid.NewGuid().ToString("N"));
 
-    private string _vipExpiresAt = "2000-01-01T00:00:00Z";
+    private const string VipExpiresAt = "2099-01-01T00:00:00Z";
     private bool _serverDown;
     private readonly StubServer _server;
     private readonly AppSettings _settings = new();
@@ -32,12 +33,11 @@ public sealed class PublishingViewModelTests : IDisposable
             ? StubServer.Json("""{"error":"暂时无法处理"}""", HttpStatusCode.ServiceUnavailable)
             : (req.Method.Method, req.RequestUri!.AbsolutePath) switch
             {
-                ("GET", "/api/account") => StubServer.Json($$"""{"balance":10,"vipExpiresAt":"{{_vipExpiresAt}}"}"""),
+                ("GET", "/api/account") => StubServer.Json($$"""{"balance":10,"vipExpiresAt":"{{VipExpiresAt}}"}"""),
                 ("GET", "/api/copy/my-publisher") => StubServer.Json("""{"publisherCustomerId":7,"nickname":"Alice","priceBullPerMonth":1000}"""),
                 ("PUT", "/api/copy/my-leaders") => StubServer.Json("""{"card":{"shareCode":"GOLD01","nickname":"Gold"},"mt5Account":5001}"""),
                 ("POST", "/api/copy/my-leaders/enabled") => StubServer.Json(
                     $$"""{"card":{"shareCode":"GOLD01"},"enabled":{{(body.Contains("\"enabled\":true") ? "true" : "false")}},"mt5Account":5001}"""),
-                ("PUT", "/api/copy/my-publisher") => StubServer.Json("""{"publisherCustomerId":7,"nickname":"Alice","priceBullPerMonth":1200}"""),
                 ("GET", "/api/copy/my-leaders") => StubServer.Json("""[{"card":{"shareCode":"GOLD01","nickname":"Gold"},"enabled":true,"mt5Account":5001}]"""),
                 _ => new HttpResponseMessage(HttpStatusCode.NotFound)
             });
@@ -63,7 +63,7 @@ public sealed class PublishingViewModelTests : IDisposable
     private List<string> Calls() => _server.Requests.Select(r => r.Request.Method.Method + " " + r.Request.RequestUri!.AbsolutePath).ToList();
 
     [Fact]
-    public async Task Publishing_StartsOnlyPastTheModeGateAndActivation_AndStopsOnTheServerFirst()
+    public async Task Publishing_StartsOnlyPastTheModeGate_SavesBeforeEnabling_AndShutdownWaitsForTheServer()
     {
         // Following is on: publishing is refused before anything is asked of the server.
         _gate.FollowActive = true;
@@ -71,17 +71,9 @@ public sealed class PublishingViewModelTests : IDisposable
         Assert.Equal(_gate.LeadBlockReason, Assert.Single(_blocked));
         Assert.Empty(_server.Requests);
 
-        // Following off but the account is not activated: refused after the billing refresh.
+        // The signal is saved (bound to the MT5 account), then enabled on the server, and only
+        // then does this terminal publish; following can no longer be switched on.
         _gate.FollowActive = false;
-        await _publish.TogglePublishAsync();
-        Assert.Equal(2, _blocked.Count);
-        Assert.Equal(["GET /api/account"], Calls());
-        Assert.False(_gate.LeadActive);
-
-        // Activated: the signal is saved (bound to the MT5 account), then enabled on the server,
-        // and only then does this terminal publish; following can no longer be switched on.
-        _vipExpiresAt = "2099-01-01T00:00:00Z";
-        _server.Requests.Clear();
         await _publish.TogglePublishAsync();
         Assert.Equal(["GET /api/account", "GET /api/copy/my-publisher", "PUT /api/copy/my-leaders", "POST /api/copy/my-leaders/enabled"], Calls());
         Assert.Contains("\"nickname\":\"Gold\"", _server.Requests[2].Body);
@@ -93,19 +85,10 @@ public sealed class PublishingViewModelTests : IDisposable
         _serverDown = true;
         Assert.NotNull(await _publish.StopForShutdownAsync());
         Assert.True(_gate.LeadActive && _local.LeadEnabled);
-
-        // Stop: the server is told first, then local publishing ends and following is allowed again.
-        _serverDown = false;
-        _server.Requests.Clear();
-        await _publish.TogglePublishAsync();
-        Assert.Equal(["POST /api/copy/my-leaders/enabled"], Calls());
-        Assert.Contains("\"enabled\":false", _server.Requests[0].Body);
-        Assert.False(_gate.LeadActive || _local.LeadEnabled);
-        Assert.True(_gate.CanEnableFollow);
     }
 
     [Fact]
-    public async Task ProfilePage_SavesOnlyAValidPrice_AndStoppingThisAccountsSignalEndsLocalPublishing()
+    public async Task ProfilePage_RefusesANegativePrice_AndStoppingThisAccountsSignalEndsLocalPublishing()
     {
         var navigated = new List<string>();
         var profile = new MyPublisherProfileViewModel(_api, navigated.Add, _ => Task.CompletedTask);
@@ -113,7 +96,6 @@ public sealed class PublishingViewModelTests : IDisposable
         profile.ProfileSaved += () => saved++;
         // Wired as the app wires it.
         profile.SignalStopped = _publish.OnSignalStopped;
-        _vipExpiresAt = "2099-01-01T00:00:00Z";
         await _publish.TogglePublishAsync();
         Assert.True(_gate.LeadActive);
 
@@ -127,23 +109,13 @@ public sealed class PublishingViewModelTests : IDisposable
         profile.SaveCommand.Execute(null);
         Assert.Empty(_server.Requests);
         Assert.Equal(0, saved);
-        profile.PriceText = "1200";
-        profile.SaveCommand.Execute(null);
-        await WaitUntil(() => saved == 1);
-        Assert.Contains("\"priceBullPerMonth\":1200", Assert.Single(_server.Requests).Body);
 
         // Stopping the signal of the MT5 account this terminal publishes from ends local publishing.
         profile.StopSignalCommand.Execute(row);
-        await WaitUntil(() => !_gate.LeadActive);
+        await Poll.UntilAsync(() => !_gate.LeadActive);
         Assert.False(_local.LeadEnabled);
         Assert.Contains(_server.Requests, r => r.Request.RequestUri!.AbsolutePath == "/api/copy/my-leaders/enabled"
             && r.Body.Contains("\"enabled\":false"));
         Assert.Empty(navigated);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
     }
 }

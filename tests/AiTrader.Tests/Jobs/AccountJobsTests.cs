@@ -9,7 +9,7 @@ namespace AiTrader.Tests.Jobs;
 /// <summary>
 /// The account jobs as App.OnStartup, the login window and the account page join them, run against the
 /// vendor-server stand-in: sign-in with the remembered password, password reset and change, the ledger,
-/// the startup reminders, the default prompt download, and the single instance.
+/// the startup reminders, the broadcast inbox, the default prompt download, and the single instance.
 /// </summary>
 [Collection("session")]
 public sealed class AccountJobsTests : IDisposable
@@ -152,6 +152,22 @@ public sealed class AccountJobsTests : IDisposable
 
         Assert.Equal(new PromptCatalogUpdate(true, true, null), prompts.ApplyCatalog([], settings));
         Assert.Equal(0, settings.Trading.PromptSetPk);
+    }
+
+    [Fact]
+    public async Task BroadcastInbox_ShowsTheServersMessages_AndAMessageMarkedReadStaysRead()
+    {
+        await using var server = await StandIn.StartAsync();
+        using var auth = new AuthApiClient(await server.SignUpAsync("bob", "13800000037"), new CredentialCrypto());
+
+        using var inbox = auth.CreateBroadcastInbox();
+        await inbox.RefreshAsync();
+        Assert.NotNull(inbox.Messages[0].PinUntilUtc);
+        var unread = inbox.Messages.First(m => !m.IsRead).Id;
+        Assert.True(await inbox.MarkReadAsync(unread));
+        using var again = auth.CreateBroadcastInbox();
+        await again.RefreshAsync();
+        Assert.True(again.Messages.Single(m => m.Id == unread).IsRead);
     }
 
     [Fact]

@@ -7,7 +7,6 @@ using AiTrader.Services.Mcp;
 using AiTrader.Tests.Mcp;
 using AiTrader.Tests.Server;
 using AiTrader.ViewModels;
-using Microsoft.Data.Sqlite;
 
 namespace AiTrader.Tests.Jobs;
 
@@ -25,31 +24,11 @@ namespace AiTrader.Tests.Jobs;
 public sealed class AiTradingJobsTests(StandInServer mt5) : IClassFixture<StandInServer>, IDisposable
 {
     private const string Symbol = "EURUSD";
-    private readonly string _home = CreateHome();
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly DataHome _home = new();
 
-    private static string CreateHome()
-    {
-        var home = Path.Combine(Path.GetTempPath(), "aitrader-aijobs-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        return home;
-    }
+    public void Dispose() => _home.Dispose();
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldHome);
-        Directory.Delete(_home, true);
-    }
-
-    private async Task<Mt5McpConnection> ConnectMt5Async()
-    {
-        var mcp = new Mt5McpConnection(() => new Mt5McpClient());
-        await mcp.ConnectAsync(new McpConfig { Endpoint = mt5.Endpoint, Key = StandInServer.Key, Symbol = Symbol });
-        Assert.True(mcp.IsConnected);
-        return mcp;
-    }
+    private Task<Mt5McpConnection> ConnectMt5Async() => mt5.ConnectAsync(Symbol);
 
     [Fact]
     public async Task ScheduledRound_Ai1IsRefusedForTheUnpaidAccount_AndAiOrdersCarryTheAiMagic_WhichAlonePassAi3()
@@ -107,23 +86,32 @@ public sealed class AiTradingJobsTests(StandInServer mt5) : IClassFixture<StandI
         Assert.Empty(pieces);
 
         // Turns stored and uploaded as RunAsync stores them (SyncService without the poller hooks App
-        // adds), then read back as the history list loads them.
+        // adds), with the first turn's image, then read back as the history list loads them.
         var repo = new AnalysisLogRepository();
         repo.EnsureCreated();
         repo.InsertManualRun("", 0, "那空单呢", "观望为主", "", "conv-1", 1);
-        repo.InsertManualRun("XAUUSD", 0, "黄金怎么看", "偏多", "", "conv-1", 0, "服务器行情");
-        var syncApi = new SyncApiClient(settings);
+        var first = repo.InsertManualRun("XAUUSD", 0, "黄金怎么看", "偏多", "", "conv-1", 0, "服务器行情")!;
+        using var syncApi = new SyncApiClient(settings);
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
+        var shot = await syncApi.UploadScreenshotAsync(first.ClientGuid, png, 0);
+        Assert.NotNull(shot);
+        repo.SaveImagePath(first.ClientGuid, 0, shot);
+        repo.UpdateScreenshotPath(first.ClientGuid, shot);
         await new SyncService(syncApi, repo).UploadPendingAsync();
         var conversation = Assert.Single(repo.RecentConversations());
         Assert.Equal(("黄金怎么看", 2), (conversation.FirstPrompt, conversation.TurnCount));
         var turns = repo.LoadConversation(conversation.ConversationId);
         Assert.Equal(["黄金怎么看", "那空单呢"], turns.Select(r => r.PromptText));
+        var (index, _) = Assert.Single(repo.LoadImageEntriesFor(turns[0]));
+        Assert.Equal(png, await syncApi.DownloadScreenshotAsync(turns[0].ClientGuid, index));
+        Assert.Equal(shot, Assert.Single((await syncApi.HistoryAsync(null, 1, 50))!.Analyses, a => a.ClientGuid == first.ClientGuid).ScreenshotPath);
 
         // Deleting a conversation removes each turn on the server and here, as DeleteConversationAsync does.
         foreach (var run in turns)
             Assert.True(await syncApi.DeleteAnalysisAsync(run.ClientGuid) && repo.DeleteRun(run.ClientGuid));
         Assert.Empty(repo.RecentConversations());
         Assert.Empty((await syncApi.HistoryAsync(null, 1, 50))!.Analyses);
+        Assert.Null(await syncApi.DownloadScreenshotAsync(first.ClientGuid, index));
     }
 
     [Fact]

@@ -1,15 +1,11 @@
 using System.Diagnostics;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using AiTrader.Models;
 using AiTrader.Services;
 using AiTrader.Services.Data;
 using AiTrader.Services.Mcp;
+using AiTrader.Tests.Mcp;
 using AiTrader.ViewModels;
 using AiTrader.Views.Controls;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
-using Mt5McpServer;
 
 namespace AiTrader.Tests.Jobs;
 
@@ -23,26 +19,19 @@ namespace AiTrader.Tests.Jobs;
 [Collection("ai-log-db")]
 public sealed class Mt5JobsTests : IAsyncLifetime
 {
-    private const string Key = "jobs-key";
-    private readonly string _home = Path.Combine(Path.GetTempPath(), "aitrader-mt5jobs-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly DataHome _home = new();
     private readonly string? _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly List<string> _log = [];
     private readonly AppSettings _settings = new();
-    private WebApplication? _standIn;
-    private string _endpoint = "";
+    private readonly StandInServer _standIn = new();
     private Mt5McpConnection _mcp = null!;
     private Mt5Bridge _mt5 = null!;
 
-    private string Terminal => Path.Combine(_home, "terminal");
+    private string Terminal => _standIn.Folder;
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _home);
-        _standIn = Mt5McpServerHost.Build("http://127.0.0.1:0", Key, Terminal);
-        await _standIn.StartAsync();
-        _endpoint = _standIn.Urls.First() + "/mcp";
+        await _standIn.InitializeAsync();
         // As App.OnStartup makes them.
         _mcp = new Mt5McpConnection(() => new Mt5McpClient { DiagnosticLog = _log.Add });
         _mcp.Error += _log.Add;
@@ -52,25 +41,15 @@ public sealed class Mt5JobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         _mcp.Dispose();
-        await _standIn!.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldData);
+        await _standIn.DisposeAsync();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
-        Directory.Delete(_home, true);
+        _home.Dispose();
     }
 
-    private McpConfig Config(string? symbol) => new() { Endpoint = _endpoint, Key = Key, Symbol = symbol };
+    private McpConfig Config(string? symbol) => _standIn.Config(symbol);
 
     private async Task ConnectAsync(string symbol = "EURUSD") =>
         Assert.True(await _mcp.ConnectAsync(Config(symbol)), string.Join("\n", _log));
-
-    /// <summary>StatusPoller's timer can't be made here; ReadNow needs only the bridge.</summary>
-    private static StatusPoller Poller(Mt5Bridge bridge)
-    {
-        var poller = (StatusPoller)RuntimeHelpers.GetUninitializedObject(typeof(StatusPoller));
-        typeof(StatusPoller).GetField("_bridge", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(poller, bridge);
-        return poller;
-    }
 
     private async Task<long> OpenAsync(double volume, long magic, string comment)
     {
@@ -103,25 +82,28 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         new McpConfigStore().Save(config);
         Assert.True((await _mcp.CheckTradingSetupAsync()).IsReady);
         // StartConnectedServices' first snapshot.
-        Assert.True(Poller(_mt5).ReadNow()!.PositionsAvailable);
+        Assert.True(Timerless.Poller(_mt5).ReadNow()!.PositionsAvailable);
 
         Assert.Single(Directory.GetFiles(Path.Combine(Terminal, "MQL5", "Scripts", "AiTrader"), "McpCalendarFollow_*.ex5"));
         Assert.Equal(["today.log"], Directory.GetFiles(logs).Select(Path.GetFileName));
         var saved = new McpConfigStore().Load();
-        Assert.Equal((_endpoint, Key, "EURUSD"), (saved.Endpoint, saved.Key, saved.Symbol));
-        Assert.Contains($"\"key\": \"{Key}\"", File.ReadAllText(AppPaths.McpConfigPath));
+        Assert.Equal((_standIn.Endpoint, StandInServer.Key, "EURUSD"), (saved.Endpoint, saved.Key, saved.Symbol));
+        Assert.Contains($"\"key\": \"{StandInServer.Key}\"", File.ReadAllText(AppPaths.McpConfigPath));
         page.Refresh();
-        Assert.Equal("已连接 · " + _endpoint, page.ConnectionStatusText);
+        Assert.Equal("已连接 · " + _standIn.Endpoint, page.ConnectionStatusText);
         Assert.Contains("账号 51234567", page.AccountText);
 
         page.SaveMcpKey("another-key");
         Assert.False(_mcp.IsConnected);
         Assert.True(_mcp.ManualDisconnect);
         Assert.Null(_mt5.FilesDir);
-        Assert.Null(Poller(_mt5).ReadNow());
+        Assert.Null(Timerless.Poller(_mt5).ReadNow());
         Assert.False(await _mcp.TryReconnectAsync());
+        // The next connect takes the saved key, which the terminal refuses.
         Assert.Equal("another-key", new McpConfigStore().Load().Key);
-        Assert.Equal("未连接 · " + _endpoint, page.ConnectionStatusText);
+        Assert.False(await _mcp.ConnectAsync(new McpConfigStore().Load()));
+        Assert.Contains(new McpUnauthorizedException().Message, _log);
+        Assert.Equal("未连接 · " + _standIn.Endpoint, page.ConnectionStatusText);
     }
 
     [Fact]
@@ -205,12 +187,12 @@ public sealed class Mt5JobsTests : IAsyncLifetime
     {
         // %APPDATA% is $XDG_CONFIG_HOME here. What stays Windows-only: launching terminal64.exe
         // (Mt5Launcher) and Mt5ConnectionService's wait for status.json, which builds a StatusPoller.
-        var appData = Directory.CreateDirectory(Path.Combine(_home, "appdata")).FullName;
+        var appData = Directory.CreateDirectory(Path.Combine(_home.Root, "appdata")).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
         string Terminal(char hash, long login)
         {
             var data = Path.Combine(appData, "MetaQuotes", "Terminal", new string(hash, 32));
-            var install = Directory.CreateDirectory(Path.Combine(_home, "MT5-" + hash)).FullName;
+            var install = Directory.CreateDirectory(Path.Combine(_home.Root, "MT5-" + hash)).FullName;
             File.WriteAllText(Path.Combine(install, "terminal64.exe"), "");
             var files = Directory.CreateDirectory(Path.Combine(data, "MQL5", "Files")).FullName;
             File.WriteAllText(Path.Combine(data, "origin.txt"), install + "\r\n");
@@ -246,7 +228,7 @@ public sealed class Mt5JobsTests : IAsyncLifetime
             var bridge = new Mt5Bridge(new AppSettings(), explicitBindingOnly: true);
             bridge.BindFilesDir(free);
             Assert.Equal(free, bridge.DetectFilesDir());
-            var status = Poller(bridge).ReadNow()!;
+            var status = Timerless.Poller(bridge).ReadNow()!;
             Assert.Equal((1001L, "XAUUSD", true), (status.Account.Login, status.Symbol, status.PositionsAvailable));
             // A second AiTrader sees the folder as taken until this one lets it go.
             var ownClaim = Path.Combine(AppPaths.ClaimsDir, ClaimPolicy.FileNameFor(free));
@@ -268,7 +250,7 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         _settings.RiskControl.DailyMaxLossUsd = 100;
         var repo = new AnalysisLogRepository();
         repo.EnsureCreated();
-        var poller = Poller(_mt5);
+        var poller = Timerless.Poller(_mt5);
         var guard = new RiskGuard(_settings, repo, poller);
         var writer = new TradeFlagWriter(_mt5);
         // An AI-1 order as the scheduler writes it, and a position of the user's own.
@@ -335,7 +317,7 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         await ConnectAsync();
         long layout = await OpenAsync(0.1, _settings.Trading.MagicNumber, "AI Layout");
         long ai = await OpenAsync(0.1, TradeFlagWriter.DefaultAiMagic, "AI Order conf=80");
-        var snap = Poller(_mt5).ReadNow()!;
+        var snap = Timerless.Poller(_mt5).ReadNow()!;
 
         // The command CloseCurrentPositionAsync writes (MainViewModel itself owns a DispatcherTimer).
         var cmd = new TradeCommand
@@ -358,7 +340,7 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         symbol.Set("EURUSD");
         var cache = new ServerMarketCache();
         using var api = new MarketDataApiClient(_settings);
-        var sync = new MarketDataSyncService(api, new EaMarketDataCollector(_mt5, Poller(_mt5)), cache, symbol, true);
+        var sync = new MarketDataSyncService(api, new EaMarketDataCollector(_mt5, Timerless.Poller(_mt5)), cache, symbol, true);
         sync.Start();
         try { await sync.WaitForFreshBatchAsync("EURUSD", CancellationToken.None); }
         finally { sync.Stop(); }
@@ -375,9 +357,13 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         new AnalysisLogRepository().EnsureCreated();
         var repo = new ChartIndicatorRepository();
         string scope = KLineViewModel.BuildIndicatorScope(batch.SourceId, "EURUSD"), account = "u|51234567";
-        int start = bars.Count - 75, last = bars.Count - 1;
+        // The stand-in's prices follow the clock, so the newest 75-bar viewport with a trend line
+        // is taken, moving back 25 bars at a time.
+        int start = bars.Count - 75;
         var lines = TrendLines.Detect(bars, start, 75);
+        for (; lines.Count == 0 && start >= 25; lines = TrendLines.Detect(bars, start, 75)) start -= 25;
         Assert.NotEmpty(lines);
+        int last = start + 74;
         var geometry = new IndicatorGeometryDto
         {
             Lines = lines.Select(l => IndicatorGeometry.FromTrendLine(l, bars, Math.Max(start, Math.Min(l.StartIndex, l.EndIndex)), last)).ToList()

@@ -1,15 +1,11 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using AiTrader.Models;
 using AiTrader.Models.Logs;
 using AiTrader.Services;
 using AiTrader.Services.Data;
 using AiTrader.Services.Mcp;
+using AiTrader.Tests.Mcp;
 using AiTrader.Tests.Server;
 using AiTrader.ViewModels;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
-using Mt5McpServer;
 using UglyToad.PdfPig;
 
 namespace AiTrader.Tests.Jobs;
@@ -18,71 +14,28 @@ namespace AiTrader.Tests.Jobs;
 /// Journal and MT5 history sync, closed-order history, market data and account config, run through the
 /// program's classes joined as App.OnStartup joins them, against the server and MT5 terminal stand-ins.
 /// </summary>
-// The journal databases sit under $XDG_DATA_HOME, pointed at a temp folder for each test.
-[Collection(nameof(AiLogs.LogRepositoriesTests))]
+[Collection("ai-log-db")]
 public sealed class RecordsAndSettingsJobsTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "aitrader-jobs-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly DataHome _home = new();
 
-    public RecordsAndSettingsJobsTests() => Home("first");
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    /// <summary>Points the program's data folder at a machine of its own.</summary>
-    private void Home(string machine)
-    {
-        var home = Path.Combine(_dir, machine);
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-    }
-
-    // StatusPoller and AnalysisScheduler make DispatcherTimers, which can't be made here: they are made
-    // without their constructors, and a poller "tick" is its own OnTick.
-    private static T Bare<T>() => (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
-
-    private static StatusPoller Poller(Mt5Bridge mt5)
-    {
-        var poller = Bare<StatusPoller>();
-        typeof(StatusPoller).GetField("_bridge", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(poller, mt5);
-        return poller;
-    }
-
-    private static void Tick(StatusPoller poller) =>
-        typeof(StatusPoller).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(poller, [null, EventArgs.Empty]);
-
-    private static async Task Until(Func<Task<bool>> done, Action? step = null)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!await done() && DateTime.UtcNow < deadline)
-        {
-            step?.Invoke();
-            await Task.Delay(100);
-        }
-        Assert.True(await done());
-    }
-
-    private static Task Until(Func<bool> done, Action? step = null) => Until(() => Task.FromResult(done()), step);
+    public void Dispose() => _home.Dispose();
 
     /// <summary>The MT5 terminal stand-in on a free port, and the program's connection to it.</summary>
-    private sealed class Terminal(WebApplication app) : IAsyncDisposable
+    private sealed class Terminal : IAsyncDisposable
     {
+        private readonly StandInServer _server = new();
+
         public Mt5McpConnection Mcp { get; } = new(() => new Mt5McpClient());
 
-        public static async Task<Terminal> StartAsync(string folder)
+        public static async Task<Terminal> StartAsync()
         {
-            var app = Mt5McpServerHost.Build("http://127.0.0.1:0", "key", folder);
-            await app.StartAsync();
-            return new Terminal(app);
+            var terminal = new Terminal();
+            await terminal._server.InitializeAsync();
+            return terminal;
         }
 
-        public async Task ConnectAsync(string symbol) =>
-            Assert.True(await Mcp.ConnectAsync(new McpConfig { Endpoint = app.Urls.First() + "/mcp", Key = "key", Symbol = symbol }));
+        public async Task ConnectAsync(string symbol) => Assert.True(await Mcp.ConnectAsync(_server.Config(symbol)));
 
         public long Login => Mcp.Snapshot!.Account.Login;
 
@@ -105,7 +58,7 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         public async ValueTask DisposeAsync()
         {
             Mcp.Dispose();
-            await app.DisposeAsync();
+            await _server.DisposeAsync();
         }
     }
 
@@ -114,11 +67,11 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
     {
         await using var server = await StandIn.StartAsync();
         var settings = await server.SignUpAsync("jo", "13800000061");
-        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        await using var terminal = await Terminal.StartAsync();
         await terminal.ConnectAsync("EURUSD");
         var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
-        var poller = Poller(mt5);
-        var scheduler = Bare<AnalysisScheduler>();
+        var poller = Timerless.Poller(mt5);
+        var scheduler = Timerless.Bare<AnalysisScheduler>();
         var repo = new AnalysisLogRepository();
         repo.EnsureCreated();
         var fills = new TradeFillDetector(poller, scheduler);
@@ -137,27 +90,27 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         });
         var live = await terminal.OpenAsync(0.2);
         offline.ArmOnce();
-        Tick(poller);
-        await Until(() => repo.OpenTradesWithoutClose(terminal.Login).All(t => t.Ticket != earlier));
+        Timerless.Tick(poller);
+        await Poll.UntilAsync(() => repo.OpenTradesWithoutClose(terminal.Login).All(t => t.Ticket != earlier));
         await terminal.CloseAsync(live);
 
         using var reader = new SyncApiClient(settings);
         SyncHistoryResponse? stored = null;
-        await Until(async () => (stored = await reader.HistoryAsync(null, 1, 50))!.Closes.Count == 2, () => Tick(poller));
+        await Poll.UntilAsync(async () => (stored = await reader.HistoryAsync(null, 1, 50))!.Closes.Count == 2, () => Timerless.Tick(poller));
         Assert.Equal([earlier, live], stored!.Trades.Select(t => t.Ticket).Order());
         Assert.Equal([(earlier, "OFFLINE"), (live, "MANUAL")], stored.Closes.Select(c => (c.Ticket, c.CloseReason)).Order());
         Assert.All(stored.Closes, c => Assert.True(c.ClosePrice > 0 && c.RealizedProfit is not null && c.TradeGuid is not null));
 
         // A second machine: the history dialog's sync button downloads both, and its export writes them.
-        Home("second");
+        _home.Use("second");
         var second = new AnalysisLogRepository();
         second.EnsureCreated();
         using var download = new SyncService(new SyncApiClient(settings), second);
         var history = new HistoryOrdersViewModel(second, terminal.Login, download.DownloadOnceAsync, second.ListClosedOrderMt5Accounts());
         Assert.True(history.IsEmpty);
         history.SyncCommand.Execute(null);
-        await Until(() => !history.IsSyncing && history.TotalCount == 2);
-        var pdf = Path.Combine(_dir, "history.pdf");
+        await Poll.UntilAsync(() => !history.IsSyncing && history.TotalCount == 2);
+        var pdf = Path.Combine(_home.Root, "history.pdf");
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         history.ExportRequested += (rows, from, to, account) => HistoryOrdersPdfExporter.Export(pdf, rows, account, from, to, DateTime.Now);
         history.ExportCommand.Execute(null);
@@ -173,12 +126,12 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
     {
         await using var server = await StandIn.StartAsync();
         var settings = await server.SignUpAsync("kim", "13800000062");
-        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        await using var terminal = await Terminal.StartAsync();
         var repo = new AnalysisLogRepository();
         repo.EnsureCreated();
         var syncApi = new SyncApiClient(settings);
         var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
-        var poller = Poller(mt5);
+        var poller = Timerless.Poller(mt5);
         var log = new List<string>();
         // Made before the first connect, as App.OnStartup makes them.
         using var history = new Mt5HistorySyncService("kim", terminal.Mcp, syncApi);
@@ -189,11 +142,11 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         var ticket = await terminal.OpenAsync(0.1);
         await terminal.CloseAsync(ticket);
 
-        Tick(poller);
+        Timerless.Tick(poller);
         await history.FirstConnectedAsync();
 
         var account = server.State.Users.Single().Accounts[terminal.Login];
-        await Until(() => account.Profile is not null && account.Balance is not null);
+        await Poll.UntilAsync(() => account.Profile is not null && account.Balance is not null);
         Assert.Equal(("AiTrader-StandIn", (double?)100, "USD"), (account.Profile!.Server, account.Profile.Leverage, account.Balance!.Currency));
         Assert.True(Assert.Single(account.History.Values).PositionId > 0, string.Join("\n", log));
         var row = Assert.Single(repo.QueryRealtimeClosedOrders(terminal.Login, null, null, 1, 20).Rows);
@@ -206,14 +159,14 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
     {
         await using var server = await StandIn.StartAsync();
         var settings = await server.SignUpAsync("lu", "13800000063");
-        await using var terminal = await Terminal.StartAsync(Path.Combine(_dir, "mt5"));
+        await using var terminal = await Terminal.StartAsync();
         await terminal.ConnectAsync("XAUUSD");
         var mt5 = new Mt5Bridge(settings, true, terminal.Mcp);
         using var api = new MarketDataApiClient(settings);
-        var cache = new ServerMarketCache(Path.Combine(_dir, "bars.db"));
+        var cache = new ServerMarketCache(Path.Combine(_home.Root, "bars.db"));
         var symbol = new CurrentMarketSymbol();
         symbol.Set("XAUUSD");
-        var sync = new MarketDataSyncService(api, new EaMarketDataCollector(mt5, Poller(mt5)), cache, symbol, true);
+        var sync = new MarketDataSyncService(api, new EaMarketDataCollector(mt5, Timerless.Poller(mt5)), cache, symbol, true);
         var errors = new List<string>();
         sync.Error += errors.Add;
         try
@@ -224,12 +177,12 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
             Assert.Equal(EaMarketDataCollector.SourceId, local.SourceId);
             Assert.Null(cache.ReadHistoryCoverage(local, "M1"));   // history waits for the first render
             sync.EnableHistory();
-            await Until(() => cache.ReadHistoryCoverage(local, "M1") is not null);
+            await Poll.UntilAsync(() => cache.ReadHistoryCoverage(local, "M1") is not null);
 
             terminal.Mcp.Disconnect();
-            await Until(() => cache.ReadBatch("XAUUSD")!.SourceId != EaMarketDataCollector.SourceId && sync.IsReady("XAUUSD"));
+            await Poll.UntilAsync(() => cache.ReadBatch("XAUUSD")!.SourceId != EaMarketDataCollector.SourceId && sync.IsReady("XAUUSD"));
             var remote = cache.ReadBatch("XAUUSD")!;
-            await Until(() => cache.ReadHistoryCoverage(remote, "M5") is not null);
+            await Poll.UntilAsync(() => cache.ReadHistoryCoverage(remote, "M5") is not null);
             Assert.True(cache.ReadHistoryCoverage(remote, "M5")!.Value.From < remote.Timeframes[0].Bars[0].OpenTime, string.Join("\n", errors));
         }
         finally
@@ -244,10 +197,12 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         await using var server = await StandIn.StartAsync();
         var settings = await server.SignUpAsync("mo", "13800000064");
         using var client = new AccountConfigApiClient(settings);
-        Assert.False((await client.MetaAsync(1001))!.Exists);
+        var none = await client.MetaAsync(1001);
+        Assert.False(none!.Exists);
+        Assert.NotEqual(ConflictDecision.Prompt, AccountConfigConflict.Decide(none.Exists, none.Version, 0));
 
         // The first machine saves the account's settings and uploads them at exit (App.Cleanup).
-        var first = new AccountConfigStore(Path.Combine(_dir, "first-accounts"));
+        var first = new AccountConfigStore(Path.Combine(_home.Root, "first-accounts"));
         first.Activate("mo", 1001);
         settings.RiskControl.DailyMaxTrades = 7;
         settings.Trading.Volume = 0.3;
@@ -257,7 +212,7 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
 
         // The second machine binds the login (App.onboardConfigSyncAsync) and takes the server's copy.
         var local = new AppSettings();
-        var second = new AccountConfigStore(Path.Combine(_dir, "second-accounts"));
+        var second = new AccountConfigStore(Path.Combine(_home.Root, "second-accounts"));
         second.Activate("mo", 1001);
         second.LoadInto(local);
         var meta = await client.MetaAsync(1001);

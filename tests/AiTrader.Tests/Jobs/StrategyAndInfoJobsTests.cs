@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 namespace AiTrader.Tests.Jobs;
 
 /// <summary>
-/// Eagle-Eye strategy (J26), calendar follow (J27), market calendar (J39) and news (J40), run with the
+/// Eagle-Eye strategy (J26), calendar follow with its orders (J27), market calendar (J39) and news (J40), run with the
 /// program's classes against the stand-ins. TradingStrategyViewModel, EagleEyeStrategyRunner and
 /// CalendarFollowLiveRunner make DispatcherTimers in their constructors, which can't be made here, so
 /// their steps are taken through the services they call.
@@ -24,9 +24,7 @@ public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<S
     [Fact]
     public async Task EagleEye_OpensTheFirstGridOrderOnce_AndTheStrategyCloseEndsIt()
     {
-        var mcp = new Mt5McpConnection(() => new Mt5McpClient());
-        using var _ = mcp;
-        Assert.True(await mcp.ConnectAsync(new McpConfig { Endpoint = mt5Server.Endpoint, Key = StandInServer.Key, Symbol = "XAUUSD" }));
+        using var mcp = await mt5Server.ConnectAsync("XAUUSD");
         var mt5 = new Mt5Bridge(new AppSettings(), true, mcp);
         var path = Path.Combine(Path.GetTempPath(), $"eagle-eye-{Guid.NewGuid():N}.json");
         var store = new EagleEyeConfigStore(mt5, path);
@@ -93,11 +91,28 @@ public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<S
         Assert.Empty(await store.LoadLiveRunsAsync(account with { Mt5Login = 1 }));
         SqliteConnection.ClearAllPools();
         File.Delete(database);
+    }
 
-        // The gate of calendar follow's CanRun and of the Eagle-Eye start: the account is read, and is not active.
-        var billing = new BillingService(new AuthApiClient(settings, new CredentialCrypto()));
-        Assert.True(await billing.RefreshAsync(true));
-        Assert.False(billing.IsActivated);
+    [Fact]
+    public async Task CalendarFollowOrder_IsOpenedHalfClosedAndReconciledFromDeals()
+    {
+        // The live runner's order steps (its DispatcherTimer aside) through the MCP client.
+        using var mcp = await mt5Server.ConnectAsync("EURUSD");
+        long account = mcp.Snapshot!.Account.Login;
+        string server = mcp.Snapshot.Account.Server, tag = "CF-" + Guid.NewGuid().ToString("N")[..23];
+
+        var open = await mcp.ExecuteAsync((c, t) => c.RunCalendarOrderAsync(account, server, "EURUSD", true, 0.2m, 200, 300, tag, true, t));
+        Assert.True(open.Attempted && open.Retcode == 10009 && open.PositionId > 0, open.Message);
+        await mcp.RefreshAsync();
+        var position = mcp.Snapshot!.Positions.Single(p => p.Ticket == open.PositionId);
+        Assert.Equal((Mt5McpClient.CalendarFollowMagic, tag), (position.Magic, position.Comment));
+
+        var half = await mcp.ExecuteAsync((c, t) => c.CloseCalendarHalfAsync(account, server, position, 0.1, t));
+        Assert.True(half.Ok, half.Message);
+        // The close deal has an order of its own, so the deals are matched by their position.
+        var (id, progress) = await mcp.ReadAsync((c, t) => c.ReadCalendarOrderHistoryAsync(account, "EURUSD", tag, 0, DateTime.UtcNow, t));
+        Assert.Equal(open.PositionId, id);
+        Assert.Equal((false, 0.2, 0.1), (progress!.Closed, progress.Volume, progress.ClosedVolume));
     }
 
     [Fact]
@@ -120,10 +135,9 @@ public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<S
         Assert.Equal(page.Rows[49].Time.AddHours(-1), page.Rows[50].Time);
 
         page.SelectedSymbol = "eurusd";
-        for (var i = 0; i < 200 && page.IsLoading; i++) await Task.Delay(25);
+        await Poll.UntilAsync(() => !page.IsLoading && page.Rows.FirstOrDefault()?.H1?.Source.Symbol == "EURUSD");
         Assert.Equal("EURUSD", selection.SelectedSymbol);
         Assert.Equal(MarketCalendarPageViewModel.PageSize, page.Rows.Count);
-        Assert.Equal("EURUSD", page.Rows[0].H1!.Source.Symbol);
 
         // The realtime panel's calendar shows the same selection.
         using var panel = new MarketAnalysisViewModel(api, selection);

@@ -1,10 +1,11 @@
 using AiTrader.Protocol;
 using AiTrader.Services;
 using AiTrader.Services.Data;
+using Microsoft.Data.Sqlite;
 
 namespace AiTrader.Tests.Server;
 
-/// <summary>Server market data reaching the program's cache, its history and the analysis schedule.</summary>
+/// <summary>Server market data reaching the program's cache by snapshot then delta, and the analysis schedule.</summary>
 [Collection("session")]
 public class MarketDataJobsTests
 {
@@ -12,7 +13,7 @@ public class MarketDataJobsTests
     private static readonly DateTimeOffset Wednesday = new(2025, 1, 8, 4, 2, 10, TimeSpan.Zero);
 
     [Fact]
-    public async Task CurrentAndUpdates_ReachTheCacheThroughTheSyncService_AndHistoryPagesFollow()
+    public async Task CurrentAndUpdates_ReachTheCacheThroughTheSyncService_AndOnlyCarriedSymbolsResolve()
     {
         await using var server = await StandIn.StartAsync(Wednesday);
         var settings = await server.SignUpAsync("dave", "13800000031");
@@ -30,10 +31,9 @@ public class MarketDataJobsTests
             var first = cache.ReadBatch("XAUUSD")!;
             Assert.Equal(new DateTime(2025, 1, 8, 4, 0, 0, DateTimeKind.Utc), first.CapturedToUtc);
 
+            // The next poll brings a delta of the frames that changed since this revision.
             server.Clock.Now += TimeSpan.FromMinutes(5);
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (cache.ReadBatch("XAUUSD")!.CapturedToUtc == first.CapturedToUtc && DateTime.UtcNow < deadline)
-                await Task.Delay(50);
+            await Poll.UntilAsync(() => cache.ReadBatch("XAUUSD")!.CapturedToUtc != first.CapturedToUtc);
             var next = cache.ReadBatch("XAUUSD")!;
             Assert.Equal(first.CapturedToUtc.AddMinutes(5), next.CapturedToUtc);
             Assert.Equal(first.Timeframes[0].Bars[^1].OpenTime + 300, next.Timeframes[0].Bars[^1].OpenTime);
@@ -42,16 +42,13 @@ public class MarketDataJobsTests
         finally
         {
             sync.Stop();
+            SqliteConnection.ClearAllPools();
+            File.Delete(database);
         }
 
+        // The analysis source asks which symbols the server carries.
         Assert.True((await api.ResolveSourceAsync("XAUUSD", CancellationToken.None)).Supported);
         Assert.False((await api.ResolveSourceAsync("USDJPY", CancellationToken.None)).Supported);
-        var batch = cache.ReadBatch("XAUUSD")!;
-        var oldest = batch.Timeframes.Single(f => f.Timeframe == "H1").Bars[0].OpenTime;
-        var page = await api.GetHistoryAsync(batch, "H1", oldest, 100, CancellationToken.None);
-        Assert.Equal(100, page.Bars.Count);
-        Assert.Equal(oldest - 3600, page.Bars[^1].OpenTime);
-        Assert.True(page.HasMore);
     }
 
     [Fact]

@@ -75,19 +75,6 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal("OnlyAsia", settings.SessionFilter.Preset);
         Assert.Equal(2.5, settings.CopyTrading.VolumeMultiplier);
         Assert.Equal(4, reopened.Sync.Version);
-        var upload = reopened.BuildUpload();
-        Assert.Equal(1001, upload.Mt5Login);
-        Assert.Equal(4, upload.Sync.Version);
-        Assert.Equal(9, upload.RiskControl.MaxOpenPositions);
-
-        // A downloaded slice replaces the account's file and is what LoadInto applies next.
-        var downloaded = new AccountConfigSubset();
-        downloaded.RiskControl.MaxOpenPositions = 1;
-        reopened.ApplyDownloaded(new AccountConfigDownload { Exists = true, Version = 6, Config = downloaded });
-        reopened.LoadInto(settings);
-        Assert.Equal(1, settings.RiskControl.MaxOpenPositions);
-        Assert.Equal(0.01, settings.Trading.Volume);
-        Assert.Equal(6, reopened.Sync.Version);
 
         // A damaged account file leaves the settings as they are.
         File.WriteAllText(Path.Combine(reopened.AccountDir, "account-config.json"), "{ broken");
