@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using AiTrader.Protocol;
 using AiTrader.Services;
 using Microsoft.Data.Sqlite;
 
@@ -76,4 +77,36 @@ public static class Timerless
     /// <summary>One tick of the poller's timer.</summary>
     public static void Tick(StatusPoller poller) =>
         typeof(StatusPoller).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(poller, [null, EventArgs.Empty]);
+}
+
+/// <summary>An AI relay that answers from a queue of replies (streamed in one piece) and records each call.</summary>
+public sealed class FakeRelay(params string[] replies) : IAiChatRelay
+{
+    private readonly Queue<string> _replies = new(replies);
+
+    /// <summary>The candles a server-side market reply brings back.</summary>
+    public string? MarketJson { get; set; }
+
+    public List<(string Role, string Kind, object[] Messages)> Calls { get; } = [];
+
+    public Task<string> ChatAsync(string role, string kind, object[] messages, string responseFormat, string? note, CancellationToken ct)
+    {
+        Calls.Add((role, kind, messages));
+        return Task.FromResult(_replies.Dequeue());
+    }
+
+    public Task<string> ChatStreamAsync(string role, string kind, object[] messages, string responseFormat, string? note,
+        Action<string> onDelta, CancellationToken ct)
+    {
+        var reply = ChatAsync(role, kind, messages, responseFormat, note, ct).Result;
+        onDelta(reply);
+        return Task.FromResult(reply);
+    }
+
+    public Task<AiMarketReply> ChatWithMarketAsync(string role, object[] messages, AiMarketRequest market,
+        CancellationToken ct)
+    {
+        Calls.Add((role, "auto", messages));
+        return Task.FromResult(new AiMarketReply(_replies.Dequeue(), MarketJson));
+    }
 }

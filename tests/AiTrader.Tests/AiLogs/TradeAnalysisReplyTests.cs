@@ -7,25 +7,6 @@ namespace AiTrader.Tests.AiLogs;
 
 public class TradeAnalysisReplyTests
 {
-    private sealed class FakeRelay(params string[] replies) : IAiChatRelay
-    {
-        private readonly Queue<string> _replies = new(replies);
-        public string? MarketJson { get; set; }
-        public List<object[]> Sent { get; } = [];
-
-        public Task<string> ChatAsync(string role, string kind, object[] messages, string responseFormat, string? note, CancellationToken ct)
-        {
-            Sent.Add(messages);
-            return Task.FromResult(_replies.Dequeue());
-        }
-
-        public Task<string> ChatStreamAsync(string role, string kind, object[] messages, string responseFormat, string? note, Action<string> onDelta, CancellationToken ct)
-            => throw new NotSupportedException();
-
-        public Task<AiMarketReply> ChatWithMarketAsync(string role, object[] messages, AiMarketRequest market, CancellationToken ct)
-            => Task.FromResult(new AiMarketReply(_replies.Dequeue(), MarketJson));
-    }
-
     private static AnalysisMarketSnapshot Market(string source, string symbol = "XAUUSD")
     {
         var t = new DateTime(2024, 3, 5, 8, 0, 0, DateTimeKind.Utc);
@@ -54,7 +35,7 @@ public class TradeAnalysisReplyTests
         // A stop or target under 500 points is raised to 500; the local market goes in before the last user turn.
         Assert.Equal((TradeDecision.Buy, 72, 500, 800, "突破"), (buy.Decision, buy.Confidence, buy.StopLossPoints, buy.TakeProfitPoints, buy.Reason));
         Assert.Equal((2021.5, (double?)null), (buy.ShortTermSupport, buy.ShortTermResistance));
-        Assert.StartsWith(TradeAnalysisAiClient.MarketPrefix, JsonSerializer.SerializeToNode(relay.Sent[0][^1])!["content"]!.GetValue<string>());
+        Assert.StartsWith(TradeAnalysisAiClient.MarketPrefix, JsonSerializer.SerializeToNode(relay.Calls[0].Messages[^1])!["content"]!.GetValue<string>());
 
         // HOLD never keeps the model's confidence; a missing stop stays unset.
         var hold = await client.AnalyzeAsync(local, CancellationToken.None);

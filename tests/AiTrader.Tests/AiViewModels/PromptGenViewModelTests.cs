@@ -17,36 +17,16 @@ public sealed class PromptGenViewModelTests : IDisposable
         File.Delete(_db);
     }
 
-    /// <summary>Answers the relay with a reply in the generator's output format.</summary>
-    private sealed class Relay : IAiChatRelay
-    {
-        public List<(string Role, string Kind)> Calls { get; } = [];
-
-        public Task<string> ChatAsync(string role, string kind, object[] messages, string responseFormat, string? note, CancellationToken ct)
-            => throw new NotSupportedException();
-
-        public Task<string> ChatStreamAsync(string role, string kind, object[] messages, string responseFormat, string? note,
-            Action<string> onDelta, CancellationToken ct)
-        {
-            Calls.Add((role, kind));
-            const string reply = "【AI分析提示词】\n分析正文\n【AI风控提示词】\n风控正文\n【AI持仓监控提示词】\n监控正文";
-            onDelta(reply);
-            return Task.FromResult(reply);
-        }
-    }
-
     [Fact]
     public async Task Generation_IsRefusedUnlessTheBillingRefreshShowsThePrice_ThenSavesACloneSet()
     {
         using (var ctx = new AppDbContext(_db)) ctx.Database.EnsureCreated();
-        var settings = new AppSettings();
-        settings.Auth.BaseUrl = "http://server.test/";
-        settings.Auth.Token = "T1";
         var account = StubServer.Json("", HttpStatusCode.InternalServerError);
-        var server = new StubServer((_, _) => account);
-        var billing = new BillingService(new AuthApiClient(settings, new CredentialCrypto(), server));
+        var (auth, settings, server) = StubServer.Auth((_, _) => account);
+        var billing = new BillingService(auth);
         var prompts = new PromptStore(Path.Combine(Path.GetTempPath(), "none"), "alice", _db);
-        var relay = new Relay();
+        // A reply in the generator's output format.
+        var relay = new FakeRelay("【AI分析提示词】\n分析正文\n【AI风控提示词】\n风控正文\n【AI持仓监控提示词】\n监控正文");
         var errors = new List<string>();
         var vm = new PromptGenViewModel(new TradeAnalysisAiClient(prompts, relay, settings), prompts, errors.Add, billing);
         var created = new List<int>();
@@ -69,7 +49,8 @@ public sealed class PromptGenViewModelTests : IDisposable
 
         account = StubServer.Json("""{"balance":5,"promptGeneratePrice":0.10}""");
         await vm.GenerateAsync();
-        Assert.Equal(("ai1", "prompt"), Assert.Single(relay.Calls));
+        var call = Assert.Single(relay.Calls);
+        Assert.Equal(("ai1", "prompt"), (call.Role, call.Kind));
         var set = Assert.Single(prompts.ListSets());
         Assert.Equal(set.Id, Assert.Single(created));
         Assert.Equal(("Custom", true, "M5,M15,H1,H4"), (set.Kind, set.IsCloneAnalyst, set.Timeframes));

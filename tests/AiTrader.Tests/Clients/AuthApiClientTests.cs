@@ -8,21 +8,11 @@ namespace AiTrader.Tests.Clients;
 [Collection("session")]
 public class AuthApiClientTests
 {
-    private static (AuthApiClient Client, AppSettings Settings, StubServer Server) Create(
-        Func<HttpRequestMessage, string, HttpResponseMessage> answer, string? token = "T1")
-    {
-        var settings = new AppSettings();
-        settings.Auth.BaseUrl = "http://server.test/";
-        settings.Auth.Token = token;
-        var server = new StubServer(answer);
-        return (new AuthApiClient(settings, new CredentialCrypto(), server), settings, server);
-    }
-
     [Fact]
     public async Task Login_PostsTheCredentials_KeepsTheToken_AndARefusalIsNoSessionEnd()
     {
         var session = StubServer.WatchSession();
-        var (client, settings, server) = Create((req, body) =>
+        var (client, settings, server) = StubServer.Auth((req, body) =>
             JsonDocument.Parse(body).RootElement.GetProperty("password").GetString() == "right"
                 ? StubServer.Json("""{"token":"T2","username":"alice","expiresAtUtc":"2030-01-01T00:00:00Z","mustChangePassword":true}""")
                 : StubServer.Json("""{"error":"用户名或密码错误"}""", HttpStatusCode.Unauthorized), token: null);
@@ -37,10 +27,10 @@ public class AuthApiClientTests
         Assert.Null(request.Headers.Authorization);
         Assert.Equal("alice", JsonDocument.Parse(body).RootElement.GetProperty("username").GetString());
 
-        settings.Auth.Token = null;
+        settings.Auth.Token = "";
         (ok, result, error) = await client.LoginAsync("alice", "wrong");
         Assert.Equal((false, null, "用户名或密码错误"), (ok, result, error));
-        Assert.Null(settings.Auth.Token);
+        Assert.Equal("", settings.Auth.Token);
         Assert.Empty(session);
     }
 
@@ -49,7 +39,7 @@ public class AuthApiClientTests
     {
         var session = StubServer.WatchSession();
         var status = HttpStatusCode.OK;
-        var (client, _, server) = Create((_, _) => StubServer.Json(
+        var (client, _, server) = StubServer.Auth((_, _) => StubServer.Json(
             """{"balance":-3.5,"vipExpiresAt":"2030-01-01T00:00:00Z","freeManualPerDay":3,"canSwitchDistributor":true}""", status));
 
         var info = await client.GetAccountAsync();
@@ -71,7 +61,7 @@ public class AuthApiClientTests
     [Fact]
     public async Task ActivationAndRecharge_CarryOnlyTheServersAnswer()
     {
-        var (client, _, server) = Create((req, _) => req.RequestUri!.AbsolutePath switch
+        var (client, _, server) = StubServer.Auth((req, _) => req.RequestUri!.AbsolutePath switch
         {
             "/api/account/activate" => StubServer.Json("""{"error":"激活码无效或已使用"}""", HttpStatusCode.BadRequest),
             "/api/account/renew" => StubServer.Json("""{"vipExpiresAt":"2030-02-01T00:00:00Z"}"""),
@@ -97,7 +87,7 @@ public class AuthApiClientTests
     public async Task ChatStream_HandsOnEachPieceAsItArrives_AndACutStreamIsAnError()
     {
         var stream = "data: {\"delta\":\"多\"}\n\ndata: {\"delta\":\"头\"}\n\ndata: [DONE]\n\n";
-        var (client, _, server) = Create((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
+        var (client, _, server) = StubServer.Auth((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
         {
             Content = new StringContent(stream, Encoding.UTF8, "text/event-stream"),
         });

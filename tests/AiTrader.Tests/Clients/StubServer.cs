@@ -19,6 +19,17 @@ internal sealed class StubServer(Func<HttpRequestMessage, string, HttpResponseMe
         return answer(request, body);
     }
 
+    /// <summary>The program's AuthApiClient signed in (token "T1" unless given) against a stub server.</summary>
+    public static (AuthApiClient Client, AppSettings Settings, StubServer Server) Auth(
+        Func<HttpRequestMessage, string, HttpResponseMessage> answer, string token = "T1")
+    {
+        var settings = new AppSettings();
+        settings.Auth.BaseUrl = "http://server.test/";
+        settings.Auth.Token = token;
+        var server = new StubServer(answer);
+        return (new AuthApiClient(settings, new CredentialCrypto(), server), settings, server);
+    }
+
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 

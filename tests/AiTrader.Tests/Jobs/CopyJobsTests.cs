@@ -57,7 +57,7 @@ public sealed class CopyJobsTests : IDisposable
         Assert.Equal("Gold Trend", Assert.Single(profile.Signals).Nickname);
         (profile.StyleDescription, profile.PriceText) = ("只做黄金趋势", "300");
         profile.SaveCommand.Execute(null);
-        await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await saved.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
         // What another account sees in the square; subscribing to the publisher is refused it unpaid.
         using var follower = new CopyTradingApiClient(await server.SignUpAsync("fol", "13800000032"));

@@ -8,19 +8,10 @@ namespace AiTrader.Tests.ViewModels;
 
 public class PhoneBindingTests
 {
-    private static (AuthApiClient Client, StubServer Server) Create(Func<HttpRequestMessage, string, HttpResponseMessage> answer)
-    {
-        var settings = new AppSettings();
-        settings.Auth.BaseUrl = "http://server.test/";
-        settings.Auth.Token = "T1";
-        var server = new StubServer(answer);
-        return (new AuthApiClient(settings, new CredentialCrypto(), server), server);
-    }
-
     [Fact]
     public async Task ReplacingAPhone_NeedsTheCurrentPassword_AndSendsItWithCodeAndBinding()
     {
-        var (client, server) = Create((req, _) => req.RequestUri!.AbsolutePath == "/api/auth/phone/code"
+        var (client, _, server) = StubServer.Auth((req, _) => req.RequestUri!.AbsolutePath == "/api/auth/phone/code"
             ? StubServer.Json("""{"message":"验证码已发送","cooldownSeconds":60}""")
             : StubServer.Json("{}"));
         var vm = new PhoneBindingViewModel(client, replacing: true);
@@ -49,7 +40,7 @@ public class PhoneBindingTests
     [Fact]
     public async Task AFirstBinding_SendsNoPassword_AndShowsTheServersRefusal()
     {
-        var (client, server) = Create((req, _) => req.RequestUri!.AbsolutePath == "/api/auth/phone/code"
+        var (client, _, server) = StubServer.Auth((req, _) => req.RequestUri!.AbsolutePath == "/api/auth/phone/code"
             ? StubServer.Json("""{"message":"验证码已发送"}""")
             : StubServer.Json("""{"error":"该手机号已绑定其他账号"}""", HttpStatusCode.Conflict));
         var vm = new PhoneBindingViewModel(client, replacing: false);

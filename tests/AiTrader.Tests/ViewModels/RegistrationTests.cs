@@ -8,14 +8,6 @@ namespace AiTrader.Tests.ViewModels;
 
 public class RegistrationTests
 {
-    private static (AuthApiClient Client, StubServer Server) Create(Func<HttpRequestMessage, string, HttpResponseMessage> answer)
-    {
-        var settings = new AppSettings();
-        settings.Auth.BaseUrl = "http://server.test/";
-        var server = new StubServer(answer);
-        return (new AuthApiClient(settings, new CredentialCrypto(), server), server);
-    }
-
     [Fact]
     public void Form_ReportsTheFirstBrokenRule_AndTheCodeRequestNeedsPhoneAndSixDigitInvite()
     {
@@ -70,7 +62,7 @@ public class RegistrationTests
             StubServer.Json("""{"message":"注册成功"}"""),
             StubServer.Json("""{"error":"短信验证码错误"}""", HttpStatusCode.BadRequest),
         });
-        var (client, server) = Create((_, _) => answers.Dequeue());
+        var (client, _, server) = StubServer.Auth((_, _) => answers.Dequeue(), token: "");
         var vm = new RegisterViewModel(client);
         Assert.Equal(0, vm.CooldownRemainingSeconds);
 
