@@ -26,6 +26,34 @@ public sealed class AccountJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task UnpaidAccount_WrongPasswordActivationRenewalRechargeAndChargesAreRefused_ThenLogoutEndsTheSession()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = await server.SignUpAsync("alice", "13800000001");
+        using var auth = new AuthApiClient(settings, new CredentialCrypto());
+
+        var token = settings.Auth.Token;
+        Assert.Equal((false, null, "用户名或密码错误"), await auth.LoginAsync("alice", "wrong-password"));
+        Assert.Equal(token, settings.Auth.Token);
+
+        var billing = new BillingService(auth);
+        Assert.True(await billing.RefreshAsync(force: true));
+        Assert.False(billing.IsActivated);
+        Assert.False(billing.CanAutoAnalyze);
+        Assert.False((await auth.ActivateAsync("ANY-CODE-123")).Ok);
+        Assert.False((await auth.RenewVipAsync("ANY-CODE-123")).Ok);
+        var (created, order, _) = await auth.CreateRechargeAsync(10_000);
+        Assert.True(created);
+        Assert.Equal("Pending", await auth.GetRechargeStatusAsync(order!.OrderId));
+        Assert.Equal((null, null, "余额不足，请先充值"), await auth.ChargeAsync("auto", "自动分析"));
+
+        var session = AiTrader.Tests.Clients.StubServer.WatchSession();
+        await auth.LogoutAsync();
+        Assert.Null(await auth.GetAccountAsync());
+        Assert.Equal(["登录已失效，请重新登录"], session);
+    }
+
+    [Fact]
     public async Task Login_SavesTheSession_AndRemembersThePasswordOnlyWhereItCanBeProtected()
     {
         await using var server = await StandIn.StartAsync();

@@ -142,5 +142,11 @@ public sealed class AiTradingJobsTests(StandInServer mt5) : IClassFixture<StandI
         var placed = mcp.Snapshot!.Orders.Where(o => o.Comment == "AI Layout" && o.Magic == settings.Trading.MagicNumber)
             .OrderBy(o => o.Ticket).Select(o => (o.Type!, o.PriceOpen, o.Sl, o.Tp, o.Volume));
         Assert.Equal(items.Select(i => (i.Action == "BUY" ? "buy_limit" : "sell_stop", i.Entry, i.Sl, i.Tp, settings.Trading.Volume)), placed);
+
+        // Pending orders are withdrawn the way the strategy runner's close deletes them.
+        foreach (var order in mcp.Snapshot.Orders.Where(o => o.Comment == "AI Layout").ToList())
+            Assert.True((await mcp.ExecuteAsync((c, t) => c.DeleteOrderAsync(order.Symbol!, order.Ticket, t), default)).Ok);
+        await mcp.RefreshAsync();
+        Assert.DoesNotContain(mcp.Snapshot!.Orders, o => o.Comment == "AI Layout");
     }
 }
