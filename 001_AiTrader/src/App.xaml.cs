@@ -366,7 +366,8 @@ public partial class App : Application
         _historySync = new Mt5HistorySyncService(login.WebUser, _mcpConnection, syncApi);
         _balanceSync = new Mt5AccountBalanceSyncService(poller, syncApi, errorLogger.Write);
         _accountProfileSync = new Mt5AccountProfileSyncService(_mcpConnection, syncApi);
-        var profitLossVm = _profitLoss = new AiTrader.ViewModels.ProfitLossViewModel(copyApi, () => poller.LastSnapshot?.Account.Login ?? 0);
+        var profitLossVm = _profitLoss = new AiTrader.ViewModels.ProfitLossViewModel(copyApi, () => poller.LastSnapshot?.Account.Login ?? 0,
+            new ProfitLossLocalCalculator(_historySync.GetLocalBalancesAsync!, (a, p, f, t, ct) => copyApi.GetProfitLossAsync(a, p, f, t, ct)).FillAsync);
         var promptGenVm = new PromptGenViewModel(_aiClient, prompts, errorLogger.Write, billing);
         promptGenVm.SetCreated += _ => { promptsVm.ReloadFromDisk(); tradeSettingsVm.RefreshSets(); };
         promptsVm.EditWithAi = (set, selectedTab) =>

@@ -56,7 +56,7 @@ internal static class CopyRoutes
             symbols = l.Symbols.Length > 0 ? l.Symbols : string.Join(",", l.Positions.Values.Select(p => p.Symbol).Distinct()),
             mt5Account = l.Mt5Account, online = Online(l), followerCount = Followers(l), closedTrades = l.Closed.Count(),
             winRate = WinRate(l), totalProfit = l.Closed.Sum(p => p.Profit), hasEnoughSample = l.Closed.Count() >= 10,
-            hasStatistics = l.Closed.Any(), statisticsCutoffUtc = s.Now, priceBullPerMonth = l.Owner.PriceBullPerMonth ?? 0,
+            hasStatistics = l.Closed.Any(), statisticsCutoffUtc = s.Now, priceBullPerMonth = l.Owner.PriceBullPerMonth,
             isMine = l.Owner == me, isFavorite = me.Favorites.Contains(l.Code),
         };
         object? Subscription(Leader l, User me) => me.Subscriptions.TryGetValue(l.Code, out var from)

@@ -127,7 +127,7 @@ public sealed class CopyLeaderCardDto
     public bool HasEnoughSample { get; set; }
     public bool HasStatistics { get; set; }
     public DateTime? StatisticsCutoffUtc { get; set; }
-    public decimal PriceBullPerMonth { get; set; }
+    public decimal? PriceBullPerMonth { get; set; }
     public bool IsMine { get; set; }
     public bool IsFavorite { get; set; }
 }

@@ -1661,9 +1661,9 @@ public sealed class CopyTradingViewModel : INotifyPropertyChanged
                 "确定平仓吗？");
             if (!ok) return;
         }
-        // Source=COPY + MagicNumber 把平仓命中范围钉死在这一条镜像上。
-        // 只靠 Comment 的话，同品种同方向还跟着一个跟单组的另一条镜像会被一起平掉。
-        var cmd = new TradeCommand { Action = "CLOSE", Symbol = row.Symbol, Source = "COPY", MagicNumber = row.Magic, Comment = "手动补平跟单仓位" };
+        // Source=COPY + Ticket 把平仓命中范围钉死在这一条镜像上。
+        // 只靠 Comment 或 MagicNumber（跟单仓位的 magic 为 0）的话，同品种的其他仓位会被一起平掉。
+        var cmd = new TradeCommand { Action = "CLOSE", Symbol = row.Symbol, Source = "COPY", MagicNumber = row.Magic, Ticket = row.Ticket, Comment = "手动补平跟单仓位" };
         // CancellationToken.None: once confirmed, the close command is written even if the page is
         // left.
         var ok2 = await _trader.WriteAsync(cmd, CancellationToken.None, "trade.flag").ConfigureAwait(true);

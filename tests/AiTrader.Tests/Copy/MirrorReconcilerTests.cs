@@ -102,5 +102,10 @@ public class MirrorReconcilerTests
         Assert.Equal(MirrorActionKind.MarkAbandoned, byTicket[3].Kind);
         Assert.Equal(MirrorActionKind.SyncCloseState, byTicket[4].Kind);
         Assert.Empty(plan.Skips);
+
+        // The repository's MarkClosed stores the row as Closed: later ticks plan nothing for it.
+        var marked = Row(4, 504);
+        marked.State = CopyMirrorState.Closed;
+        Assert.Empty(Plan([Leader(4, volume: 1.0, closed: Effective.AddHours(1), autoClose: false)], [marked], local).Actions);
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using AiTrader.Models;
 using AiTrader.Services;
 using AiTrader.Services.Data;
@@ -10,7 +11,7 @@ using AiTrader.Views.Controls;
 namespace AiTrader.Tests.Jobs;
 
 /// <summary>
-/// The MT5 jobs (J12-J15, J20-J22, J25) run through the services App.OnStartup joins, against a
+/// The MT5 jobs (J12-J15, J20-J22, J25, and J30's close of one copy) run through the services App.OnStartup joins, against a
 /// fresh MCP stand-in per test. MainViewModel, AnalysisScheduler, StatusPoller, BarPoller and the
 /// calendar-follow runner own DispatcherTimers, which can't be made here: each test starts at the
 /// service their timer tick or command handler calls. AppPaths (mcp.json, the log and bars
@@ -329,6 +330,32 @@ public sealed class Mt5JobsTests : IAsyncLifetime
         Assert.True(await _mcp.RefreshAsync());
         Assert.Null(Position(layout));
         Assert.NotNull(Position(ai));
+    }
+
+    [Fact]
+    public async Task J30_ClosingOneCopyFromTheFollowTable_LeavesTheOtherPositionsOnTheSymbol()
+    {
+        await ConnectAsync();
+        // Copies carry magic 0 and are known by their CP: comment; the third position was opened by hand.
+        long copy = await OpenAsync(0.1, 0, CopyOrderIdentity.CommentFor("ABC123", 1));
+        long other = await OpenAsync(0.1, 0, CopyOrderIdentity.CommentFor("ABC123", 2));
+        long manual = await OpenAsync(0.1, 0, "");
+        // The follow table's close handler on the view model's App-given writer (its constructor starts
+        // the CopyFollower, whose DispatcherTimer can't be created here).
+        var vm = Timerless.Bare<CopyTradingViewModel>();
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(CopyTradingViewModel).GetField("_trader", Private)!.SetValue(vm, new TradeFlagWriter(_mt5));
+        vm.ConfirmClosePosition = _ => true;
+        var row = new CopyFollowPositionRow
+        {
+            Ticket = copy, Symbol = "EURUSD", Side = "BUY", Volume = 0.1, LeaderStateKnown = true, LeaderClosed = true,
+        };
+        await (Task)typeof(CopyTradingViewModel).GetMethod("CloseMirroredPositionAsync", Private)!.Invoke(vm, [row])!;
+        Assert.StartsWith("平仓指令已下发", vm.Status);
+        Assert.True(await _mcp.RefreshAsync());
+        Assert.Null(Position(copy));
+        Assert.NotNull(Position(other));
+        Assert.NotNull(Position(manual));
     }
 
     [Fact]

@@ -152,6 +152,15 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         var row = Assert.Single(repo.QueryRealtimeClosedOrders(terminal.Login, null, null, 1, 20).Rows);
         Assert.Equal((ticket, "EURUSD", 0.1), (row.Ticket, row.Symbol, row.Volume));
         Assert.NotNull(row.RealizedProfit);
+
+        // The profit/loss page (J37) as App builds it: opening balance and percent from the local balance history.
+        using var copy = new CopyTradingApiClient(settings);
+        var profitLoss = new ProfitLossViewModel(copy, () => terminal.Login,
+            new ProfitLossLocalCalculator(history.GetLocalBalancesAsync!, (a, p, f, t, ct) => copy.GetProfitLossAsync(a, p, f, t, ct)).FillAsync);
+        await profitLoss.EnterAsync();
+        var day = Assert.Single(Assert.Single(profitLoss.Groups).Rows);
+        Assert.Equal(("", 10_000.0), (profitLoss.ErrorText, day.Row.OpeningBalance));
+        Assert.Equal(day.Row.Profit / 100, day.Row.ProfitPercent!.Value, 6);
     }
 
     [Fact]

@@ -11,8 +11,9 @@ public enum CopyMirrorState
     Closed,
     Abandoned,
     Failed,
-    Synced,
-    BrokenTp,
+    /// <summary>同 Closed：平仓状态已同步，不再处理。</summary>
+    Synced = Closed,
+    BrokenTp = 7,
     BrokenSl,
     Uncertain,
     AutoCloseBlocked
