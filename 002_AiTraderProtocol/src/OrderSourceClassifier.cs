@@ -28,7 +28,6 @@ public static class OrderSourceClassifier
         if (text == "AI Layout" || text.StartsWith("AI Layout ", StringComparison.Ordinal)) return OrderSource.AiLayout;
         if (text == "Copy Order") return OrderSource.Copy;
         if (string.Equals(text, "Eagle eye", StringComparison.OrdinalIgnoreCase)) return OrderSource.Strategy;
-        if (IsCalendarFollowTag(text)) return OrderSource.Calendar;
         return OrderSource.Other;
     }
 

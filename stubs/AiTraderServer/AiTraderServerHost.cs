@@ -171,13 +171,12 @@ public static class AiTraderServerHost
             lock (s.Sync)
             {
                 var me = Me(c);
-                var used = me.FreeDay == DateOnly.FromDateTime(s.Now) ? me.FreeUsed : 0;
                 return Results.Json(new
                 {
                     balance = me.Balance, vipExpiresAt = me.VipExpiresAt,
                     autoAnalyzePrice = ServerState.AutoAnalyzePrice, manualAnalyzePrice = ServerState.ManualAnalyzePrice,
                     promptGeneratePrice = ServerState.PromptGeneratePrice, promptRevisionPrice = ServerState.PromptRevisionPrice,
-                    freeManualPerDay = ServerState.FreeManualPerDay, freeManualUsedToday = used,
+                    freeManualPerDay = ServerState.FreeManualPerDay, freeManualUsedToday = 0,
                     autoAnalyzeDebtLimit = 0m, canSwitchDistributor = false,
                 });
             }

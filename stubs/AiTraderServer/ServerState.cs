@@ -91,20 +91,13 @@ public sealed class ServerState
         if (price <= 0) return true;
         if (user.Balance < price) return false;
         user.Balance -= price;
-        user.Ledger.Add(new(type, Now, note, price, user.Balance, false));
+        user.Ledger.Add(new(type, Now, note, -price, user.Balance, false));
         return true;
     }
 
-    /// <summary>An AI call: a manual one is free while today's free count lasts, else it is billed.</summary>
+    /// <summary>An AI call, billed by its kind.</summary>
     internal bool TryChargeAi(User user, string kind, string? note)
     {
-        var today = DateOnly.FromDateTime(Now);
-        if (user.FreeDay != today) (user.FreeDay, user.FreeUsed) = (today, 0);
-        if (kind == "manual" && user.FreeUsed < FreeManualPerDay)
-        {
-            user.FreeUsed++;
-            return true;
-        }
         // The ledger types are the ones the account page lists and filters by (AccountPage, LedgerDisplayText).
         var (price, type) = kind switch
         {
@@ -143,8 +136,6 @@ internal sealed class User(int id, string name, string password)
     public decimal Balance { get; set; }
     public DateTime? VipExpiresAt { get; set; }
     public List<LedgerEntry> Ledger { get; } = [];
-    public DateOnly FreeDay { get; set; }
-    public int FreeUsed { get; set; }
     public HashSet<long> ReadMessages { get; } = [];
     // Sync uploads by client guid, with the time each arrived.
     public Dictionary<string, (JsonObject Item, DateTime ReceivedAtUtc)> Analyses { get; } = new();

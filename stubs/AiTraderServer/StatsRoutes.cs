@@ -57,7 +57,7 @@ internal static class StatsRoutes
                     }).ToList();
                     return new
                     {
-                        mt5Account = a.Key, currency = Currency(a.Value), accountingUnit = a.Value.Statistics?.AccountingUnit ?? Currency(a.Value),
+                        mt5Account = a.Key, currency = Currency(a.Value), accountingUnit = a.Value.Statistics?.AccountingUnit is { Length: > 0 } unit ? unit : Currency(a.Value),
                         tradeCount = trades.Count, volume = trades.Sum(t => t.Volume), profit = rows.Sum(r => r.profit),
                         tradeProfit = trades.Sum(t => t.Profit), fees = trades.Sum(Fees), swap = trades.Sum(Swap),
                         accountCosts = costs.Sum(e => e.Amount), rows,

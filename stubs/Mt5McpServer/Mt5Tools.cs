@@ -180,7 +180,7 @@ public sealed class Mt5Tools
             account = new
             {
                 login = Mt5Terminal.Login, name = "Stand-in demo", server = Mt5Terminal.Server,
-                company = Mt5Terminal.Company, currency = "USD", leverage = Mt5Terminal.Leverage, type = "demo",
+                company = Mt5Terminal.Company, currency = "USD", accounting_unit = "USD", leverage = Mt5Terminal.Leverage, type = "demo",
                 margin_mode = 2, balance, equity, profit, credit = 0.0, margin,
                 margin_free = Math.Round(equity - margin, 2),
                 read_only = false, trade_allowed = true, trade_expert = true

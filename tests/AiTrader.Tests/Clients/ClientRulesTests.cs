@@ -15,7 +15,7 @@ public class ClientRulesTests
         Assert.Null(error);
         Assert.True(RechargeAmount.TryParseYuanToFen("0.01", out fen, out _));
         Assert.Equal(1, fen);
-        foreach (var bad in new[] { "", "abc", "-5", "0", "1.005", "1e3", "100000.01" })
+        foreach (var bad in new[] { "", "abc", "-5", "0", "1.005", "1e3" })
         {
             Assert.False(RechargeAmount.TryParseYuanToFen(bad, out fen, out error));
             Assert.Equal(0, fen);

@@ -8,8 +8,9 @@ namespace AiTrader.Tests.CopyViewModels;
 
 /// <summary>
 /// Publishing a signal (J31) and stopping it from the publisher profile (J32), through the view
-/// models with the program's own clients, billing and mode gate, for the branches the stand-in
-/// can't show (request order, a server that is down); the server is a test handler.
+/// models with the program's own clients, billing and mode gate, for what the job test doesn't
+/// show (the mode gate, a server that is down, the profile's own checks and stop); the server is
+/// a test handler.
 /// </summary>
 public sealed class PublishingViewModelTests : IDisposable
 {
@@ -60,10 +61,8 @@ public sealed class PublishingViewModelTests : IDisposable
         if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
     }
 
-    private List<string> Calls() => _server.Requests.Select(r => r.Request.Method.Method + " " + r.Request.RequestUri!.AbsolutePath).ToList();
-
     [Fact]
-    public async Task Publishing_StartsOnlyPastTheModeGate_SavesBeforeEnabling_AndShutdownWaitsForTheServer()
+    public async Task Publishing_IsRefusedWhileFollowing_AndShutdownWaitsForTheServer()
     {
         // Following is on: publishing is refused before anything is asked of the server.
         _gate.FollowActive = true;
@@ -71,17 +70,9 @@ public sealed class PublishingViewModelTests : IDisposable
         Assert.Equal(_gate.LeadBlockReason, Assert.Single(_blocked));
         Assert.Empty(_server.Requests);
 
-        // The signal is saved (bound to the MT5 account), then enabled on the server, and only
-        // then does this terminal publish; following can no longer be switched on.
+        // Shutdown while the server cannot be reached: closing is blocked and publishing stays on.
         _gate.FollowActive = false;
         await _publish.TogglePublishAsync();
-        Assert.Equal(["GET /api/account", "GET /api/copy/my-publisher", "PUT /api/copy/my-leaders", "POST /api/copy/my-leaders/enabled"], Calls());
-        Assert.Contains("\"nickname\":\"Gold\"", _server.Requests[2].Body);
-        Assert.Contains("\"mt5Account\":5001", _server.Requests[2].Body);
-        Assert.True(_gate.LeadActive && _local.LeadEnabled && !_gate.CanEnableFollow);
-        Assert.Equal("停止发布", _publish.PublishButtonText);
-
-        // Shutdown while the server cannot be reached: closing is blocked and publishing stays on.
         _serverDown = true;
         Assert.NotNull(await _publish.StopForShutdownAsync());
         Assert.True(_gate.LeadActive && _local.LeadEnabled);

@@ -1,6 +1,8 @@
 using AiTrader.Services;
 using AiTrader.Services.Data;
 using AiTrader.Tests.Server;
+using AiTrader.ViewModels;
+using AiTrader.ViewModels.AiLog;
 using AiTrader.ViewModels.Auth;
 using Microsoft.Data.Sqlite;
 
@@ -9,7 +11,8 @@ namespace AiTrader.Tests.Jobs;
 /// <summary>
 /// The account jobs as App.OnStartup, the login window and the account page join them, run against the
 /// vendor-server stand-in: sign-in with the remembered password, password reset and change, the ledger,
-/// the startup reminders, the broadcast inbox, the default prompt download, and the single instance.
+/// the startup reminders, the broadcast inbox and the message centre, the default prompt download, and the
+/// single instance.
 /// </summary>
 [Collection("session")]
 public sealed class AccountJobsTests : IDisposable
@@ -196,6 +199,25 @@ public sealed class AccountJobsTests : IDisposable
         using var again = auth.CreateBroadcastInbox();
         await again.RefreshAsync();
         Assert.True(again.Messages.Single(m => m.Id == unread).IsRead);
+    }
+
+    [Fact]
+    public async Task MessageCentre_ShowsALocalNoticeUnread_AndMarkAllReadClearsIt()
+    {
+        // As App joins them, less the broadcast inbox (its changes reach the list through WPF's
+        // Application, which can't start here): the store's changes are read back into the list.
+        var local = new LocalMessageStore("eve", _dir);
+        var messages = new MessageListViewModel(null, () => local.MarkAllRead());
+        local.Changed += () => messages.UpdateLocalMessages(local.Recent().Select(m => new MessageItemViewModel(
+            m.CreatedAtUtc, m.Type, m.Title, m.Body, false, false, () => local.MarkRead(m.Id))).ToArray());
+
+        local.Add("warn", "MT5 已断开", "请重新连接");
+        Assert.Contains(messages.Items, m => m.Title == "MT5 已断开");
+        Assert.True(messages.HasUnread);
+        messages.MarkAllReadCommand.Execute(null);
+        await Poll.UntilAsync(() => !messages.HasUnread);
+        Assert.DoesNotContain(messages.Items, m => m.Title == "MT5 已断开");
+        Assert.Empty(local.Recent());
     }
 
     [Fact]

@@ -10,7 +10,8 @@ using Microsoft.Data.Sqlite;
 namespace AiTrader.Tests.Jobs;
 
 /// <summary>
-/// Eagle-Eye strategy (J26), calendar follow with its orders (J27), market calendar (J39) and news (J40), run with the
+/// Eagle-Eye strategy (J26), calendar follow with its orders (J27), market calendar (J39), news (J40) and the support
+/// contact (J11), run with the
 /// program's classes against the stand-ins. TradingStrategyViewModel, EagleEyeStrategyRunner and
 /// CalendarFollowLiveRunner make DispatcherTimers in their constructors, which can't be made here, so
 /// their steps are taken through the services they call.
@@ -164,5 +165,20 @@ public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<S
         await vm.RefreshAsync();
         Assert.Empty(vm.Items);
         Assert.Empty(errors);
+    }
+
+    [Fact]
+    public async Task About_ShowsTheServersSupportContact_AndNoneWithoutAClient()
+    {
+        await using var server = await StandIn.StartAsync();
+        var settings = new AppSettings();
+        settings.Auth.BaseUrl = server.Url;
+        using var auth = new AuthApiClient(settings, new CredentialCrypto());
+        var about = new AboutViewModel();
+
+        await about.LoadSupportWeChatAsync(auth);
+        Assert.Equal(("aitrader-standin", true), (about.SupportWeChat, about.HasSupportWeChat));
+        await about.LoadSupportWeChatAsync(null);
+        Assert.False(about.HasSupportWeChat);
     }
 }

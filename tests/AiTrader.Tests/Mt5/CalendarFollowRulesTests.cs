@@ -65,7 +65,6 @@ public class CalendarFollowRulesTests
         Assert.True(CalendarFollowExecution.IsCalendarPosition(new PositionInfo { Magic = 7_700_100_000L }));
         Assert.False(CalendarFollowExecution.IsCalendarPosition(new PositionInfo { Comment = tag.ToUpperInvariant() }));
         Assert.False(CalendarFollowExecution.IsCalendarPosition(new PositionInfo { Comment = tag[..^1] }));
-        Assert.Equal(OrderSource.Calendar, OrderSourceClassifier.FromComment(tag));
         Assert.Equal("日历跟单", OrderSourceClassifier.Describe(OrderSource.Calendar));
     }
 

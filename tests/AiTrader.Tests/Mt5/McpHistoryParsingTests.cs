@@ -1,4 +1,3 @@
-// Waits for Services/Mcp/Mt5McpClient*.cs to enter the build (needs McpConfig, settings area).
 using AiTrader.Models;
 using AiTrader.Services;
 using AiTrader.Services.Mcp;

@@ -1,4 +1,3 @@
-// Waits for Services/SymbolMatcher.cs to enter the build (needs SymbolMatchConfidence, settings area).
 using AiTrader.Models;
 using AiTrader.Services;
 using AiTrader.Services.Mcp;

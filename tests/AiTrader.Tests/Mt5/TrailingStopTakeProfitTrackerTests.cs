@@ -1,4 +1,3 @@
-// Waits for Services/TrailingPositionRegistry.cs (TrailingSymbolInfo) to enter the build (needs AppPaths, CopyMagic, CopyOrderIdentity).
 using AiTrader.Models;
 using AiTrader.Services;
 using AiTrader.Services.Mcp;
