@@ -9,6 +9,8 @@ namespace AiTraderServer;
 internal static class StatsRoutes
 {
     private static string Currency(Mt5Account a) => a.Balance?.Currency ?? a.Statistics?.Currency ?? "";
+    // An empty accounting unit reads as the account currency.
+    private static string Unit(Mt5Account a) => a.Statistics?.AccountingUnit is { Length: > 0 } unit ? unit : Currency(a);
 
     private static double Fees(Mt5HistoryTrade t) => t.Costs?.Fees ?? 0;
     private static double Swap(Mt5HistoryTrade t) => t.Costs?.Swap ?? 0;
@@ -27,7 +29,7 @@ internal static class StatsRoutes
             lock (s.Sync)
                 return Results.Json(Accounts(Me(c), current, (login, a) => new
                 {
-                    mt5Account = login, currency = Currency(a), accountingUnit = a.Statistics?.AccountingUnit is { Length: > 0 } unit ? unit : Currency(a),
+                    mt5Account = login, currency = Currency(a), accountingUnit = Unit(a),
                     isCurrent = login == current,
                 }));
         });
@@ -57,7 +59,7 @@ internal static class StatsRoutes
                     }).ToList();
                     return new
                     {
-                        mt5Account = a.Key, currency = Currency(a.Value), accountingUnit = a.Value.Statistics?.AccountingUnit is { Length: > 0 } unit ? unit : Currency(a.Value),
+                        mt5Account = a.Key, currency = Currency(a.Value), accountingUnit = Unit(a.Value),
                         tradeCount = trades.Count, volume = trades.Sum(t => t.Volume), profit = rows.Sum(r => r.profit),
                         tradeProfit = trades.Sum(t => t.Profit), fees = trades.Sum(Fees), swap = trades.Sum(Swap),
                         accountCosts = costs.Sum(e => e.Amount), rows,
