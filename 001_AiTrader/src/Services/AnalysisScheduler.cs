@@ -916,10 +916,10 @@ public sealed class AnalysisScheduler
 		// then.
 		if (snap != null && snap.Positions.Count > 0)
 		{
-			var pos = snap.Positions[0]; // 简化：只看第一个持仓
+			var pos = snap.Positions.FirstOrDefault(p => p.Symbol == snap.Symbol); // 简化：只看当前品种的第一个持仓
 			// A BUY is closed at the bid and a SELL at the ask.
-			var currentPrice = pos.Type.Equals("BUY", StringComparison.OrdinalIgnoreCase) ? snap.Quote.Bid : snap.Quote.Ask;
-			if (_risk.EvaluateForceClose(pos, currentPrice, out var reason))
+			var currentPrice = pos == null ? 0 : pos.Type.Equals("BUY", StringComparison.OrdinalIgnoreCase) ? snap.Quote.Bid : snap.Quote.Ask;
+			if (pos != null && _risk.EvaluateForceClose(pos, currentPrice, out var reason))
 			{
 				// The Friday freeze is set before the write, so it applies even if the close is
 				// dropped or fails.
