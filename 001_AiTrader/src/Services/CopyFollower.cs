@@ -29,6 +29,7 @@ public sealed class CopyFollower : IDisposable
     private readonly Func<CopyTradingOptions> _options;
     private readonly DispatcherTimer _timer;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private bool _disposed;
 
     /// <summary>
     /// Cleared when following is turned off, so first-seen skip banners show again after
@@ -253,7 +254,8 @@ public sealed class CopyFollower : IDisposable
         }
         finally
         {
-            _gate.Release();
+            if (_disposed) _gate.Dispose();
+            else _gate.Release();
         }
     }
 
@@ -581,7 +583,10 @@ public sealed class CopyFollower : IDisposable
     public void Dispose()
     {
         _timer.Stop();
-        _gate.Dispose();
+        if (_disposed) return;
+        _disposed = true;
+        // A round still holding the gate disposes it when it finishes.
+        if (_gate.Wait(0)) _gate.Dispose();
     }
 
     private sealed record TickContext(
