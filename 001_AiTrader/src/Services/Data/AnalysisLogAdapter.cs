@@ -312,7 +312,7 @@ public sealed class AnalysisLogAdapter
             _openPositions.Remove(ticket);
             var runId = tracked.RunId;
             // The reason is the hint from the most recent CLOSE command sent, whatever ticket it
-            // targeted. It is MANUAL until one is sent.
+            // targeted. It is MANUAL until one is sent, and returns to MANUAL once applied.
             var reason = _lastCloseReasonHint;
             var tradeGuid = _ticketToTradeGuid.TryGetValue(ticket, out var knownGuid) ? knownGuid : _repo.FindTradeGuidByTicket(ticket, accountForPositions);
             _ticketToTradeGuid.Remove(ticket);
@@ -320,6 +320,7 @@ public sealed class AnalysisLogAdapter
 
             _ = FinalizeCloseAsync(ticket, runId, reason, tradeGuid, accountForPositions);
         }
+        _lastCloseReasonHint = "MANUAL";
     }
 
     private async Task FinalizeCloseAsync(long ticket, int runId, string reason, string? tradeGuid, long account)
