@@ -188,7 +188,7 @@ public sealed class Mt5HistoryRepository
             // survivor has none.
             local.AnalysisGuid ??= incoming.AnalysisGuid ?? candidates.Select(t => t.AnalysisGuid).FirstOrDefault(s => s is not null);
             local.CopyLeaderCode ??= incoming.CopyLeaderCode ?? candidates.Select(t => t.CopyLeaderCode).FirstOrDefault(s => s is not null);
-            local.Comment ??= incoming.Comment;
+            local.Comment ??= incoming.Comment ?? candidates.Select(t => t.Comment).FirstOrDefault(s => !string.IsNullOrEmpty(s));
             db.TradeRecords.RemoveRange(candidates.Where(t => t != local));
         }
         db.SaveChanges(); tx.Commit();
