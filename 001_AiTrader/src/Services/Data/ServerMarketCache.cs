@@ -57,10 +57,10 @@ public sealed class ServerMarketCache
 
         // A snapshot without a batch clears the cached latest batch and every in-memory timeframe
         // for the symbol, but keeps its bars and hours in the database. The database delete runs
-        // only when the snapshot itself names a symbol; the memory caches are cleared regardless.
+        // whenever a symbol resolves; the memory caches are cleared regardless.
         if (snapshot.Batch is null)
         {
-            if (!string.IsNullOrWhiteSpace(snapshot.RequestedSymbol))
+            if (!string.IsNullOrWhiteSpace(cacheSymbol))
             {
                 using var connection = OpenConnection();
                 using var clear = connection.CreateCommand();
@@ -87,9 +87,22 @@ public sealed class ServerMarketCache
             throw new InvalidDataException("行情来源与当前品种不匹配，丢弃本轮 K 线批次");
         }
         // The database write comes before the memory update and the event, so a failed or rejected
-        // write never exposes the batch in memory. Note that SaveBatch may return early on a stale
-        // batch, yet memory is still overwritten below.
+        // write never exposes the batch in memory. SaveBatch may return early on a stale batch, so
+        // memory is updated only when the stored latest row is this batch.
         SaveBatch(cacheSymbol, snapshot.Batch);
+        using (var checkConnection = OpenConnection())
+        using (var stored = checkConnection.CreateCommand())
+        {
+            stored.CommandText = "SELECT SourceId, BatchId FROM server_market_latest WHERE RequestedSymbol = $symbol COLLATE NOCASE;";
+            stored.Parameters.AddWithValue("$symbol", cacheSymbol);
+            using var storedReader = stored.ExecuteReader();
+            if (!storedReader.Read()
+                || !string.Equals(storedReader.GetString(0), snapshot.Batch.SourceId, StringComparison.Ordinal)
+                || !string.Equals(storedReader.GetString(1), snapshot.Batch.BatchId, StringComparison.Ordinal))
+            {
+                return;
+            }
+        }
         var cachedBatch = snapshot.Batch with { Symbol = CacheSymbol(snapshot.Batch.Symbol) };
         _memoryBatches[cacheSymbol] = cachedBatch;
         foreach (var frame in cachedBatch.Timeframes)
