@@ -99,8 +99,11 @@ public sealed class MarketDataApiClient : IDisposable
             MarketSymbolCompatibility.EnsureRequestAssociation(requestSymbol, update.Snapshot.RequestedSymbol);
             state.Generation = update.Generation;
             state.Revision = update.Revision;
-            state.Snapshot = update.Snapshot;
-            return update.Snapshot;
+            var updatedSnapshot = string.Equals(requestSymbol, symbol, StringComparison.OrdinalIgnoreCase)
+                ? update.Snapshot
+                : update.Snapshot with { RequestedSymbol = symbol };
+            state.Snapshot = updatedSnapshot;
+            return updatedSnapshot;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidDataException)
         {
