@@ -336,6 +336,11 @@ public sealed class MarketDataSyncService
                 catch (OperationCanceledException) when (requestCancellation.IsCancellationRequested) { }
                 catch (Exception exception)
                 {
+                    lock (_lifecycleLock)
+                    {
+                        _readyVersion = -1;
+                        _readyBatch = null;
+                    }
                     Error?.Invoke($"行情同步失败: {exception.Message}");
                 }
                 finally
