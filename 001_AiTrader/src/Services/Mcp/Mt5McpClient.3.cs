@@ -369,7 +369,7 @@ public sealed partial class Mt5McpClient : IDisposable
         if (DateTime.TryParseExact(s.Trim().TrimEnd('Z'), formats,
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
             return dt;
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt)) return dt;
+        if (DateTime.TryParse(s.Trim().TrimEnd('Z'), CultureInfo.InvariantCulture, DateTimeStyles.None, out dt)) return dt;
         return null;
     }
 
