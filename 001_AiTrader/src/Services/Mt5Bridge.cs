@@ -175,9 +175,16 @@ public sealed class Mt5Bridge
             mcpDeadline.CancelAfter(timeout);
             // 3650 is passed as the day range to the server query. The timeout is applied through
             // a linked token, not a deadline loop.
-            return await mcp.ReadAsync(
-                (client, token) => client.QueryClosedAsync(tickets, 3650, token),
-                mcpDeadline.Token).ConfigureAwait(false);
+            try
+            {
+                return await mcp.ReadAsync(
+                    (client, token) => client.QueryClosedAsync(tickets, 3650, token),
+                    mcpDeadline.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                return null;
+            }
         }
         if (FilesDir is null) return null;
 
@@ -245,8 +252,8 @@ public sealed class Mt5Bridge
                 : await RequestBarsCoreAsync(filesDir, timeframe, count, timeout, strict: false, ct)
                     .ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException or TimeoutException or JsonException) { return null; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or TimeoutException or JsonException or OperationCanceledException) { return null; }
     }
 
     /// <summary>
