@@ -297,7 +297,7 @@ public static partial class PdfReportExporter
         // Double markers are removed before single ones. Otherwise the single-star pattern would
         // pair the inner stars of "**涨**" and leave stray ones.
         cleaned = Regex.Replace(cleaned, @"(\*\*|__)(.*?)\1", "$2");
-        cleaned = Regex.Replace(cleaned, @"(\*|_)(.*?)\1", "$2");
+        cleaned = Regex.Replace(cleaned, @"(?<!\\)\*(?!\s)(.+?)(?<![\\\s])\*|(?<![\\\w])_(?!\s)(.+?)(?<![\\\s])_(?!\w)", "$1$2");
         cleaned = Regex.Replace(cleaned, @"~~(.*?)~~", "$1");
         // Backslash escapes are removed last, leaving the literal character.
         return cleaned
