@@ -172,12 +172,12 @@ public sealed class RiskGuard
             return false;
 
         // 利润百分比 = 当前浮盈 / 开仓价到止盈价的距离
-        var tpDistance = Math.Abs(pos.Tp - pos.PriceOpen);
+        var tpDistance = pos.Tp > 0 ? Math.Abs(pos.Tp - pos.PriceOpen) : 0.0;
         var profit = isBuy ? currentPrice - pos.PriceOpen : pos.PriceOpen - currentPrice;
         if (profit <= 0)
             return false;
 
-        // With no take-profit (Tp 0 gives distance equal to the open price) or Tp equal to the
+        // With no take-profit (Tp 0 gives distance 0) or Tp equal to the
         // open price, the percent is 0, so only a 0% trigger can fire.
         var profitPercent = tpDistance > 0 ? profit / tpDistance : 0.0;
 
