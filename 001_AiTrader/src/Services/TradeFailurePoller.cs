@@ -46,6 +46,7 @@ public sealed class TradeFailurePoller
         if (!File.Exists(path)) return;
 
         string content;
+        long readLength;
         try
         {
             // 用共享读取的方式读完后再交给反序列化
@@ -53,6 +54,7 @@ public sealed class TradeFailurePoller
             using (var reader = new StreamReader(fs))
             {
                 content = reader.ReadToEnd();
+                readLength = fs.Position;
             }
         }
         catch (IOException)
@@ -70,7 +72,7 @@ public sealed class TradeFailurePoller
         {
             // An empty or blank file carries nothing to report, so it is removed to stop it being
             // re-read every second.
-            TryDelete(path);
+            if (FileLengthIs(path, readLength)) TryDelete(path);
             return;
         }
 
@@ -95,12 +97,24 @@ public sealed class TradeFailurePoller
             }
         }
 
-        // The file is deleted only when at least one line was reported. A file with only bad lines
-        // stays and raises the same Error on every tick; a file that is deleted later may repeat
-        // lines already reported.
-        if (anyEmitted)
+        // The file is deleted only when at least one line was reported and it has not grown since
+        // it was read. A file with only bad lines stays and raises the same Error on every tick; a
+        // file that is deleted later may repeat lines already reported.
+        if (anyEmitted && FileLengthIs(path, readLength))
         {
             TryDelete(path);
+        }
+    }
+
+    private static bool FileLengthIs(string path, long length)
+    {
+        try
+        {
+            return new FileInfo(path).Length == length;
+        }
+        catch (IOException)
+        {
+            return false;
         }
     }
 
