@@ -208,7 +208,7 @@ public sealed class TradeFlagWriter
     {
         // MANUAL CLOSE without an explicit scope is intentionally global in the EA.
         if (cmd.Source.Equals("MANUAL", StringComparison.OrdinalIgnoreCase)
-            && cmd.Action.Equals("CLOSE", StringComparison.OrdinalIgnoreCase))
+            && (cmd.Action ?? "").Trim().Equals("CLOSE", StringComparison.OrdinalIgnoreCase))
             return -1;
         if (cmd.Source.Equals("COPY", StringComparison.OrdinalIgnoreCase))
             return cmd.MagicNumber is > 0 ? cmd.MagicNumber.Value : 0;
@@ -241,7 +241,7 @@ public sealed class TradeFlagWriter
         // than everything.
         if (cmd.Source.Equals("COPY", StringComparison.OrdinalIgnoreCase)
             && cmd.MagicNumber is null
-            && (cmd.Action is "CLOSE" or "MODIFY" or "MODIFY_SL"))
+            && ((cmd.Action ?? "").Trim().ToUpperInvariant() is "CLOSE" or "MODIFY" or "MODIFY_SL"))
         {
             return Array.Empty<PositionInfo>();
         }
