@@ -561,6 +561,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
         var identityAtStart = _charts!.TradingIdentity;
         try
         {
+            IsRunning = true;
             if (string.IsNullOrWhiteSpace(UserPrompt)) { StatusText = "请先输入提示词"; return; }
 
             // 手动分析只比余额，确保实时性：先刷新余额
@@ -579,7 +580,6 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                 _onError?.Invoke("余额不足（手动分析需余额 >= 0），请联系管理员充值");
                 return;
             }
-            IsRunning = true;
             StatusText = "分析中...";
             chargedBeforeAi = true;
 
