@@ -872,7 +872,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var cmd = new TradeCommand
         {
             Action = "CLOSE",
-            Symbol = _lastStatus.Symbol,
+            Symbol = _lastStatus.Positions[0].Symbol,
             Volume = _lastStatus.Positions[0].Volume,
             Source = "AI-1",
             MagicNumber = _settings.Trading.MagicNumber,
