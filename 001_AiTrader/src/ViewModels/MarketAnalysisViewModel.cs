@@ -226,6 +226,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         _request = request;
         _loading = true;
         string timeframe = SelectedTimeframe;
+        string? calendarSymbol = _calendarSelection?.SelectedSymbol;
         try
         {
             string requestedSymbol =
@@ -307,6 +308,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
             // cancellation still stops it.
             if (!_disposed && !ct.IsCancellationRequested &&
                 (timeframe != SelectedTimeframe ||
+                 !string.Equals(calendarSymbol, _calendarSelection?.SelectedSymbol) ||
                  identity is not null && !_symbol!.IsCurrent(identity.Value.Symbol, identity.Value.Version)))
                 await RefreshAsync(ct);
         }
