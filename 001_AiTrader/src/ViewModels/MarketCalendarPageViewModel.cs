@@ -119,6 +119,7 @@ public sealed class MarketCalendarPageViewModel : INotifyPropertyChanged, IDispo
         // Load-more does nothing once HasMore is false, and no two loads overlap.
         if (_disposed || IsLoading || (!reset && !HasMore)) return;
         var identity = _symbol?.Capture();
+        var calendarSymbol = _calendarSelection?.SelectedSymbol;
         // With a followed instrument but none received yet, nothing is requested.
         if (_symbol != null && identity?.Symbol == null)
         {
@@ -192,6 +193,7 @@ public sealed class MarketCalendarPageViewModel : INotifyPropertyChanged, IDispo
             // A symbol change that arrived during this load skipped its own refresh because
             // IsLoading was set, so the refresh is run here.
             if (!_disposed && !ct.IsCancellationRequested && identity!=null && !_symbol!.IsCurrent(identity.Value.Symbol,identity.Value.Version)) await RefreshAsync(ct);
+            else if (!_disposed && !ct.IsCancellationRequested && _calendarSelection!=null && calendarSymbol!=_calendarSelection.SelectedSymbol) await RefreshAsync(ct);
         }
     }
     private void ScheduleRetry(bool reset)
