@@ -373,7 +373,13 @@ public sealed class PromptsViewModel : INotifyPropertyChanged
             }
 
             // ③ 整套重新加载，确保框里是 AI 的新结果
+            var ai1 = _ai1Confidence;
+            var ai2 = _ai2Confidence;
+            var ai3 = _ai3Confidence;
             LoadSetIntoFields(row.Id);
+            Ai1Confidence = ai1;
+            Ai2Confidence = ai2;
+            Ai3Confidence = ai3;
             SetStatus($"已保存 {DateTime.Now:HH:mm:ss}", false);
         }
         catch (Exception ex)
