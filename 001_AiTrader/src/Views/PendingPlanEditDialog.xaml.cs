@@ -50,6 +50,7 @@ public partial class PendingPlanEditDialog : Window
 
         // Values go into the shared item before Validate, because Validate checks the item itself.
         // A parse error returns earlier and leaves the item untouched.
+        var (oldEntry, oldSl, oldTp, oldVolume) = (_item.Entry, _item.Sl, _item.Tp, _item.Volume);
         _item.Entry = entry;
         _item.Sl = sl;
         _item.Tp = tp;
@@ -57,6 +58,7 @@ public partial class PendingPlanEditDialog : Window
 
         if (!_item.Validate(out var err))
         {
+            (_item.Entry, _item.Sl, _item.Tp, _item.Volume) = (oldEntry, oldSl, oldTp, oldVolume);
             ShowError(err);
             return;
         }
