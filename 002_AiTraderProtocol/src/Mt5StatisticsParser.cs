@@ -22,7 +22,7 @@ public static class Mt5StatisticsParser
             // rather than grouped together.
             if (group.Key <= 0) continue;
             var timeText = Text(row, "open_time");
-            if (!DateTime.TryParse(timeText, CultureInfo.InvariantCulture, DateTimeStyles.None, out var raw)
+            if (!DateTime.TryParse(timeText, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var raw)
                 || !double.TryParse(Text(row, "profit"), NumberStyles.Float, CultureInfo.InvariantCulture, out var profit)
                 || !double.IsFinite(profit))
                 throw new InvalidDataException("资金事件缺少可信时间或金额");
@@ -32,7 +32,7 @@ public static class Mt5StatisticsParser
             // action, comment and currency. For cost rows it must also agree on position and cost
             // breakdown, or the whole batch is rejected.
             foreach (var duplicate in group.Skip(1))
-                if (!DateTime.TryParse(Text(duplicate, "open_time"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var duplicateRaw)
+                if (!DateTime.TryParse(Text(duplicate, "open_time"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var duplicateRaw)
                     || !double.TryParse(Text(duplicate, "profit"), NumberStyles.Float, CultureInfo.InvariantCulture, out var duplicateProfit)
                     || duplicateRaw != raw || duplicateProfit != profit
                     || !Text(duplicate, "action").Trim().Equals(action, StringComparison.OrdinalIgnoreCase)
@@ -61,7 +61,7 @@ public static class Mt5StatisticsParser
     private static DateTime? OpeningTime(IEnumerable<JsonElement> rows)
     {
         var times = rows.Select(r => DateTime.TryParse(Text(r, "open_time"), CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out var v) ? DateTime.SpecifyKind(v, DateTimeKind.Unspecified) : default(DateTime?))
+            DateTimeStyles.RoundtripKind, out var v) ? DateTime.SpecifyKind(v, DateTimeKind.Unspecified) : default(DateTime?))
             .ToArray();
         // If any opening row has an unreadable time, the opening time is reported as unknown
         // instead of the earliest of the rest.
