@@ -92,16 +92,24 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         offline.ArmOnce();
         Timerless.Tick(poller);
         await Poll.UntilAsync(() => repo.OpenTradesWithoutClose(terminal.Login).All(t => t.Ticket != earlier));
+        // The scheduler's risk close names the reason of the position it closes, not of a later one
+        // closed by hand.
+        var risked = await terminal.OpenAsync(0.1);
+        Timerless.Tick(poller);
+        var tradeSent = typeof(AnalysisScheduler).GetField(nameof(AnalysisScheduler.TradeSent), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        ((Action<TradeCommand>)tradeSent.GetValue(scheduler)!)(new TradeCommand { Action = "CLOSE", Symbol = "EURUSD", Source = "RISK", Comment = "风控强制平仓: DAILY_LOSS" });
+        await terminal.CloseAsync(risked);
+        Timerless.Tick(poller);
         await terminal.CloseAsync(live);
 
         using var reader = new SyncApiClient(settings);
         SyncHistoryResponse? stored = null;
-        await Poll.UntilAsync(async () => (stored = await reader.HistoryAsync(null, 1, 50))!.Closes.Count == 2, () => Timerless.Tick(poller));
-        Assert.Equal([earlier, live], stored!.Trades.Select(t => t.Ticket).Order());
-        Assert.Equal([(earlier, "OFFLINE"), (live, "MANUAL")], stored.Closes.Select(c => (c.Ticket, c.CloseReason)).Order());
+        await Poll.UntilAsync(async () => (stored = await reader.HistoryAsync(null, 1, 50))!.Closes.Count == 3, () => Timerless.Tick(poller));
+        Assert.Equal([earlier, live, risked], stored!.Trades.Select(t => t.Ticket).Order());
+        Assert.Equal([(earlier, "OFFLINE"), (live, "MANUAL"), (risked, "DAILY_LOSS")], stored.Closes.Select(c => (c.Ticket, c.CloseReason)).Order());
         Assert.All(stored.Closes, c => Assert.True(c.ClosePrice > 0 && c.RealizedProfit is not null && c.TradeGuid is not null));
 
-        // A second machine: the history dialog's sync button downloads both, and its export writes them.
+        // A second machine: the history dialog's sync button downloads the three, and its export writes them.
         _home.Use("second");
         var second = new AnalysisLogRepository();
         second.EnsureCreated();
@@ -109,7 +117,7 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         var history = new HistoryOrdersViewModel(second, terminal.Login, download.DownloadOnceAsync, second.ListClosedOrderMt5Accounts());
         Assert.True(history.IsEmpty);
         history.SyncCommand.Execute(null);
-        await Poll.UntilAsync(() => !history.IsSyncing && history.TotalCount == 2);
+        await Poll.UntilAsync(() => !history.IsSyncing && history.TotalCount == 3);
         var pdf = Path.Combine(_home.Root, "history.pdf");
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         history.ExportRequested += (rows, from, to, account) => HistoryOrdersPdfExporter.Export(pdf, rows, account, from, to, DateTime.Now);
@@ -118,7 +126,7 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         var text = string.Join("\n", document.GetPages().Select(p => p.Text));
         Assert.Contains(earlier.ToString(), text);
         Assert.Contains(live.ToString(), text);
-        Assert.Contains("共 2 条", text);
+        Assert.Contains("共 3 条", text);
     }
 
     [Fact]

@@ -135,14 +135,15 @@ public class StrategyAndInfoJobsTests(StandInServer mt5Server) : IClassFixture<S
         Assert.Equal(2 * MarketCalendarPageViewModel.PageSize, page.Rows.Count);
         Assert.Equal(page.Rows[49].Time.AddHours(-1), page.Rows[50].Time);
 
+        // Picked while the page and the realtime panel's calendar are still loading: both load it
+        // once the dropped loads end.
+        using var panel = new MarketAnalysisViewModel(api, selection);
+        var loads = Task.WhenAll(page.RefreshAsync(), panel.RefreshAsync());
         page.SelectedSymbol = "eurusd";
+        await loads;
         await Poll.UntilAsync(() => !page.IsLoading && page.Rows.FirstOrDefault()?.H1?.Source.Symbol == "EURUSD");
         Assert.Equal("EURUSD", selection.SelectedSymbol);
         Assert.Equal(MarketCalendarPageViewModel.PageSize, page.Rows.Count);
-
-        // The realtime panel's calendar shows the same selection.
-        using var panel = new MarketAnalysisViewModel(api, selection);
-        await panel.RefreshAsync();
         Assert.False(panel.IsStale);
         Assert.All(panel.Items, item => Assert.Equal(("EURUSD", "H1"), (item.Source.Symbol, item.Source.Timeframe)));
         Assert.NotEmpty(panel.Summary);
