@@ -63,7 +63,7 @@ public static class CopySymbolMatch
 
     /// <summary>发布端白名单匹配：归一化后相等即通过。交易商常给品种附加
     /// 后缀（EURUSD.m、GBPUSD_c、XAUUSDecn），
-    /// 字面比较会把它们静默滤掉，公开持仓始终为空（issue #58）。空白名单不过滤。</summary>
+    /// 字面比较会把它们静默滤掉，公开持仓始终为空。空白名单不过滤。</summary>
     public static bool AllowedByWhitelist(string? whitelistCsv, string? symbol)
     {
         if (string.IsNullOrWhiteSpace(whitelistCsv)) return true;

@@ -394,7 +394,7 @@ public sealed class AnalysisLogRepository
         return run.Id;
     }
 
-    // ---------- Step 3：手动查询面板 ----------
+    // ---------- 手动查询面板 ----------
 
     /// <summary>写一条手动查询日志（截图 + AI 调用完成后调用）。</summary>
     public AnalysisRun? InsertManualRun(
@@ -629,7 +629,7 @@ public sealed class AnalysisLogRepository
         return System.Array.Empty<(int, string)>();
     }
 
-    // ---------- Step 5：Server AI 链路 ----------
+    // ---------- Server AI 链路 ----------
 
     public void AttachRisk(int runId, RiskReview r)
         => Update(runId, run =>
@@ -1323,7 +1323,7 @@ public sealed class AnalysisLogRepository
         }
     }
 
-    // ---------- Step 6：Sync Pull 待上传辅助 ----------
+    // ---------- Sync Pull 待上传辅助 ----------
 
     public IReadOnlyList<AnalysisRun> UnuploadedRuns(int limit)
         => Query(ctx => ctx.Runs.AsNoTracking().Where(r => !r.Uploaded).OrderBy(r => r.Id).Take(limit).ToList());
