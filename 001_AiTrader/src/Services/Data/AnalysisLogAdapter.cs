@@ -155,11 +155,11 @@ public sealed class AnalysisLogAdapter
                              ?? ResolveLeaderCode?.Invoke(fill.Magic);
 
             // Match against pending AI decision
-            var isStrategyMagic = fill.Magic == 202605;
-            // A fill is credited to the current run only if it carries the strategy magic, a run
+            var isAiMagic = fill.Magic == TradeFlagWriter.DefaultAiMagic;
+            // A fill is credited to the current run only if it carries the AI magic, a run
             // is active, an AI BUY or SELL went out less than 60 seconds ago, and the side matches
             // the last command sent.
-            bool isFromCurrentRun = isStrategyMagic
+            bool isFromCurrentRun = isAiMagic
                 && _currentRunId > 0
                 && (DateTime.UtcNow - _lastAiOrderSentUtc) < TimeSpan.FromSeconds(60)
                 && string.Equals(fill.Action, _lastTradeAction, StringComparison.OrdinalIgnoreCase);
