@@ -16,14 +16,14 @@ public sealed partial class Mt5McpClient : IDisposable
     {
         public double Point
         {
-            get => hot;
-            init => hot = value;
+            get => _point;
+            init => _point = value;
         }
 
         public double TickSize
         {
-            get => hou;
-            init => hou = value;
+            get => _tickSize;
+            init => _tickSize = value;
         }
 
         /// <summary>
@@ -32,26 +32,26 @@ public sealed partial class Mt5McpClient : IDisposable
         /// </summary>
         public int StopsLevel
         {
-            get => hov;
-            init => hov = value;
+            get => _stopsLevel;
+            init => _stopsLevel = value;
         }
 
         public string Message
         {
-            get => how;
-            init => how = value;
+            get => _message;
+            init => _message = value;
         }
 
         public string Reason
         {
-            get => hox;
-            init => hox = value;
+            get => _reason;
+            init => _reason = value;
         }
 
         public double StopLoss
         {
-            get => hoy;
-            init => hoy = value;
+            get => _stopLoss;
+            init => _stopLoss = value;
         }
 
         /// <summary>
@@ -59,8 +59,8 @@ public sealed partial class Mt5McpClient : IDisposable
         /// </summary>
         public double StopDistancePoints
         {
-            get => hoz;
-            init => hoz = value;
+            get => _stopDistancePoints;
+            init => _stopDistancePoints = value;
         }
 
         /// <summary>

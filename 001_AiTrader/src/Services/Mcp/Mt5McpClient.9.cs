@@ -20,9 +20,9 @@ public sealed partial class Mt5McpClient : IDisposable
 
     internal sealed partial record CalendarOrderResult
     {
-        private double hot, hou, hoy, hoz;
-        private int hov;
-        private string how = "", hox = "";
+        private double _point, _tickSize, _stopLoss, _stopDistancePoints;
+        private int _stopsLevel;
+        private string _message = "", _reason = "";
     }
 
     /// <summary>Two history rows hold the same values, whatever their key order or number format.</summary>
