@@ -1100,9 +1100,8 @@ public partial class App : Application
         async Task<bool> ConnectMcpWithLoadingAsync(
             McpConfig config, bool showErrors, CancellationToken ct)
         {
-            var connection = mcpConnectSync;
             Task<bool> task;
-            lock (connection)
+            lock (mcpConnectSync)
             {
                 if (activeMcpConnect is { IsCompleted: false })
                     task = activeMcpConnect;
@@ -1113,7 +1112,7 @@ public partial class App : Application
             try { return await task.WaitAsync(ct); }
             finally
             {
-                lock (connection)
+                lock (mcpConnectSync)
                     if (ReferenceEquals(activeMcpConnect, task) && task.IsCompleted)
                         activeMcpConnect = null;
             }

@@ -111,7 +111,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
         // 监听日志仓库，自动刷新历史列表
         _logRepo.ManualRunMerged += _ =>
         {
-            (System.Windows.Application.Current as System.Windows.Application)?.Dispatcher
+            System.Windows.Application.Current?.Dispatcher
                 .BeginInvoke(new Action(() => RefreshHistoryConversations()));
         };
     }
@@ -347,7 +347,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
     }
     #endregion
 
-    #region 一键布局挂单方案（第二阶段）
+    #region 一键布局挂单方案
     private List<PendingPlan> _plans = new();
     public List<PendingPlan> Plans
     {
@@ -657,7 +657,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                 "manual",
                 delta =>
                 {
-                    (System.Windows.Application.Current as System.Windows.Application)?.Dispatcher
+                    System.Windows.Application.Current?.Dispatcher
                         .BeginInvoke(new Action(() =>
                         {
                             aiBubble.Result += delta;
@@ -667,7 +667,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
                 ?? "";
 
             var trimmed = raw.Trim();
-            if ((System.Windows.Application.Current as System.Windows.Application)?.Dispatcher is { } dispatcher)
+            if (System.Windows.Application.Current?.Dispatcher is { } dispatcher)
             {
                 // Queued at the same priority after the pending deltas, so the trimmed final text
                 // replaces whatever the deltas accumulated.
@@ -791,7 +791,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
 
         if (!_riskConfirmedLayout)
         {
-            var riskConfirmed = new AiTrader.Views.RiskDisclosureDialog { Owner = (System.Windows.Application.Current as System.Windows.Application)?.MainWindow }.ShowDialog();
+            var riskConfirmed = new AiTrader.Views.RiskDisclosureDialog { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
             if (riskConfirmed != true) return;
             // Confirmation is remembered only for the lifetime of this view model.
             _riskConfirmedLayout = true;
@@ -868,7 +868,7 @@ public sealed class AnalyzeViewModel : INotifyPropertyChanged
         // Default volume comes from trading settings. The window may adjust each item.
         var vm = new PendingLayoutViewModel(Plans, _settings.Trading.Volume);
         var win = new AiTrader.Views.PendingLayoutWindow(vm);
-        win.Owner = (System.Windows.Application.Current as System.Windows.Application)?.MainWindow;
+        win.Owner = System.Windows.Application.Current?.MainWindow;
         if (win.ShowDialog() != true) return;
         // Re-check the completed round at the only commit side effects. Results cannot
         // be retargeted (the textbox is read-only), but a different round or re-run can.
