@@ -70,7 +70,7 @@ internal sealed partial class CalendarFollowLiveRunner
         var account = _account;
         if (account is null || !CanManage(account) ||
             !CalendarFollowExecution.MatchesAccount(account, snapshot) ||
-            !position.CalendarProtectionUnreported && position.Magic != 7700100000L)
+            !position.CalendarProtectionUnreported && position.Magic != Mt5McpClient.CalendarFollowMagic)
         {
             return false;
         }

@@ -58,7 +58,7 @@ public sealed class KLineViewModel : System.ComponentModel.INotifyPropertyChange
         .Select(tf => new LayoutTimeframeOption(tf))
         .ToList();
          private int _viewStart;
-    private int _viewCount = 75;
+    private int _viewCount = DefaultViewCount;
     private IReadOnlyList<Bar> _bars = Array.Empty<Bar>();
     private int _digits = 2;
     private string _symbol = "";
@@ -581,7 +581,7 @@ public sealed class KLineViewModel : System.ComponentModel.INotifyPropertyChange
     /// </summary>
     private bool CanSaveIndicator =>
         _indicatorRepo != null && _bars.Count > 0 && !string.IsNullOrEmpty(_indicatorScope)
-        && (Current.TrendResistance || Current.TrendSupport) && Indicators.Count < 20;
+        && (Current.TrendResistance || Current.TrendSupport) && Indicators.Count < ChartIndicatorRepository.MaxPerSymbol;
 
     public string IndicatorStatus
     {

@@ -479,7 +479,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// then the comment. A magic match wins over whatever the comment says.
     /// </summary>
     public static string SourceForPosition(string? comment, long magic)
-        => OrderSourceClassifier.Describe(magic == 7700100000L ? OrderSource.Calendar : CopyMagic.IsMirrored(magic) ? OrderSource.Copy : OrderSourceClassifier.FromComment(comment));
+        => OrderSourceClassifier.Describe(magic == Mt5McpClient.CalendarFollowMagic ? OrderSource.Calendar : CopyMagic.IsMirrored(magic) ? OrderSource.Copy : OrderSourceClassifier.FromComment(comment));
 
     // ------------- 分析面板 -------------
 

@@ -91,7 +91,7 @@ public sealed class SymbolMapViewModel : INotifyPropertyChanged
                 : "";
             // New rows start followed with a deviation of 50, which matches the defaults in
             // AddOrUpdate and SymbolMapItem.
-            _repo.Upsert(_accountKey, symbol, local, true, 50);
+            _repo.Upsert(_accountKey, symbol, local, true, CopySymbolMapRepository.DefaultDeviationPoints);
             added++;
         }
         if (added > 0 || enrichedDisplays)
@@ -254,7 +254,7 @@ public sealed class SymbolMapViewModel : INotifyPropertyChanged
         // RawDisplay is not passed here, so whatever the repository does with that argument by
         // default applies.
         _repo.Upsert(_accountKey, leader, local,
-            existing?.Followed ?? true, existing?.MaxDeviationPoints ?? 50);
+            existing?.Followed ?? true, existing?.MaxDeviationPoints ?? CopySymbolMapRepository.DefaultDeviationPoints);
         ReloadItems();
         return true;
     }
@@ -402,7 +402,7 @@ public sealed class SymbolMapItem : INotifyPropertyChanged
         }
     }
 
-    private int _maxDeviationPoints = 50;
+    private int _maxDeviationPoints = CopySymbolMapRepository.DefaultDeviationPoints;
     public int MaxDeviationPoints
     {
         get => _maxDeviationPoints;

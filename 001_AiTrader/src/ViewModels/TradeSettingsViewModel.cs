@@ -303,7 +303,7 @@ public sealed class TradeSettingsViewModel : INotifyPropertyChanged
         // Magic numbers at or above 7700000000 are reserved for copy trading, so a positive value
         // can still be rejected here.
         if (CopyMagic.IsReservedForCopy(magic))
-        { SetStatus($"魔术号不能大于等于 {7700000000L}（跟单保留区间，未自动保存）", true); return false; }
+        { SetStatus($"魔术号不能大于等于 {CopyMagic.Base}（跟单保留区间，未自动保存）", true); return false; }
         if (!int.TryParse(AnalysisIntervalMinutes, NumberStyles.Integer, CultureInfo.InvariantCulture, out int interval) || interval < 1)
         { SetStatus("分析间隔最小 1 分钟（未自动保存）", true); return false; }
         if (!int.TryParse(OverrideSlPoints, NumberStyles.Integer, CultureInfo.InvariantCulture, out int overrideSlPoints) || overrideSlPoints < 0)

@@ -537,7 +537,7 @@ public sealed class TradingStrategyViewModel : INotifyPropertyChanged
         // This check runs after the parse, so the magic number is known to be a positive long.
         // Values in the range kept for copy trading are refused.
         if (CopyMagic.IsReservedForCopy(magic))
-        { Err($"魔术号不能大于等于 {7700000000L}（跟单保留区间）"); return false; }
+        { Err($"魔术号不能大于等于 {CopyMagic.Base}（跟单保留区间）"); return false; }
 
         if (!TryAllIntervals(out var iv))
         { Err("网格间隔 interval_x 必须是非负数字（单位: 美元）"); return false; }
