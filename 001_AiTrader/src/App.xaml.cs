@@ -683,7 +683,7 @@ public partial class App : Application
             }
             return Task.CompletedTask;
         };
-        vm.PrepareMt5Async = repairTradingSetupLockAsync;
+        vm.PrepareMt5Async = prepareMt5ForTradingAsync;
         tradingStrategyVm.PrepareMt5Async = async () =>
         {
             if (_mcpConnection.IsConnected == false)
@@ -1045,7 +1045,7 @@ public partial class App : Application
         // Preparation used before the main page starts trading. It returns true only when
         // connected, ready and the trading setup check passes. Otherwise it connects with the
         // stored config and reports the first MCP error captured during that connect.
-        async Task<bool> repairTradingSetupLockAsync()
+        async Task<bool> prepareMt5ForTradingAsync()
         {
             if (mcpReadyForTrading && _mcpConnection.IsConnected)
             {

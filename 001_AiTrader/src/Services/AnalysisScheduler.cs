@@ -371,10 +371,10 @@ public sealed class AnalysisScheduler
 			if (_marketSymbol is null && _poller.LastSnapshot == null)
 			{ AnalysisSkipped?.Invoke(_poller.UnavailableReason); return; }
 
-			// This is the wall-clock time in UTC+8, not UTC, despite the variable name. News and
-			// session windows are evaluated in that zone.
-			var nowUtc = _clock.GetUtcNow().ToOffset(TimeSpan.FromHours(8)).DateTime;
-			if (_news.IsBlockedNow(_settings.NewsFilter, nowUtc, out var newsReason))
+			// This is the wall-clock time in UTC+8. News and session windows are evaluated in that
+			// zone.
+			var nowBeijing = _clock.GetUtcNow().ToOffset(TimeSpan.FromHours(8)).DateTime;
+			if (_news.IsBlockedNow(_settings.NewsFilter, nowBeijing, out var newsReason))
 			{ AnalysisSkipped?.Invoke(newsReason!); return; }
 
 			await RunAnalysisAsync(automatic: true).ConfigureAwait(true);
@@ -699,8 +699,8 @@ public sealed class AnalysisScheduler
 	// ══════════════════════════════════════════
 
 	private bool TradeSessionAllowsOrders() {
-		var nowUtc = _clock.GetUtcNow().ToOffset(TimeSpan.FromHours(8)).DateTime;
-		if (SessionWindow.IsAllowed(_settings.SessionFilter, nowUtc, out var sessReason)) return true;
+		var nowBeijing = _clock.GetUtcNow().ToOffset(TimeSpan.FromHours(8)).DateTime;
+		if (SessionWindow.IsAllowed(_settings.SessionFilter, nowBeijing, out var sessReason)) return true;
 		RiskSkipped?.Invoke(sessReason!);
 		return false;
 	}

@@ -11,7 +11,7 @@ public sealed class MarketDataApiClient : IDisposable
 {
     private readonly AppSettings _settings;
     private readonly HttpClient _http;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTime ExpiresAt, MarketSourceDto Source)> _sources =
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTime FetchedAt, MarketSourceDto Source)> _sources =
         new(StringComparer.OrdinalIgnoreCase);
 
     private sealed class UpdateState
@@ -175,10 +175,9 @@ public sealed class MarketDataApiClient : IDisposable
     /// <summary>仅解析服务器来源并缓存；不访问 current。</summary>
     public async Task<MarketSourceDto> ResolveSourceAsync(string symbol, CancellationToken ct)
     {
-        // Cached entries store the fetch time in the ExpiresAt slot, so this check treats a source
-        // fetched less than 30 seconds ago as fresh and anything older as stale, which triggers a
-        // new request.
-        if (_sources.TryGetValue(symbol, out var cached) && DateTime.UtcNow - cached.ExpiresAt < TimeSpan.FromSeconds(30))
+        // A source fetched less than 30 seconds ago is fresh; anything older is stale, which
+        // triggers a new request.
+        if (_sources.TryGetValue(symbol, out var cached) && DateTime.UtcNow - cached.FetchedAt < TimeSpan.FromSeconds(30))
             return cached.Source;
         var baseUrl = (_settings.Auth.BaseUrl ?? "").TrimEnd('/');
         var requestSymbol = MarketSymbolCompatibility.RequestSymbol(symbol);

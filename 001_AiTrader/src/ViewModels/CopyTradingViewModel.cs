@@ -751,11 +751,11 @@ public sealed class CopyTradingViewModel : INotifyPropertyChanged
                 $"确定删除信号源「{signal.Nickname}」（MT5 {signal.Mt5Account}）吗？\n" +
                 "删除后停止发布并从列表移除，已有交易历史保留；跟随者的在手仓位不会自动平仓。") != true)
             return;
-        var created = await _api.DeleteLeaderAsync(signal.ShareCode);
+        var result = await _api.DeleteLeaderAsync(signal.ShareCode);
         if (session != _settings.Auth.Token) return;
-        if (!created.Ok)
+        if (!result.Ok)
         {
-            Status = created.Reason ?? "删除失败，请检查网络";
+            Status = result.Reason ?? "删除失败，请检查网络";
             return;
         }
         // Raised with the MT5 account of the deleted source, for listeners outside this view

@@ -346,7 +346,7 @@ public sealed class AnalysisLogAdapter
         }
         catch { return; }
 
-        DateTime ct;
+        DateTime closedAtUtc;
         double? closePrice;
         double profit;
         // Nothing is written unless the terminal confirms a closed, found ticket with a positive
@@ -357,7 +357,7 @@ public sealed class AnalysisLogAdapter
         if (ticketResult.ClosePrice > 0) closePrice = ticketResult.ClosePrice;
         else return;
         profit = ticketResult.Profit;
-        ct = ticketResult.CloseTime > 0 ? DateTimeOffset.FromUnixTimeSeconds(ticketResult.CloseTime).UtcDateTime : default;
+        closedAtUtc = ticketResult.CloseTime > 0 ? DateTimeOffset.FromUnixTimeSeconds(ticketResult.CloseTime).UtcDateTime : default;
 
         // 本地没有 TradeRecord 时按回读结果补录。
         if (tradeGuid == null && ticketResult is { Found: true, Closed: true })
@@ -387,7 +387,7 @@ public sealed class AnalysisLogAdapter
             RealizedProfit = profit,
             ClosedVolume = dealVolume ?? 0,   // 回读不到成交量时记 0
             Status = CloseRecordStatus.Closed,
-            ClosedAtUtc = ct
+            ClosedAtUtc = closedAtUtc
         });
         var cb = OnClosePersisted;
         // Exceptions from the callback are swallowed so the close that was already stored stands.

@@ -13,17 +13,17 @@ public sealed partial class Mt5McpClient : IDisposable
         if (account <= 0) throw new ArgumentOutOfRangeException(nameof(account));
         if (to <= DateTime.UnixEpoch || resultFrom >= to) throw new ArgumentOutOfRangeException(nameof(to));
 
-        var adds = new List<string>();
-        var queried = new List<JsonElement>();
+        var gaps = new List<string>();
+        var positions = new List<JsonElement>();
+        var orders = new List<JsonElement>();
         var deals = new List<JsonElement>();
-        var closeByDeals = new List<JsonElement>();
         var cache = HistoryReadCache.Open(checkpointPath, account, queryFrom, to);
-        await ReadHistoryWindowsAsync("get_trading_history_positions", ["positions"], account, cache, [queried], adds, ct).ConfigureAwait(false);
-        await ReadHistoryWindowsAsync("get_trading_history_orders", ["orders", "deals"], account, cache, [deals, closeByDeals], adds, ct).ConfigureAwait(false);
+        await ReadHistoryWindowsAsync("get_trading_history_positions", ["positions"], account, cache, [positions], gaps, ct).ConfigureAwait(false);
+        await ReadHistoryWindowsAsync("get_trading_history_orders", ["orders", "deals"], account, cache, [orders, deals], gaps, ct).ConfigureAwait(false);
         // Any gap from the windowed reads stops the batch before open positions are fetched, and
         // no trades are returned.
-        if (adds.Count > 0)
-            return new Mt5HistoryBatch([], adds, null);
+        if (gaps.Count > 0)
+            return new Mt5HistoryBatch([], gaps, null);
 
         var openedText = await ReadHistoryToolAsync(
             "get_trading_open_positions",
@@ -46,17 +46,17 @@ public sealed partial class Mt5McpClient : IDisposable
             if (id <= 0) return new Mt5HistoryBatch([], ["当前持仓缺少仓位身份，无法核实完整平仓"], null);
             openIds.Add(id);
         }
-        var closingByOrders = closeByDeals
+        var closingByOrders = deals
             .Where(d => IsCloseByEntry(Str(d, "entry")))
             .Select(d => Integer(d, "order_id")).ToHashSet();
         // An order whose deals mix close-by and other entries is dropped from the close-by set, so
         // its deals still count toward the position-to-order mapping.
-        closingByOrders.ExceptWith(closeByDeals.Where(d => !IsCloseByEntry(Str(d, "entry"))).Select(d => Integer(d, "order_id")));
+        closingByOrders.ExceptWith(deals.Where(d => !IsCloseByEntry(Str(d, "entry"))).Select(d => Integer(d, "order_id")));
         var ordersByPosition = new Dictionary<long, HashSet<long>>();
         var conflictedOrders = new HashSet<long>();
         var latestPositionByOrder = new Dictionary<long, long>();
         // Cost deals are left out so fee and swap rows cannot create order links for a position.
-        foreach (var d in deals.Concat(closeByDeals.Where(d => !Mt5TradingCosts.IsCost(Str(d, "action").Trim().ToLowerInvariant()))))
+        foreach (var d in orders.Concat(deals.Where(d => !Mt5TradingCosts.IsCost(Str(d, "action").Trim().ToLowerInvariant()))))
         {
             var pid = Integer(d, "position_id");
             var oid = Integer(d, "order_id");
@@ -74,13 +74,13 @@ public sealed partial class Mt5McpClient : IDisposable
                 ordersByPosition[pid] = ids = [];
             ids.Add(oid);
         }
-        var closeByIndex = closeByDeals
+        var closeByIndex = deals
             .Where(d => Integer(d, "position_id") > 0)
             .GroupBy(d => Integer(d, "position_id"))
             .ToDictionary(g => g.Key, g => g.ToArray());
         List<Mt5HistoryTrade> list = [];
 
-        foreach (var group in queried.GroupBy(p => Integer(p, "position_id")))
+        foreach (var group in positions.GroupBy(p => Integer(p, "position_id")))
         {
             ct.ThrowIfCancellationRequested();
             var positionId = group.Key;
@@ -107,22 +107,22 @@ public sealed partial class Mt5McpClient : IDisposable
             // windows are reported instead of one being picked.
             if (group.Skip(1).Any(other => !SameHistoryAggregate(row, other)))
             {
-                adds.Add($"仓位 {positionId} 跨时间窗聚合不一致");
+                gaps.Add($"仓位 {positionId} 跨时间窗聚合不一致");
                 continue;
             }
             if (!TryReadCompleteHistory(row, account, openIds, out var trade, out var why))
             {
-                adds.Add($"仓位 {positionId}：{why}");
+                gaps.Add($"仓位 {positionId}：{why}");
                 continue;
             }
             if (conflictedOrders.Contains(positionId))
             {
-                adds.Add($"仓位 {positionId} 的订单映射冲突");
+                gaps.Add($"仓位 {positionId} 的订单映射冲突");
                 continue;
             }
             if (!closeByIndex.TryGetValue(positionId, out var closeBy) || !HasCompleteDealEvidence(trade, closeBy))
             {
-                adds.Add($"仓位 {positionId} 缺少完整开平成交证据或存在反手/未知成交");
+                gaps.Add($"仓位 {positionId} 缺少完整开平成交证据或存在反手/未知成交");
                 continue;
             }
             // The calendar tag replaces the trade comment only when exactly one distinct tagged
@@ -154,11 +154,11 @@ public sealed partial class Mt5McpClient : IDisposable
         string? statisticsError = null;
         try
         {
-            statistics = Mt5StatisticsParser.Parse(account, closeByDeals, DateTime.SpecifyKind(to, DateTimeKind.Unspecified), openIds);
+            statistics = Mt5StatisticsParser.Parse(account, deals, DateTime.SpecifyKind(to, DateTimeKind.Unspecified), openIds);
             var (currency, accountingUnit, finalBalance) = await ReadAccountEvidenceAsync(account, ct).ConfigureAwait(false);
             // A derived balance history is built only for a full read with no query start, since a
             // partial read cannot give a true opening balance.
-            var balance = queryFrom is null ? Mt5BalanceHistory.FromDeals(closeByDeals, to, false) : null;
+            var balance = queryFrom is null ? Mt5BalanceHistory.FromDeals(deals, to, false) : null;
             if (balance is not null)
             {
                 // A derived balance chart that disagrees with the server's final balance is stale evidence.
@@ -167,7 +167,7 @@ public sealed partial class Mt5McpClient : IDisposable
                 if (!accepted) balance = null;
             }
             // The local balance history is kept even when the server-matched one was rejected.
-            localBalance = queryFrom is null ? Mt5BalanceHistory.FromDeals(closeByDeals, to, true) : null;
+            localBalance = queryFrom is null ? Mt5BalanceHistory.FromDeals(deals, to, true) : null;
             statistics = statistics with
             {
                 Currency = currency,
@@ -179,7 +179,7 @@ public sealed partial class Mt5McpClient : IDisposable
         await VerifyHistoryAccountAsync(account, ct).ConfigureAwait(false);
             // The earliest open time among accepted trades is returned, or null when none were
             // accepted.
-            return new Mt5HistoryBatch(ordered, adds, ordered.Length == 0 ? null : ordered.Min(t => t.OpenedAtUtc))
+            return new Mt5HistoryBatch(ordered, gaps, ordered.Length == 0 ? null : ordered.Min(t => t.OpenedAtUtc))
             {
                 Statistics = statistics,
                 LocalBalanceHistory = localBalance,

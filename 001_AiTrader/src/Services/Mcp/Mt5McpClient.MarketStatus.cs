@@ -43,12 +43,12 @@ public sealed partial class Mt5McpClient : IDisposable
         var requestId = Guid.NewGuid().ToString("N");
         // Each character of the upper-cased server name becomes four hex digits, e.g. "AB" gives
         // "00410042", so the script gets a value free of separators used in the parameter string.
-        var accountHex = string.Concat(server.ToUpperInvariant().Select(ch => ((int)ch).ToString("X4", CultureInfo.InvariantCulture)));
+        var serverHex = string.Concat(server.ToUpperInvariant().Select(ch => ((int)ch).ToString("X4", CultureInfo.InvariantCulture)));
         var scriptArguments = new
         {
             chart_id = chartId,
             script_path = scriptPath,
-            parameters = parameters(requestId, accountHex)
+            parameters = parameters(requestId, serverHex)
         };
 
         if (!await TryStartCalendarScriptAsync(scriptArguments, symbol, verifyTrading, allowed, account, ct)

@@ -398,7 +398,7 @@ public sealed partial class Mt5McpClient : IDisposable
         // true.
         return response.TryGetProperty("terminal", out var terminal)
             ? terminal.ValueKind == JsonValueKind.Object
-              && TryBool(account, out var notReadOnly, "read_only") && !notReadOnly
+              && TryBool(account, out var accountReadOnly, "read_only") && !accountReadOnly
               && (!terminal.TryGetProperty("server_connected", out _)
                   || (TryBool(terminal, out var connected, "server_connected") && connected))
               && TryBool(terminal, out var experts, "experts_trade_allowed") && experts

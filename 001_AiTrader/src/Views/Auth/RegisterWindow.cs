@@ -89,10 +89,10 @@ namespace AiTrader.Views.Auth
             var phone = PhoneBox.Text.Trim(); var invite = InviteCodeBox.Text.Trim();
             var validation = RegisterViewModel.ValidateCodeRequest(phone, invite);
             if (validation != null) { Show(validation); return; }
-            var owner = new RegistrationPuzzleWindow { Owner = this };
+            var puzzle = new RegistrationPuzzleWindow { Owner = this };
             // Only a solved puzzle returns true; cancel, Escape or the close button return false
             // and stop here without sending.
-            if (owner.ShowDialog() != true) return;
+            if (puzzle.ShowDialog() != true) return;
             // 验证期间用户若改过手机号或邀请码，发送会携带新值，静默丢弃陈旧结果
             if (phone != PhoneBox.Text.Trim() || invite != InviteCodeBox.Text.Trim()) return;
             SetBusy(true); Show("正在发送验证码…", success: true);
