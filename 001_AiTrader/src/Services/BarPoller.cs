@@ -112,10 +112,10 @@ public sealed class BarPoller
             // the chart never see a read-time A + publish-time B mixture.
             for (var attempt = 0; attempt < 2; attempt++)
             {
-                var bridge = _bridge?.Mcp;
-                string? startConnectionId = bridge?.IsConnected == true ? bridge.ConnectionId : null;
-                var statusBefore = bridge?.Snapshot;
-                var identityBefore = bridge?.IsConnected == true && startConnectionId is not null &&
+                var connection = _bridge?.Mcp;
+                string? startConnectionId = connection?.IsConnected == true ? connection.ConnectionId : null;
+                var statusBefore = connection?.Snapshot;
+                var identityBefore = connection?.IsConnected == true && startConnectionId is not null &&
                                      statusBefore is not null
                     ? new AnalysisIdentity(statusBefore.Account.Login, statusBefore.Symbol,
                         startConnectionId)
@@ -163,8 +163,8 @@ public sealed class BarPoller
                 // batches, so the loop re-reads; after two failed attempts nothing is published.
                 if (batchAfter is null || !string.Equals(batch.BatchId, batchAfter.BatchId, StringComparison.Ordinal))
                     continue;
-                var bridgeAfter = _bridge?.Mcp;
-                if (bridgeAfter?.IsConnected == true && bridgeAfter.ConnectionId != startConnectionId)
+                var connectionAfter = _bridge?.Mcp;
+                if (connectionAfter?.IsConnected == true && connectionAfter.ConnectionId != startConnectionId)
                     continue;
                 if (batch.SourceId == "mcp-local")
                 {
@@ -174,7 +174,7 @@ public sealed class BarPoller
                     if (identityBefore is null ||
                         !batchAfter.BatchId.StartsWith(identityBefore.FilesDir + ":", StringComparison.Ordinal))
                         continue;
-                    StatusSnapshot? statusAfter = bridgeAfter?.Snapshot;
+                    StatusSnapshot? statusAfter = connectionAfter?.Snapshot;
                     if (statusAfter is null || statusAfter.Account.Login != identityBefore.Mt5Account ||
                         !string.Equals(statusAfter.Symbol, identityBefore.Symbol, StringComparison.Ordinal))
                         continue;

@@ -441,9 +441,9 @@ internal sealed partial class CalendarFollowLiveRunner
                     },
                     _lifetime);
             }
-            var deals = snapshot.Positions.Where(p => CalendarFollowExecution.Owns(
+            var owned = snapshot.Positions.Where(p => CalendarFollowExecution.Owns(
                 order, run.Mt5Symbol, p)).ToArray();
-            var position = deals.Length == 1 ? deals[0] : null;
+            var position = owned.Length == 1 ? owned[0] : null;
             var resolvedOrder = order;
             var positionPointSize = order.Point > 0 ? order.Point : (decimal)(current?.Point ?? 0);
             var closedPositionReportMissing = false;
@@ -466,7 +466,7 @@ internal sealed partial class CalendarFollowLiveRunner
                 // A fully closed order is dropped from the order list and its profit folded into
                 // the run totals. If points are in use but no point size is known, the order is
                 // kept and the run waits instead, because points cannot be computed.
-                if (closed is { Closed: true } history && position is null && deals.Length == 0)
+                if (closed is { Closed: true } history && position is null && owned.Length == 0)
                 {
                     if (pointRange is not null && positionPointSize <= 0)
                     {

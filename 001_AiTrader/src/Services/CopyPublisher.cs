@@ -160,15 +160,15 @@ public sealed class CopyPublisher : System.IDisposable
             // unsuccessful publish leaves the baseline as is, so the same diff is retried.
             if (!CopyPublishDiff.NeedsPublish(_hasPublished, _lastPublished, current))
                 return;
-            var broker = snap.Account.Login;
+            var login = snap.Account.Login;
             // A login of 0 or below means the account is not ready; the baseline is left unchanged
             // so the publish is retried.
-            if (broker <= 0)
+            if (login <= 0)
             {
                 Log?.Invoke("MT5 账号未就绪，本轮跳过带单发布");
                 return;
             }
-            var request = CopyPublishDiff.ToRequest(current, broker,
+            var request = CopyPublishDiff.ToRequest(current, login,
                 snap.Account.Balance, snap.Account.Equity, _hasPublishedSinceEnabled, AccountStatistics(snap));
             var res = await _api.PublishAsync(request).ConfigureAwait(true);
             // If the session changed during the request, the result is discarded without reporting

@@ -331,11 +331,11 @@ public sealed class Mt5Bridge
                 ?? throw new InvalidOperationException("MT5 品种信息不可用");
             // For history paging the window ends at the before time instead of broker now. Rows at
             // or after that time are filtered out below, so each page ends strictly before it.
-            var broker = before.HasValue
+            var brokerTime = before.HasValue
                 ? DateTime.UnixEpoch.AddSeconds(before.Value)
                 : await client.GetBrokerNowAsync(token).ConfigureAwait(false);
-            var range = BarWindow.ForCount(broker, timeframe, count);
-            var to = before.HasValue ? broker : range.To;
+            var range = BarWindow.ForCount(brokerTime, timeframe, count);
+            var to = before.HasValue ? brokerTime : range.To;
             var countLimit = BarWindow.LimitForRange(range.From, to, timeframe);
             // Rows with a duplicate open time keep the last occurrence. The rest are sorted
             // ascending and trimmed to the newest count bars.
@@ -518,11 +518,11 @@ public sealed class Mt5Bridge
     {
         if (Mcp is { } mcp)
         {
-            var identity = mcp.ConnectionId ?? throw new InvalidOperationException("MT5 MCP 未连接");
+            var connectionId = mcp.ConnectionId ?? throw new InvalidOperationException("MT5 MCP 未连接");
             var mcpFrames = new List<BitmapFrame>();
             foreach (var timeframe in timeframes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                var payload = await RequestMcpBarsAsync(identity, timeframe, 200, timeout, ct)
+                var payload = await RequestMcpBarsAsync(connectionId, timeframe, 200, timeout, ct)
                     .ConfigureAwait(false);
                 // The chart is drawn and frozen on the UI thread, so the bitmap can be used from
                 // other threads.

@@ -158,7 +158,7 @@ public sealed class Mt5HistorySyncService : IDisposable
             var state = new HistoryState();
             int readCount = 0, saved = 0, uploaded = 0;
             string? path = null;
-            void Throughput(string phase) => Publish(new(phase, readCount, saved, uploaded, state.Gaps.Count,
+            void PublishProgress(string phase) => Publish(new(phase, readCount, saved, uploaded, state.Gaps.Count,
                 state.Earliest, state.LastError ?? state.StatisticsError ?? state.Gaps.FirstOrDefault()));
             void Checked()
             {
@@ -174,7 +174,7 @@ public sealed class Mt5HistorySyncService : IDisposable
                 foreach (var trade in _repository.Pending(_user, session.Account))
                     // Earlier local conversions are resumable even if their original exact scan is unavailable now.
                     if (state.Pending.All(t => t.PositionId != trade.PositionId)) state.Pending.Add(trade);
-                Throughput("读取中");
+                PublishProgress("读取中");
                 void PersistPending()
                 {
                     for (var index = 0; index < state.Pending.Count; index++)
@@ -187,7 +187,7 @@ public sealed class Mt5HistorySyncService : IDisposable
                         try { state.Pending[index] = _repository.Save(_user, state.Pending[index], preserveExisting: true); saved++; }
                         catch (InvalidDataException ex) { state.Gaps.Add(ex.Message); state.Pending.RemoveAt(index--); }
                         // Progress is published every 100 saves, e.g. at saved = 100, 200, 300.
-                        if (saved % 100 == 0) Throughput("保存中");
+                        if (saved % 100 == 0) PublishProgress("保存中");
                     }
                     Store(path!, state);
                 }
@@ -266,7 +266,7 @@ public sealed class Mt5HistorySyncService : IDisposable
                     state.ScanCutoff = null;
                     Store(path, state);
                     // Upload the bounded frontier and persist its tickets before asking MT5 for the next frontier.
-                    Throughput("上传中");
+                    PublishProgress("上传中");
                     await UploadAsync().ConfigureAwait(false);
                     await UploadStatisticsAsync().ConfigureAwait(false);
                 }
@@ -275,7 +275,7 @@ public sealed class Mt5HistorySyncService : IDisposable
                 // failure stays visible.
                 if (state.Pending.Count == 0 && !statistics) state.LastError = null;
                 Store(path, state);
-                Throughput(state.Pending.Count > 0 || statistics ? "等待下次续传"
+                PublishProgress(state.Pending.Count > 0 || statistics ? "等待下次续传"
                     : state.StatisticsError is not null ? "交易已同步，统计证据不可用"
                     : state.Gaps.Count > 0 ? "已同步，存在缺口" : "已完成");
                 async Task UploadAsync()
@@ -314,7 +314,7 @@ public sealed class Mt5HistorySyncService : IDisposable
                             uploaded++;
                         }
                         Store(path!, state);
-                        Throughput("上传中");
+                        PublishProgress("上传中");
                     }
                 }
                 // Resumable; cash rows are pruned only after the server acknowledges them.
@@ -345,9 +345,9 @@ public sealed class Mt5HistorySyncService : IDisposable
                 }
             }
             catch (OperationCanceledException)
-            { state.LastError = "同步已中断，余量下次续传"; if (path is not null) TryStore(path, state); Throughput("已中断"); }
+            { state.LastError = "同步已中断，余量下次续传"; if (path is not null) TryStore(path, state); PublishProgress("已中断"); }
             catch (Exception ex)
-            { state.LastError = ex.Message; if (path is not null) TryStore(path, state); Throughput("失败，余量下次续传"); }
+            { state.LastError = ex.Message; if (path is not null) TryStore(path, state); PublishProgress("失败，余量下次续传"); }
             finally { lock (_sync) { _active = null; _activeSession = null; if (_scheduledTask?.IsCompleted == true) { _scheduledTask = null; _scheduledSession = null; } } _gate.Release(); }
         }
         finally { linked?.Dispose(); }

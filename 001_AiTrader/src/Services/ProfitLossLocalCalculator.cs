@@ -110,12 +110,12 @@ public sealed class ProfitLossLocalCalculator(
 
             // The latest period start is passed as the date for the balance fetch. Each account is
             // fetched once per call and reused by later groups from the local dictionary.
-            var first = keys.Max();
+            var latest = keys.Max();
             foreach (var account in members)
             {
                 if (local.ContainsKey(account))
                     continue;
-                local[account] = await getBalances(account, first!.Value, ct).ConfigureAwait(false);
+                local[account] = await getBalances(account, latest!.Value, ct).ConfigureAwait(false);
             }
             ct.ThrowIfCancellationRequested();
 

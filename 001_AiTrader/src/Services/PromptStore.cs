@@ -112,8 +112,8 @@ public sealed class PromptStore
             // populated is never overwritten by legacy files.
             if (!Sets.HasAny(_accountKey) && PromptSetFileMigration.HasLegacyTree(_dir))
             {
-                var endpoints = PromptSetFileMigration.Read(_dir);
-                map = Sets.ImportLegacy(_accountKey, endpoints.Where(s => s.Kind == PromptSetKind.Custom.ToString()).ToList());
+                var legacySets = PromptSetFileMigration.Read(_dir);
+                map = Sets.ImportLegacy(_accountKey, legacySets.Where(s => s.Kind == PromptSetKind.Custom.ToString()).ToList());
                 // The legacy tree is marked only when at least one set was imported; an empty
                 // import leaves it for the next run.
                 if (map.Count > 0) PromptSetFileMigration.MarkMigrated(_dir);

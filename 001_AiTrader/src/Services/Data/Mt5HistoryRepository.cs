@@ -31,9 +31,9 @@ public sealed class Mt5HistoryRepository
         }
         // Order tickets recorded on earlier closes are folded in so trades saved under a ticket
         // seen only in an earlier import are still found and merged.
-        var priorMhc = existing.Where(c => tickets.Contains(c.Ticket)).Select(c => Mt5HistoryCloseMetadata.Decode(c.CloseReason)).OfType<Mt5HistoryCloseMetadata>().ToList();
-        tickets.UnionWith(priorMhc.SelectMany(m => m.OrderTickets));
-        var aliases = priorMhc.SelectMany(m => m.TradeGuids).ToHashSet();
+        var priorMetadata = existing.Where(c => tickets.Contains(c.Ticket)).Select(c => Mt5HistoryCloseMetadata.Decode(c.CloseReason)).OfType<Mt5HistoryCloseMetadata>().ToList();
+        tickets.UnionWith(priorMetadata.SelectMany(m => m.OrderTickets));
+        var aliases = priorMetadata.SelectMany(m => m.TradeGuids).ToHashSet();
         // The trade filter runs in memory after AsEnumerable because it tests the in-memory ticket
         // and alias sets. Ordering by Id makes the fallback choice of surviving record the oldest
         // row.
@@ -214,10 +214,10 @@ public sealed class Mt5HistoryRepository
         var metadata = Mt5HistoryCloseMetadata.Decode(incoming.CloseReason);
         var tickets = (metadata?.OrderTickets ?? Array.Empty<long>()).Append(incoming.Ticket).Where(t => t > 0).ToHashSet();
         var guids = (metadata?.TradeGuids ?? Array.Empty<string>()).Append(incoming.TradeGuid ?? "").Where(g => !string.IsNullOrWhiteSpace(g)).ToHashSet();
-        var existingClosesForUser = db.CloseRecords.Where(c => c.Mt5Account == incoming.Mt5Account).ToList();
-        if (user is not null && existingClosesForUser.Any(c => IsOtherUsersPosition(c, user, incoming.Ticket)))
+        var accountCloses = db.CloseRecords.Where(c => c.Mt5Account == incoming.Mt5Account).ToList();
+        if (user is not null && accountCloses.Any(c => IsOtherUsersPosition(c, user, incoming.Ticket)))
             return;
-        var closes = existingClosesForUser.Where(c =>
+        var closes = accountCloses.Where(c =>
             c.ClientGuid == incoming.ClientGuid || tickets.Contains(c.Ticket) || guids.Contains(c.TradeGuid ?? "")).ToList();
         var metadataList = closes.Select(c => Mt5HistoryCloseMetadata.Decode(c.CloseReason))
             .OfType<Mt5HistoryCloseMetadata>().ToList();
@@ -229,7 +229,7 @@ public sealed class Mt5HistoryRepository
         var tradeCandidates = db.TradeRecords.Where(t => t.Mt5Account == incoming.Mt5Account).AsEnumerable()
             .Where(t => tickets.Contains(t.Ticket) || guids.Contains(t.ClientGuid)).ToList();
         guids.UnionWith(tradeCandidates.Select(t => t.ClientGuid));
-        closes = existingClosesForUser.Where(c => c.ClientGuid == incoming.ClientGuid || tickets.Contains(c.Ticket) || guids.Contains(c.TradeGuid ?? "")).ToList();
+        closes = accountCloses.Where(c => c.ClientGuid == incoming.ClientGuid || tickets.Contains(c.Ticket) || guids.Contains(c.TradeGuid ?? "")).ToList();
         // After widening, any second history identity on the same position is treated as another
         // user's data.
         if (closes.Any(c => Mt5HistoryIdentity.IsHistoryClose(c.ClientGuid) && c.ClientGuid != incoming.ClientGuid))

@@ -518,7 +518,7 @@ public sealed class PromptSetRepository
         // check runs inside the transaction, before any insert.
         if (ctx.PromptSets.Any(s => s.AccountKey == accountKey)) return map;
         var sort = 0;
-        var inserted = new List<(string MemberId, PromptSetRow Row)>(rows.Count);
+        var inserted = new List<(string Slug, PromptSetRow Row)>(rows.Count);
         foreach (var r in rows)
         {
             // Unknown or missing kinds are imported as Custom.
@@ -555,8 +555,8 @@ public sealed class PromptSetRepository
         }
         ctx.SaveChanges();
         tx.Commit();
-        foreach (var (memberId, row) in inserted)
-            if (!string.IsNullOrWhiteSpace(memberId)) map[memberId] = row.Id;
+        foreach (var (slug, row) in inserted)
+            if (!string.IsNullOrWhiteSpace(slug)) map[slug] = row.Id;
         RaiseChanged();
         return map;
     }

@@ -468,22 +468,21 @@ public sealed partial class Mt5McpClient : IDisposable
             // 10:00:00–10:00:05 is pushed last and read first.
             if (count >= HistoryLimit)
             {
-                var rawFrom = window.From;
                 // An open-ended window starts at the Unix epoch, so the first split has a real
                 // midpoint.
-                var split = rawFrom ?? DateTime.UnixEpoch;
-                long width = (long)(window.To - split).TotalSeconds;
+                var start = window.From ?? DateTime.UnixEpoch;
+                long width = (long)(window.To - start).TotalSeconds;
                 // A window of one second or less cannot be halved in whole seconds, so it is
                 // reported as a gap rather than looping forever.
                 if (width <= 1)
                 {
-                    gaps.Add(tool + " 在 " + Iso(split) + " 的一秒时间段达到上限，历史尚未完成");
+                    gaps.Add(tool + " 在 " + Iso(start) + " 的一秒时间段达到上限，历史尚未完成");
                     return;
                 }
-                var middle = split.AddSeconds(width / 2);
+                var middle = start.AddSeconds(width / 2);
                 progress.Pending.RemoveAt(progress.Pending.Count - 1);
                 progress.Pending.Add(new(middle, window.To));
-                progress.Pending.Add(new(split, middle));
+                progress.Pending.Add(new(start, middle));
                 // Saving after each split or each accepted window lets an interrupted read
                 // continue without refetching or duplicating rows.
                 await cache.SaveAsync(ct).ConfigureAwait(false);
