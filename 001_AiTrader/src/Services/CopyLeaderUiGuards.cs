@@ -104,7 +104,7 @@ public sealed class CopyLocalState
 
     public event Action<string>? Error;
 
-    private string Path_ => System.IO.Path.Combine(_accounts.AccountDir, FileName);
+    private string FilePath => System.IO.Path.Combine(_accounts.AccountDir, FileName);
 
     public bool FollowEnabled
     {
@@ -136,7 +136,7 @@ public sealed class CopyLocalState
     {
         try
         {
-            var p = Path_;
+            var p = FilePath;
             if (!File.Exists(p)) { _state = new State(); return; }
             _state = JsonSerializer.Deserialize<State>(File.ReadAllText(p, System.Text.Encoding.UTF8)) ?? new State();
             // Lead is forced off after every load, so leading never resumes by itself; this setter
@@ -160,7 +160,7 @@ public sealed class CopyLocalState
             if (string.IsNullOrEmpty(dir)) return;
             Directory.CreateDirectory(dir);
             // UTF-8 without BOM.
-            File.WriteAllText(Path_, JsonSerializer.Serialize(_state, new JsonSerializerOptions { WriteIndented = true }),
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(_state, new JsonSerializerOptions { WriteIndented = true }),
                 new System.Text.UTF8Encoding(false));
         }
         catch (Exception ex)

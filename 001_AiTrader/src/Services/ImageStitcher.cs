@@ -18,12 +18,12 @@ public static class ImageStitcher
 
         // Every frame is scaled to the widest width, so narrow frames grow in height. For example,
         // an 800×600 frame next to a 1200-wide one becomes 1200×900.
-        var W = (double)frames.Max(f => f.PixelWidth);
+        var maxWidth = (double)frames.Max(f => f.PixelWidth);
         double totalH = 0;
         var scaled = new List<(BitmapFrame Frame, double Width, double Height)>(frames.Count);
         foreach (var f in frames)
         {
-            var scale = W / f.PixelWidth;
+            var scale = maxWidth / f.PixelWidth;
             var w = f.PixelWidth * scale;
             var h = f.PixelHeight * scale;
             scaled.Add((f, w, h));
@@ -43,7 +43,7 @@ public static class ImageStitcher
 
         // Heights are truncated to int, so a fractional total loses under one pixel at the bottom.
         // At 96 DPI, one device-independent unit is one pixel.
-        var bmp = new RenderTargetBitmap((int)W, (int)totalH, 96, 96, PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap((int)maxWidth, (int)totalH, 96, 96, PixelFormats.Pbgra32);
         bmp.Render(visual);
         // Freezing the bitmap lets it be used from other threads.
         bmp.Freeze();

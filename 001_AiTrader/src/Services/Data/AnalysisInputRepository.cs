@@ -9,8 +9,8 @@ namespace AiTrader.Services.Data;
 /// The snapshot is the replay source; current database rows remain provenance only.</summary>
 public sealed class AnalysisInputRepository
 {
-    private string? db;
-    public AnalysisInputRepository(string? dbPath = null) => db = dbPath;
+    private readonly string? _dbPath;
+    public AnalysisInputRepository(string? dbPath = null) => _dbPath = dbPath;
 
     public static void Add(AppDbContext ctx, AnalysisRun run, AnalysisInput input) => ctx.AnalysisInputs.Add(new AnalysisInputRecord
     {
@@ -23,7 +23,7 @@ public sealed class AnalysisInputRepository
 
     public async Task<AnalysisInput?> LoadAsync(string runClientGuid, CancellationToken ct = default)
     {
-        using var ctx = db is null ? new AppDbContext() : new AppDbContext(db);
+        using var ctx = _dbPath is null ? new AppDbContext() : new AppDbContext(_dbPath);
         // SingleOrDefault throws if more than one row shares the GUID, so each run is expected to
         // have at most one snapshot.
         var row = await ctx.AnalysisInputs.AsNoTracking()
@@ -47,7 +47,7 @@ public sealed class AnalysisInputRepository
     // but the loop stopped before the AINotes row) so the decision stays auditable.
     public (string MarketJson, string PromptsJson)? ReadRaw(string runClientGuid)
     {
-        using var ctx = db is null ? new AppDbContext() : new AppDbContext(db);
+        using var ctx = _dbPath is null ? new AppDbContext() : new AppDbContext(_dbPath);
         var row = ctx.AnalysisInputs.AsNoTracking().SingleOrDefault(x => x.RunClientGuid == runClientGuid);
         return row is null ? null : (row.MarketJson, row.PromptsJson);
     }
@@ -57,7 +57,7 @@ public sealed class AnalysisInputRepository
     // when present we keep it untouched (additive, never overwrite audited data).
     public void MergeFromSync(string runClientGuid, string marketJson, string promptsJson)
     {
-        using var ctx = db is null ? new AppDbContext() : new AppDbContext(db);
+        using var ctx = _dbPath is null ? new AppDbContext() : new AppDbContext(_dbPath);
         // An existing row wins, so syncing the same run twice leaves the first stored copy
         // unchanged.
         if (ctx.AnalysisInputs.Any(x => x.RunClientGuid == runClientGuid)) return;   // already have it (even from orphan-sync)

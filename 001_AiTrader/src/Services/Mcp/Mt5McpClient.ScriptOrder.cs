@@ -146,8 +146,8 @@ public sealed partial class Mt5McpClient : IDisposable
                     // Ignores lines whose match on the trimmed pattern is not followed by the
                     // space.
                     if (start < 0) continue;
-                    using var rr = JsonDocument.Parse(line[(start + marker.Length)..]);
-                    var root = rr.RootElement;
+                    using var receipt = JsonDocument.Parse(line[(start + marker.Length)..]);
+                    var root = receipt.RootElement;
                     var validationOnly = root.TryGetProperty("validation_only", out var vo) &&
                                          vo.ValueKind == JsonValueKind.True;
                     var attempted = root.TryGetProperty("attempted", out var at) &&
