@@ -797,8 +797,7 @@ public sealed class AnalysisScheduler
 		// 服务器运营时区：时段/新闻判定与采集、经济日历同一 UTC+8 语义
 		if (!SessionWindow.IsAllowed(_settings.SessionFilter, alignedNow, out var sessReason))
 		{ MonitorSkipped?.Invoke("AI-3 跳过：" + sessReason); return; }
-		var alignedUtc = alignedNow;
-		if (_news.IsBlockedNow(_settings.NewsFilter, alignedUtc, out var newsReason)) { MonitorSkipped?.Invoke("AI-3 跳过：" + newsReason); return; }
+		if (_news.IsBlockedNow(_settings.NewsFilter, alignedNow, out var newsReason)) { MonitorSkipped?.Invoke("AI-3 跳过：" + newsReason); return; }
 		// A negative MinHoldMinutes is treated as 0.
 		if (now - firstSeen < TimeSpan.FromMinutes(Math.Max(0, _settings.Ai3.MinHoldMinutes)))
 		{ MonitorSkipped?.Invoke($"持仓不足 {_settings.Ai3.MinHoldMinutes} 分钟，AI-3 观望"); return; }

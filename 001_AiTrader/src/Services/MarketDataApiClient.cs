@@ -155,9 +155,9 @@ public sealed class MarketDataApiClient : IDisposable
             // describe this symbol's schedule, so analysis is skipped.
             if (status is null || status.CheckedAtUtc == default ||
                 !string.Equals(status.RequestedSymbol, symbol, StringComparison.OrdinalIgnoreCase))
-                throw new AnalysisMarketUnavailableException("服务器分析时段暂不可用，跳过本轮分析", (Exception?)null);
+                throw new AnalysisMarketUnavailableException("服务器分析时段暂不可用，跳过本轮分析");
             if (!status.IsOpen)
-                throw new AnalysisMarketUnavailableException("当前不在服务器分析时段，跳过本轮分析", (Exception?)null);
+                throw new AnalysisMarketUnavailableException("当前不在服务器分析时段，跳过本轮分析");
             // The server's window length is added to the local request time, so the clock gap
             // between client and server cancels out. For example, CheckedAtUtc 10:00:00 and
             // OpenUntilUtc 10:05:00 give a local deadline of requestedAtUtc plus 5 minutes.

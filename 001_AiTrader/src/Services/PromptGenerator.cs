@@ -139,8 +139,7 @@ public static class PromptGenerator
         // need to bounds-check the stored selection.
         if (idx < 0 || idx >= list.Count)
             return new AiStyle(fallback, "");
-        var st = list[idx];
-        return st;
+        return list[idx];
     }
 
     /// <summary>拼装三段分别生成提示词的指令。</summary>

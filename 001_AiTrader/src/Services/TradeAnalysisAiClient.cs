@@ -281,10 +281,8 @@ public sealed class TradeAnalysisAiClient
         {
             throw new InvalidOperationException("未收到完整的三段提示词，请重新生成");
         }
-        var converted = PromptGenerationResult.ReadSections(raw)
-            .ToDictionary(section => section.Key, section => BarDataPromptConverter.Convert(section.Value))
-            as IReadOnlyDictionary<string, string>;
-        return converted!;
+        return PromptGenerationResult.ReadSections(raw)
+            .ToDictionary(section => section.Key, section => BarDataPromptConverter.Convert(section.Value));
     }
 
     /// <summary>提示词编辑：在完整对话历史上下文中让 AI 修改指定段的提示词。

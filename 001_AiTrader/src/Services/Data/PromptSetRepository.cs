@@ -188,7 +188,7 @@ public sealed class PromptSetRepository
         RaiseChanged();
     }
 
-    // ---------------- P1 服务端同步用 ----------------
+    // ---------------- 服务端同步用 ----------------
 
     /// <summary>SyncGuid 为空时（旧行/无服务端），对时间框架 slug 做确定性 GUID，保证全账户一致。</summary>
     public static string StableGuid(string slug)
@@ -548,9 +548,8 @@ public sealed class PromptSetRepository
         // Primary keys must exist before normalization, which may create backup rows referring to
         // them, and before the id map is built.
         ctx.SaveChanges(); // 先分配主键
-        foreach (var x in inserted)
+        foreach (var (_, row) in inserted)
         {
-            var row = x.Row;
             BarDataPromptMigration.Normalize(ctx, row);
         }
         ctx.SaveChanges();

@@ -131,8 +131,7 @@ public sealed partial class Mt5McpClient : IDisposable
     public async Task<string?> PingAsync(CancellationToken ct)
     {
         // Returns null when no chart is open. A null symbol does not mean the connection failed.
-        var first = (await ListOpenChartsAsync(ct).ConfigureAwait(false)).FirstOrDefault()?.Symbol;
-        return first;
+        return (await ListOpenChartsAsync(ct).ConfigureAwait(false)).FirstOrDefault()?.Symbol;
     }
 
     /// <summary>终端 MCP 最后认可的经纪商交易服务器时间；失败时回退 UTC。</summary>
