@@ -81,7 +81,7 @@ internal static class CalendarFollowExecution
     internal static bool MatchesAccount(
         CalendarFollowAccountKey account, StatusSnapshot snapshot) =>
         snapshot.Account.Login == account.Mt5Login
-        && snapshot.Account.MarginMode == 2
+        && snapshot.Account.MarginMode == MarginAccountMode.Hedging
         && string.Equals(snapshot.Account.Server.Trim(), account.Mt5Server,
             StringComparison.OrdinalIgnoreCase);
 }

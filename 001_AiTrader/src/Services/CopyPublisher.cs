@@ -44,7 +44,7 @@ public sealed class CopyPublisher : System.IDisposable
     private AnalysisIdentity? _lastIdentity;
     private long _lastAccount;
     private string? _notifiedReason;
-    private int _followerCount = -1;
+    private int _followerCount = PublishingSignalStats.FollowerCountUnknown;
     private readonly SignalSpreadSampler _spreads = new();
 
     /// <summary>每 10 秒独立心跳。</summary>

@@ -56,7 +56,7 @@ public static class CopyMagic
     /// Narrower than IsReservedForCopy: a magic at or above Base plus MaxSeq is reserved but not
     /// treated as mirrored.
     /// </summary>
-    public static bool IsMirrored(long magic) => magic >= Base && magic < 7_700_000_000L + MaxSeq;
+    public static bool IsMirrored(long magic) => magic >= Base && magic < Base + MaxSeq;
 }
 
 public static class CopyOrderIdentity

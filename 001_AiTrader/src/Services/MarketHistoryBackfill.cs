@@ -75,11 +75,11 @@ public sealed class MarketHistoryBackfill
             {
                 StatusChanged?.Invoke(symbol,
                     $"正在补抓 {symbol} {timeframe} 历史 K 线（已核对 {work.Count} 根）");
-                var page = await _fetch(source, timeframe, work.Cursor, 2000, ct)
+                var page = await _fetch(source, timeframe, work.Cursor, MarketBarHistoryValidation.MaximumPageSize, ct)
                     .ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
                 MarketBarHistoryValidation.Validate(
-                    page, source, timeframe, work.Cursor, 2000);
+                    page, source, timeframe, work.Cursor, MarketBarHistoryValidation.MaximumPageSize);
                 _cache.SaveHistoryPage(page, source);
                 if (page.Bars.Count > 0)
                 {

@@ -113,7 +113,7 @@ public sealed class Mt5AccountProfileSyncService : IDisposable
         var trimmed = value?.Trim();
         // Names longer than 191 characters, after trimming, are sent as empty rather than cut
         // short.
-        return trimmed is null || trimmed.Length > 191 ? "" : trimmed;
+        return trimmed is null || trimmed.Length > Mt5AccountProfileSnapshot.MaxNameLength ? "" : trimmed;
     }
 
     private static string TypeOrEmpty(string? value)

@@ -119,10 +119,10 @@ public sealed class CopyMirrorRepository
             .Select(r => (long?)r.LocalMagic)
             .Max()
             .GetValueOrDefault();
-        var seq = max >= 7_700_000_000L ? max - 7_700_000_000L + 1 : 0L;
+        var seq = max >= CopyMagic.Base ? max - CopyMagic.Base + 1 : 0L;
         // The sequence wraps to 0 at 100_000, so a reused magic is possible. Insert rejects a
         // magic still held by a Following or AwaitingConfirm row.
-        if (seq >= 100_000L)
+        if (seq >= CopyMagic.MaxSeq)
             seq = 0L;
         return CopyMagic.FromSeq(seq);
     }

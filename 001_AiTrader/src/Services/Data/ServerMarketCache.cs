@@ -148,7 +148,7 @@ public sealed class ServerMarketCache
 
     public void SaveHistoryPage(MarketBarHistoryPageDto page, MarketBarBatchDto source)
     {
-        MarketBarHistoryValidation.Validate(page, source, page.Timeframe, page.BeforeOpenTime, 2000);
+        MarketBarHistoryValidation.Validate(page, source, page.Timeframe, page.BeforeOpenTime, MarketBarHistoryValidation.MaximumPageSize);
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // A history page for an old local session is discarded inside the same transaction that
