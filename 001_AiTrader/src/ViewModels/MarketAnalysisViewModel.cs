@@ -118,7 +118,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         Items.Clear(); Summary = "";
         Status = symbol is null ? "未收到 EA 当前品种" : $"正在加载 {symbol}";
         IsStale = true;
-        N(nameof(Summary)); N(nameof(Status)); N(nameof(IsStale));
+        OnPropertyChanged(nameof(Summary)); OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsStale));
         // If a load is running, the cancel above ends it, and the finally recheck reloads for the
         // new symbol.
         if (!_loading && !_disposed)
@@ -140,7 +140,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         _retryStop.Cancel(); _retryStop.Dispose();
     }
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void N([CallerMemberName] string? name = null) =>
+    private void OnPropertyChanged([CallerMemberName] string? name = null) =>
         PropertyChanged?.Invoke(this, new(name));
     public IReadOnlyList<string> Timeframes => MarketTimeframes.All;
 
@@ -161,7 +161,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
             // and trigger no reload.
             if (_selected == value || !Timeframes.Contains(value)) return;
             _selected = value;
-            N(); _ = RefreshAsync();
+            OnPropertyChanged(); _ = RefreshAsync();
         }
         get => _selected;
     }
@@ -169,8 +169,8 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
     {
         if (e.PropertyName is "Symbols" or "SelectedSymbol")
         {
-            N(e.PropertyName);
-            if (e.PropertyName == "Symbols") N(nameof(SelectedSymbol));
+            OnPropertyChanged(e.PropertyName);
+            if (e.PropertyName == "Symbols") OnPropertyChanged(nameof(SelectedSymbol));
         }
     }
 
@@ -185,7 +185,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         try
         {
             _calendarSelection.ReplaceSymbols(await _getSymbols(ct));
-            N(nameof(Symbols)); N(nameof(SelectedSymbol));
+            OnPropertyChanged(nameof(Symbols)); OnPropertyChanged(nameof(SelectedSymbol));
             return true;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { return false; }
@@ -194,7 +194,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
             // When the symbol list cannot be fetched, the view is blanked and marked stale, and
             // the call returns false.
             Items.Clear(); Summary = ""; Status = "暂无数据"; IsStale = true;
-            N(nameof(Summary)); N(nameof(Status)); N(nameof(IsStale));
+            OnPropertyChanged(nameof(Summary)); OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsStale));
             return false;
         }
     }
@@ -203,7 +203,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
     {
         _request?.Cancel();
         Items.Clear(); Summary = ""; Status = $"正在加载 {symbol}"; IsStale = true;
-        N(nameof(Summary)); N(nameof(Status)); N(nameof(IsStale));
+        OnPropertyChanged(nameof(Summary)); OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsStale));
         if (!_loading && !_disposed) _ = RefreshAsync();
     }
 
@@ -217,7 +217,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         if (_symbol is not null && identity?.Symbol is null)
         {
             Status = "未收到 EA 当前品种";
-            N(nameof(Status));
+            OnPropertyChanged(nameof(Status));
             return;
         }
         // Linking lets both the caller's token and a symbol change, through _request, cancel the
@@ -299,7 +299,7 @@ public sealed class MarketAnalysisViewModel : INotifyPropertyChanged, IDisposabl
         finally
         {
             _loading = false;
-            N(nameof(Summary)); N(nameof(Status)); N(nameof(IsStale));
+            OnPropertyChanged(nameof(Summary)); OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsStale));
             // _request is only set while a load runs, so later symbol changes cancel nothing
             // stale.
             _request = null;

@@ -26,7 +26,7 @@ public partial class PublishSignalPage : UserControl
         if (DataContext is not PublishSignalViewModel vm) return;
         vm.NotifyPublishBlocked = msg =>
             DarkDialog.Warn(msg, "无法开启发布", Window.GetWindow(this));
-        vm.NotifyStopPublish = msg => DarkDialog.Confirm(
+        vm.ConfirmStopPublish = msg => DarkDialog.Confirm(
             msg, "确认停止发布", Window.GetWindow(this),
             okText: "停止发布", cancelText: "继续发布", danger: true);
         // Navigation happens only when the user confirms and the main window's view model is a

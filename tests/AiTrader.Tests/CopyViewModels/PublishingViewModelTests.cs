@@ -51,7 +51,7 @@ public sealed class PublishingViewModelTests : IDisposable
             _gate, _ => { })
         {
             NotifyPublishBlocked = _blocked.Add,
-            NotifyStopPublish = _ => true,
+            ConfirmStopPublish = _ => true,
         };
         _publish.SignalName = "Gold";
     }

@@ -36,7 +36,7 @@ public sealed class CopyJobsTests : IDisposable
         var publish = new PublishSignalViewModel(settings, api, local, null, accounts, new SymbolTablePoller(new Mt5Bridge(settings)),
             () => 5001, billing, _ => { }, () => { }, gate, _ => { })
         {
-            NotifyPublishBlocked = blocked.Add, NotifyStopPublish = _ => true, SignalName = "Gold Trend", SymbolWhitelist = "XAUUSD， EURUSD",
+            NotifyPublishBlocked = blocked.Add, ConfirmStopPublish = _ => true, SignalName = "Gold Trend", SymbolWhitelist = "XAUUSD， EURUSD",
         };
 
         // The unpaid account is refused at the activation check; no signal source is made.

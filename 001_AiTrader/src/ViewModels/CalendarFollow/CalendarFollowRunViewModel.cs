@@ -151,18 +151,18 @@ public sealed class CalendarFollowRunViewModel : INotifyPropertyChanged
 
         // Alternates direction per analysis, with XAUUSD on the opposite phase: its first analysis
         // (count 1) buys, other symbols' first sells.
-        var qualified = ++_analysisCount % 2 == (Symbol == "XAUUSD" ? 1 : 0);
+        var isBuy = ++_analysisCount % 2 == (Symbol == "XAUUSD" ? 1 : 0);
         var basePrice = Symbol == "XAUUSD" ? 2668.42m : 31.42m;
-        var direction = qualified ? "买入" : "卖出";
-        var profit = Symbol == "XAUUSD" ? (qualified ? -14.16m : 1.68m) : 3.20m;
+        var direction = isBuy ? "买入" : "卖出";
+        var profit = Symbol == "XAUUSD" ? (isBuy ? -14.16m : 1.68m) : 3.20m;
         var step = Symbol == "XAUUSD" ? 0.01m : 0.001m;
         // Points become price distance via the step; e.g. 300 points on XAUUSD is 300 × 0.01 =
         // 3.00.
         var takeProfit = _settings.TakeProfitPoints * step;
         var stopLoss = (_settings.SingleLossPoints ?? 0) * step;
-        var stop = qualified ? basePrice - stopLoss : basePrice + stopLoss;
+        var stop = isBuy ? basePrice - stopLoss : basePrice + stopLoss;
         // A take-profit of zero means no target and gives price 0 instead of the base price.
-        var target = takeProfit == 0m ? 0m : qualified ? basePrice + takeProfit : basePrice - takeProfit;
+        var target = takeProfit == 0m ? 0m : isBuy ? basePrice + takeProfit : basePrice - takeProfit;
         // Ticket grows with the analysis count, so tickets stay distinct within one symbol's run.
         var ticket = (Symbol == "XAUUSD" ? 58321640L : 58421640L) + _analysisCount;
         _positions.Add(new CalendarFollowDemoPosition(ticket, Symbol, direction, _settings.Volume, basePrice, stop, target, profit));

@@ -64,15 +64,15 @@ public sealed class PromptsViewModel : INotifyPropertyChanged
     }
 
     /// <summary>AI-1 标签标题含当前置信度（随置信度框实时更新）。</summary>
-    public string AnalysisTabHeader => $"牛牛AI分析师(默认置信度阈值:{FormatConfidence(Ai1Confidence, PromptConfidenceDefaults.Standard.Ai1)}%)";
-    public string RiskTabHeader => $"牛牛风控审核师(默认置信度阈值:{FormatConfidence(Ai2Confidence, PromptConfidenceDefaults.Standard.Ai2)}%)";
-    public string MonitorTabHeader => $"牛牛持仓监控师(默认置信度阈值:{FormatConfidence(Ai3Confidence, PromptConfidenceDefaults.Standard.Ai3)}%)";
+    public string AnalysisTabHeader => $"牛牛AI分析师(默认置信度阈值:{ParseConfidence(Ai1Confidence, PromptConfidenceDefaults.Standard.Ai1)}%)";
+    public string RiskTabHeader => $"牛牛风控审核师(默认置信度阈值:{ParseConfidence(Ai2Confidence, PromptConfidenceDefaults.Standard.Ai2)}%)";
+    public string MonitorTabHeader => $"牛牛持仓监控师(默认置信度阈值:{ParseConfidence(Ai3Confidence, PromptConfidenceDefaults.Standard.Ai3)}%)";
 
     /// <summary>
     /// This parses the text and keeps it only if it lies in 0–100. For example "85" gives 85, while
     /// "150", "abc" or "" give the fallback.
     /// </summary>
-    private static int FormatConfidence(string? value, int fallback)
+    private static int ParseConfidence(string? value, int fallback)
         => int.TryParse(value, out var n) && n is >= 0 and <= 100 ? n : fallback;
 
     private void RaiseConfidenceHeaders()
@@ -153,9 +153,9 @@ public sealed class PromptsViewModel : INotifyPropertyChanged
                 return;
             }
             ShowConfidenceEditor?.Invoke(new PromptConfidenceDefaults(
-                FormatConfidence(Ai1Confidence, PromptConfidenceDefaults.Standard.Ai1),
-                FormatConfidence(Ai2Confidence, PromptConfidenceDefaults.Standard.Ai2),
-                FormatConfidence(Ai3Confidence, PromptConfidenceDefaults.Standard.Ai3)));
+                ParseConfidence(Ai1Confidence, PromptConfidenceDefaults.Standard.Ai1),
+                ParseConfidence(Ai2Confidence, PromptConfidenceDefaults.Standard.Ai2),
+                ParseConfidence(Ai3Confidence, PromptConfidenceDefaults.Standard.Ai3)));
         }, _ => CanEdit && ShowConfidenceEditor != null);
         ReloadSets();
         _selectedSetId = DefaultSelectedSetId();
