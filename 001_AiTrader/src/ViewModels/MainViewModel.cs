@@ -569,8 +569,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             RiskVerdictText = "拒绝"; RiskVerdictBrush = BrushDanger;
         }
         // Any level other than "low" or "high", including null, is shown as medium.
-        var lvl = r.RiskLevel switch { "low" => "低", "high" => "高", _ => "中" };
-        RiskLevelText = lvl;
+        RiskLevelText = r.RiskLevel switch { "low" => "低", "high" => "高", _ => "中" };
         // When no overall reason is given, the reason list matching the verdict is shown instead.
         RiskReasonText = string.IsNullOrWhiteSpace(r.Reason)
             ? r.Verdict == RiskVerdict.Approve ? r.ApproveReasons : r.RejectReasons

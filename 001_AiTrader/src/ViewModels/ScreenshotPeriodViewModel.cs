@@ -152,9 +152,8 @@ public sealed class ScreenshotPeriodViewModel : INotifyPropertyChanged
         // TemplateOptions entry whose digit extract equals it, fallback to "模板 1".
         var tplDigit = (_settings.Capture.Template ?? "").Trim();
         // Falls back to the first option when the stored digit matches no label.
-        var matched = TemplateOptions.FirstOrDefault(o => ExtractTemplateDigit(o) == tplDigit)
-                     ?? TemplateOptions[0];
-        SelectedTemplate = matched;
+        SelectedTemplate = TemplateOptions.FirstOrDefault(o => ExtractTemplateDigit(o) == tplDigit)
+                           ?? TemplateOptions[0];
         CustomTimeframes = _settings.Capture.CustomTimeframes;
 
         StatusText = "";

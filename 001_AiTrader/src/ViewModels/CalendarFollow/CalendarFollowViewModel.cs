@@ -152,8 +152,7 @@ public sealed class CalendarFollowViewModel : INotifyPropertyChanged
         {
             run.ClearRound();
         }
-        var settings = run.Settings;
-        run.Start(settings);
+        run.Start(run.Settings);
         _activeRuns.Add(run);
         NotifyRunAvailability();
     }
