@@ -154,14 +154,14 @@ internal static class AiRelay
         var prior = JsonLine(texts, '{', "decision");
         var direction = ((string?)prior?["decision"])?.ToUpperInvariant() ?? "";
         var confidence = (int?)prior?["confidence"] ?? 0;
-        var bars = m is null ? null : Readings(m)[0].Reading.Direction;
-        var approve = direction is "BUY" or "SELL" && confidence >= 60 && (bars is null || bars == direction);
+        var barDirection = m is null ? null : Readings(m)[0].Reading.Direction;
+        var approve = direction is "BUY" or "SELL" && confidence >= 60 && (barDirection is null || barDirection == direction);
         var why = direction is not ("BUY" or "SELL") ? "AI-1 未给出交易方向" : confidence < 60 ? $"AI-1 信心 {confidence} 低于 60"
-            : bars is not null && bars != direction ? $"K 线读数为 {bars}，与 AI-1 的 {direction} 不一致" : "";
+            : barDirection is not null && barDirection != direction ? $"K 线读数为 {barDirection}，与 AI-1 的 {direction} 不一致" : "";
         return JsonSerializer.Serialize(new
         {
             verdict = approve ? "APPROVE" : "REJECT", risk_level = approve ? confidence >= 80 ? "low" : "medium" : "high",
-            approve_reasons = approve ? $"AI-1 {direction} 信心 {confidence}" + (bars is null ? "" : "，与 K 线读数一致") : "",
+            approve_reasons = approve ? $"AI-1 {direction} 信心 {confidence}" + (barDirection is null ? "" : "，与 K 线读数一致") : "",
             reject_reasons = why, reason = approve ? $"同意 {direction}，信心 {confidence}。" : $"否决：{why}。", confidence,
         }, Json);
     }
