@@ -96,8 +96,8 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         // closed by hand.
         var risked = await terminal.OpenAsync(0.1);
         Timerless.Tick(poller);
-        var tradeSent = typeof(AnalysisScheduler).GetField(nameof(AnalysisScheduler.TradeSent), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-        ((Action<TradeCommand>)tradeSent.GetValue(scheduler)!)(new TradeCommand { Action = "CLOSE", Symbol = "EURUSD", Source = "RISK", Comment = "风控强制平仓: DAILY_LOSS" });
+        T Raised<T>(string name) => (T)typeof(AnalysisScheduler).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(scheduler)!;
+        Raised<Action<TradeCommand>>(nameof(AnalysisScheduler.TradeSent))(new TradeCommand { Action = "CLOSE", Symbol = "EURUSD", Source = "RISK", Comment = "风控强制平仓: DAILY_LOSS" });
         await terminal.CloseAsync(risked);
         Timerless.Tick(poller);
         await terminal.CloseAsync(live);
@@ -108,6 +108,13 @@ public sealed class RecordsAndSettingsJobsTests : IDisposable
         Assert.Equal([earlier, live, risked], stored!.Trades.Select(t => t.Ticket).Order());
         Assert.Equal([(earlier, "OFFLINE"), (live, "MANUAL"), (risked, "DAILY_LOSS")], stored.Closes.Select(c => (c.Ticket, c.CloseReason)).Order());
         Assert.All(stored.Closes, c => Assert.True(c.ClosePrice > 0 && c.RealizedProfit is not null && c.TradeGuid is not null));
+        // A scheduled round while flat: its run goes up at once, and AI-2's verdict, which comes later, follows it.
+        var at = DateTime.UtcNow;
+        Raised<Action<AiDecision, AnalysisInput>>(nameof(AnalysisScheduler.AnalysisRecorded))(new AiDecision { DecisionRaw = "buy", Confidence = 80 },
+            new AnalysisInput(new AnalysisMarketSnapshot(terminal.Login, "EURUSD", 5, at, at, []) { SourceId = "mcp-local" }, new AnalysisPromptSnapshot(1, "M5", "分析", "风控", "监控")));
+        await Poll.UntilAsync(async () => (await reader.HistoryAsync(null, 1, 50))!.Analyses.Count == 1, () => Timerless.Tick(poller));
+        Raised<Action<RiskReview>>(nameof(AnalysisScheduler.RiskCompleted))(new RiskReview { Verdict = RiskVerdict.Approve, RiskLevel = "low", Reason = "趋势一致" });
+        await Poll.UntilAsync(async () => (await reader.HistoryAsync(null, 1, 50))!.Analyses.Single().RiskVerdict == "APPROVE", () => Timerless.Tick(poller));
 
         // A second machine: the history dialog's sync button downloads the three, and its export writes them.
         _home.Use("second");

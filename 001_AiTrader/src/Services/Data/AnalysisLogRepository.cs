@@ -640,6 +640,8 @@ public sealed class AnalysisLogRepository
             run.RiskReason = string.IsNullOrWhiteSpace(r.Reason)
                 ? (r.Verdict == RiskVerdict.Approve ? r.ApproveReasons : r.RejectReasons)
                 : r.Reason;
+            // The run may have gone up before AI-2 answered, so it is re-queued with the verdict.
+            run.Uploaded = false;
         });
 
     /// <summary>跳过 AI2 时填 "SKIPPED"。</summary>
@@ -648,6 +650,7 @@ public sealed class AnalysisLogRepository
         {
             run.RiskVerdict = "SKIPPED";
             run.RiskReason = reason;
+            run.Uploaded = false;
         });
 
     public void AttachMonitor(int runId, MonitorAction a)
@@ -740,7 +743,7 @@ public sealed class AnalysisLogRepository
         => Update(runId, run => run.TradeConfirmed = true);
 
     public void AttachError(int runId, string msg)
-        => Update(runId, run => run.ErrorMessage = msg);
+        => Update(runId, run => { run.ErrorMessage = msg; run.Uploaded = false; });
 
     /// <summary>写入真实平仓结果。</summary>
     public void AttachClose(int runId, double realizedProfit, string reason)
